@@ -237,7 +237,7 @@ namespace UltraRT
                 settings.historySearch ? 1f : 0f));
             // Cache seeding binds the radiance cache lookup; otherwise dummy
             // buffers keep the kernel bindings valid.
-            bool seeded = settings.cacheSeed > 0f && CacheChannel != DenoiserCacheChannel.Off
+            bool seeded = settings.cacheSeed > 0f && CacheChannel != DenoiserCacheChannel.None
                 && CacheSource != null && CacheSource.BindComputeLookup(cmd, s, _kTemporal);
             if (!seeded)
             {

@@ -165,18 +165,6 @@ internal enum SurfaceClass
     Mirror,
 }
 
-/// <summary>What a transparent surface is.</summary>
-internal enum TransparentKind
-{
-    /// <summary>
-    /// None is 0, the default for an unset kind.
-    /// </summary>
-    None = 0,
-    Glass,
-    Water,
-    Blood,
-}
-
 /// <summary>
 /// The texture fields are class references, so copies of this struct share the same textures rather
 /// than duplicates.

@@ -292,6 +292,8 @@ public partial class Plugin : BaseUnityPlugin
         float total = 0f, len = 0f;
         for (int i = 0; i < _cineKeys.Count - 1; i++)
         {
+            // Cut segments keep their time, so they count in neither sum.
+            if (_cineKeys[i].EaseMode == CineEase.Cut) continue;
             total += _cineKeys[i].Duration;
             len += sp.SegmentLength(i);
         }

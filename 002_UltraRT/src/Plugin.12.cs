@@ -200,7 +200,7 @@ public partial class Plugin : BaseUnityPlugin
         SceneProxies.PortalRasterTrim = _portalRasterTrim;
         // Rasterized side-wall trim: only while the denoised RT view is live.
         bool trimSession = _proxies?.Rtas != null && _viewEnabled && _ptShader != null && _compositeMat != null &&
-            _proxies.Rtas.GetInstanceCount() > 0 && Modes[_mode].Kind == Kind.Denoised;
+            _proxies.Rtas.GetInstanceCount() > 0 && Modes[_mode].kind == Kind.Denoised;
         _proxies?.ApplyPortalRasterTrim(trimSession);
         // Portal draw skip: needs the trim session, the toggles, the hook and portal sides in the RTAS.
         SceneProxies.PortalRasterSkip = _portalRasterSkip;

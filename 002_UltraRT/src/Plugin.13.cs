@@ -119,6 +119,13 @@ namespace UltraRT
                 FormattableString.Invariant($"fog={RenderSettings.fog} {RenderSettings.fogColor} {RenderSettings.fogStartDistance:F0}-{RenderSettings.fogEndDistance:F0} ") +
                 $"skybox={(sb ? sb.name + "/" + sb.shader.name : "none")} rtSky={(_skyMaterial ? _skyMaterial.name + "/" + _skyMaterial.shader.name : "none")}");
             var lights = FindObjectsOfType<Light>().Where(l => l.isActiveAndEnabled && l.intensity > 0f).ToList();
+            // Reach-weighted: intensity times peak colour, falling off past the range with distance
+            // to the camera.
+            float lightWeight(Light l)
+            {
+                float r = Mathf.Max(l.range, 0.01f), d = Mathf.Max(0f, (l.transform.position - cam).magnitude - r);
+                return l.intensity * l.color.maxColorComponent * r * r / (r * r + d * d);
+            }
             foreach (var l in lights.Where(l => l.type == LightType.Directional))
                 Logger.LogInfo(FormattableString.Invariant($"  area sun '{GameControl.PathOf(l.transform)}' col {l.color} I {l.intensity:F2} fwd {l.transform.forward:F2} mask 0x{l.cullingMask:X8} shadows {l.shadows}"));
             var fx = lights.Where(l => l.type != LightType.Directional).OrderByDescending(lightWeight).Take(10).ToList();

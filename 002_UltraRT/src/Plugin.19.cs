@@ -340,7 +340,7 @@ namespace UltraRT
         /// Case-insensitive substring match. The words must already be lower-case, and "lamp" also
         /// matches "clamp".
         /// </summary>
-        static bool HasWord(string s, string[] words)
+        static bool HasWord(string s, params string[] words)
         {
             s = s.ToLowerInvariant();
             foreach (var w in words) if (s.Contains(w)) return true;

@@ -29,8 +29,8 @@ public partial class Plugin : BaseUnityPlugin
             Areas = area,
             Checkpoint = cp?.Path,
             CheckpointPos = cp?.Position,
-            Position = new[] { Round(p.Position.x), Round(p.Position.y), Round(p.Position.z) },
-            Yaw = Round(p.Yaw), Pitch = Round(p.Pitch),
+            Position = new[] { Round2(p.Position.x), Round2(p.Position.y), Round2(p.Position.z) },
+            Yaw = Round2(p.Yaw), Pitch = Round2(p.Pitch),
         };
         // One JSON object per line, appended to earlier saves.
         File.AppendAllText(Path.Combine(_outDir, "poses.jsonl"),
@@ -349,32 +349,14 @@ public partial class Plugin : BaseUnityPlugin
         sr.WallSeconds = Time.realtimeSinceStartup - t0;
     }
 
+    /// <summary>Load the scenario's level seeded and settled (Bench_SettleReady), then wait for its player.</summary>
     private System.Collections.IEnumerator LoadLevel(Scenario sc)
     {
-        _levelLoads++;
-        var done = false;
-        // Only the load of this scene's name counts, so loads of other scenes in between do not
-        // end the wait.
-        void onLoaded(string name) { if (name == sc.Scene) done = true; }
-        Patch_SceneHelper.SceneLoaded += onLoaded;
-        // The try/finally below is not entered yet, so the handler is removed here before
-        // rethrowing.
-        try { SceneHelper.LoadScene(sc.Scene); } catch { Patch_SceneHelper.SceneLoaded -= onLoaded; throw; }
-        try
-        {
-            // wait for the scene, then for its player
-            var elapsed = 0f;
-            while (!done && elapsed <= RescanInterval) { yield return null; elapsed += Time.deltaTime; }
-            if (!done) throw new System.TimeoutException("load timeout");
-            var t = 0f; while (GameControl.Player == null && t < 20f) { yield return null; t += Time.deltaTime; }
-            if (GameControl.Player == null) throw new System.Exception("no player found in scene");
-        }
-        finally { Patch_SceneHelper.SceneLoaded -= onLoaded; }
-        // let the scene start before enemy cleanup and pose replay
-        var frames = _cvarFallback("settle_frames", 40);
-        // The settle is bounded by both a frame count and the remaining time, counted in unscaled
-        // time so game speed does not stretch it.
-        var tt = 0f; while (tt < Remaining() && frames-- > 0) { yield return null; tt += Time.unscaledDeltaTime; }
+        yield return Bench_SettleReady(sc);
+        // The caller reads the player's pose right after.
+        var waited = 0f;
+        while ((GameControl.Player == null || GameControl.Cam == null) && waited < 20f) { yield return null; waited += Time.unscaledDeltaTime; }
+        if (GameControl.Player == null || GameControl.Cam == null) throw new System.Exception("no player found in scene");
     }
 
     private string ResolveLoad(PathSpec p, string forced = null)
@@ -394,75 +376,9 @@ public partial class Plugin : BaseUnityPlugin
         return load;
     }
 
-    /// <summary>Bring the player to the scenario's pose with the given load method: restore area state,
-    /// or replay the recorded approach, and record how long the load took.
-    /// </summary>
+    /// <summary>Bring the player to the scenario's pose with the given load method (Bench_LoadPose).</summary>
     private System.Collections.IEnumerator LoadPose(Scenario sc, string method, string suiteDir, PoseLoad res, CamPose spawn, float routeFrom = 0f)
-    {
-        var t0 = Time.realtimeSinceStartup;
-        res.Method = method;
-        var hasApproach = !string.IsNullOrEmpty(sc.Path.Approach);
-        var hasAreas = !string.IsNullOrEmpty(sc.Path.Areas);
-        if (method != "checkpoint" && method != "approach-fast" && hasAreas)
-        {
-            var ap = RestoreAreas(sc.Path.Areas, suiteDir ?? _benchSuitePath, res);
-            // When the path has Sync entries nothing is spared; otherwise the enemies listed in
-            // the area state's Races are spared.
-            var killed = KillEnemies(sc.Path.Sync.Count > 0 ? null : ap.Races);
-            Logger.LogInfo("Benchmark: restored " + ap.Areas.Count + " area states from " + sc.Path.Areas + ", killed " + killed + " enemies");
-        }
-        if ((method == "checkpoint" || method == "approach-fast") && hasApproach)
-        {
-            var fast = method == "approach-fast";
-            var suitePath = sc.Path.Approach;
-            if (suitePath == null || !File.Exists(suitePath)) throw new System.IO.FileNotFoundException("no approach recording", suitePath ?? "");
-            res.ApproachPath = suitePath;
-            IEnumerable<Approach.Timed> restoreEvents = null;
-            if (!fast)
-            {
-                // Example: "runs/a.json" looks for "runs/a.events.json" next to it.
-                var evPath = suitePath[..suitePath.LastIndexOf('.')] + ".events.json";
-                if (File.Exists(evPath)) { restoreEvents = Event.ReadAll(evPath); res.EventCount = restoreEvents.Count(); }
-            }
-            var patch = Approach.HasLastPos(suitePath) ? Approach.MakeLastPosPatch(suitePath) : null;
-            var rec = fast ? null : Approach.ReadRecordingOnly(suitePath, patch);
-            if (!fast)
-            {
-                // Leaving here keeps the player at the spawn and leaves Seconds at zero.
-                if (rec.Length < 2) { Logger.LogWarning("Approach recording: cannot load '" + suitePath + "', spawning at the default position instead"); yield break; }
-                // Timeline events replay in a separate coroutine, timed from the current pose
-                // time, while the approach runs.
-                if (restoreEvents != null) StartCoroutine(Event.Restore(restoreEvents, GameControl.CurrentPose().Time));
-                yield return GameControl.WaitPlayerFrames(1);
-            }
-            ServerLog("approach: start");
-            yield return Approach.Replay(sc.BenchProxy, suitePath, rec, patch, killEnemies: fast,
-                warmEtherealQuake: _benchValidate, routeFrom: fast ? routeFrom : 0f,
-                idleSeconds: fast ? 0f : Mathf.Max(0f, _benchSettle), maxSeconds: Remaining());
-            yield return Approach.VelocityPush(sc.Path.Push);
-            var endPos = GameControl.CurrentPose().Position;
-            if (patch != null && GameControl.Player != null)
-            {
-                yield return Approach.VerifyPath(Approach.TargetPos(patch), Approach.HorizontalTargetRadius(suitePath));
-            }
-            var endElapsed = fast || sc.Path.Terrain != null ? 0f : rec.Last().t;
-            res.Seconds = Time.realtimeSinceStartup - t0;
-            // Fast catch-up reports game time gained since the spawn pose. A normal replay reports
-            // the recording's last timestamp, or 0 for terrain paths.
-            res.ElapsedSeconds = fast ? GameControl.CurrentPose().Time - spawn.Time : endElapsed;
-            res.Detail = $"{(fast ? $"fast catch-up from t={spawn.Time:F3}" : $"{res.EventCount} timeline events")}, ended {Vec.Dist(endPos, GameControl.CurrentPose().Position):F3}u off the recorded end, at {(fast ? $"t+{GameControl.CurrentPose().Time - spawn.Time:F2}s" : $"t={endElapsed:F2}s")}";
-            yield break;
-        }
-        // A Distance of 1 means no override. Any other value moves the pose by Forward() scaled by
-        // Distance and keeps yaw, pitch and time.
-        if (res.Ok && Mathf.Abs(sc.Path.Distance - 1f) > 0.001f && GameControl.Player != null) // a distance override moves the restored pose along its view direction
-        {
-            var pose = GameControl.CurrentPose();
-            GameControl.ApplyPose(new CamPose { Position = pose.Position + (pose.Forward() * sc.Path.Distance), Yaw = pose.Yaw, Pitch = pose.Pitch, Time = pose.Time });
-            yield return null;
-        }
-        res.Seconds = Time.realtimeSinceStartup - t0;
-    }
+        => Bench_LoadPose(suiteDir, res, method, spawn, routeFrom, sc);
 
     /// <summary>Switch on every scene object whose hierarchy path matches one of the globs ('*' matches anything),
     /// together with its parents and children.</summary>

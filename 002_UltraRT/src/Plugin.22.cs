@@ -426,7 +426,7 @@ public partial class Plugin : BaseUnityPlugin
     List<(EditTarget t, float d)> EditCandidates()
     {
         var cam = _camera.transform.position;
-        var list = new List<(EditTarget, float)>();
+        var list = new List<(EditTarget t, float d)>();
         foreach (var l in _activeLights)
         {
             if (l == null || !l.isActiveAndEnabled || l.intensity <= 0f) continue;

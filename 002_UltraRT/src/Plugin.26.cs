@@ -12,8 +12,6 @@ using UltraRT.Bench;
 
 namespace UltraRT
 {
-    [BepInPlugin("ooo.pelnolor.ultrart", "UltraRT", "0.3.0")]
-    [BepInDependency("com.eternalUnion.pluginConfigurator", BepInDependency.DependencyFlags.SoftDependency)]
     public partial class Plugin : BaseUnityPlugin
     {
         private void BindTransparents(RayTracingShader shader, bool denoised, Matrix4x4 viewProj, int w, int h)

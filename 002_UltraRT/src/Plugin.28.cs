@@ -14,8 +14,6 @@ public partial class Plugin : BaseUnityPlugin
 {
     // --- Viewmodel block ---
 
-    readonly RenderTargetIdentifier[] _vmMrt = new RenderTargetIdentifier[5];
-
     /// <summary>
     /// Screen rect in full res pixels covering the viewmodel's draws with an 8 pixel margin,
     /// tightened by the bounds the GPU measured on a recent frame.

@@ -7,8 +7,6 @@ using UnityEngine;
 using UnityEngine.Rendering;
 
 namespace UltraRT {
-    [BepInPlugin("ooo.pelnolor.ultrart", "UltraRT", "0.3.0")]
-    [BepInDependency("com.eternalUnion.pluginConfigurator", BepInDependency.DependencyFlags.SoftDependency)]
     public partial class Plugin : BaseUnityPlugin {
         /// <summary>
         /// A material destroyed by Unity still stays as a key here. Unity's == reports it null, but
@@ -19,7 +17,7 @@ namespace UltraRT {
         readonly List<BenchRun> _benchRuns = new List<BenchRun>();
         float _benchSettle = -1f;
         float _benchIdleMin = 20f;
-        readonly Dictionary<Bench.LoadCheck, (Bench.SceneFingerprint, Color32[])> _validateRefs = new Dictionary<Bench.LoadCheck, (Bench.SceneFingerprint, Color32[])>();
+        readonly Dictionary<Bench.LoadCheck, (Bench.SceneFingerprint fp, Color32[] img)> _validateRefs = new Dictionary<Bench.LoadCheck, (Bench.SceneFingerprint fp, Color32[] img)>();
         readonly Dictionary<System.Reflection.FieldInfo, object> _variantPluginRestore = new Dictionary<System.Reflection.FieldInfo, object>();
         readonly RadianceCacheSettings _cacheSettings = new RadianceCacheSettings();
         readonly CineSettings _cine = new CineSettings();
@@ -248,7 +246,6 @@ namespace UltraRT {
         int _resolvedToggleVersion = -1;
         int _resolvedPowerVersion = -1;
         readonly List<KeyValuePair<string, float>> _classToggles = new List<KeyValuePair<string, float>>();
-        readonly List<KeyValuePair<string, float>> _lightToggles = new List<KeyValuePair<string, float>>();
         /// <summary>
         /// Also case-insensitive: two variant names differing only in case resolve to one policy.
         /// </summary>
@@ -274,11 +271,8 @@ namespace UltraRT {
         bool _playerSplit = true;
         bool _eyeLightsUnshadowed = true;
         readonly HashSet<Light> _globalLights = new HashSet<Light>();
-        readonly ParticleLightSettings _particleSettings = new ParticleLightSettings();
-        int _particleTracedFrame = -10;
         int _particleSoftKinds = 7;
         bool _particleSoftScanned = true;
-        float _particleAtmosScanned = -1f;
         readonly PathTraceSettings _ptSettings = new PathTraceSettings();
         readonly Dictionary<Light, bool> _playerLightCache = new Dictionary<Light, bool>();
         int _playerLightCacheVersion = -1;
@@ -331,7 +325,7 @@ namespace UltraRT {
         int _shaftsFrame = -100;
         int _housingVersion = -1;
         readonly Vector4[] _volBeams = new Vector4[672];
-        readonly List<(float, LightShafts.BeamHull)> _beamPick = new List<(float, LightShafts.BeamHull)>();
+        readonly List<(float d, LightShafts.BeamHull h)> _beamPick = new List<(float d, LightShafts.BeamHull h)>();
         readonly List<LightShafts.BeamHull> _beamDrawn = new List<LightShafts.BeamHull>();
         readonly Dictionary<Shader, int> _beamPass = new Dictionary<Shader, int>();
         readonly RenderTargetIdentifier[] _beamCamTargets = new RenderTargetIdentifier[3];

@@ -287,14 +287,6 @@ public partial class Plugin : BepInEx.BaseUnityPlugin
     private static readonly int PlayerSplitId = Shader.PropertyToID("_UltraRTPlayerSplit");
     private static readonly int MoversId = Shader.PropertyToID("_UltraRTMovers");
     private static readonly int MoverCountId = Shader.PropertyToID("_UltraRTMoverCount");
-    private static readonly int PLTexId = Shader.PropertyToID("_UltraRTPL");
-    private static readonly int PLViewProjId = Shader.PropertyToID("_UltraRTPLViewProj");
-    private static readonly int PLCamId = Shader.PropertyToID("_UltraRTPLCam");
-    private static readonly int PLFwdId = Shader.PropertyToID("_UltraRTPLFwd");
-    private static readonly int PLDepthId = Shader.PropertyToID("_UltraRTPLDepth");
-    private static readonly int PLFogColorId = Shader.PropertyToID("_UltraRTPLFogColor");
-    private static readonly int PLFogParamsId = Shader.PropertyToID("_UltraRTPLFogParams");
-    private static readonly int PLAdditiveMaxId = Shader.PropertyToID("_UltraRTPLAdditiveMax");
     private static readonly int RainTimeId = Shader.PropertyToID("_UltraRTRainTime");
     private static readonly int TexScrollId = Shader.PropertyToID("_UltraRTTexScroll");
     private static readonly int FrameDtId = Shader.PropertyToID("_UltraRTFrameDt");
@@ -432,7 +424,7 @@ public partial class Plugin : BepInEx.BaseUnityPlugin
     /// Summarises samples from start onward: mean, population sd, min, max and mean absolute change
     /// between neighbours. Example: values 1 and 3 give mean 2, sd 1, step 2.
     /// </summary>
-    private static string SeriesSummary(Func<(Vector4, Vector4), float> get, List<(Vector4, Vector4)> samples, int start)
+    private static string SeriesSummary(Func<(Vector4 info, Vector4 ae), float> get, List<(Vector4 info, Vector4 ae)> samples, int start)
     {
         double sum = 0d, sumSquares = 0d, stepSum = 0d;
         float min = float.MaxValue, max = float.MinValue, previous = float.NaN;

@@ -713,6 +713,16 @@ namespace UltraRT
             {
                 return plugin._emissiveSettings.lightScale;
             }
+
+            internal void SetEmissiveLightScale(float v)
+            {
+                // Negative scales are clamped to 0. The emitters carry their radiance, so they are
+                // rebuilt, and the histories restart like SetEmissiveEnabled.
+                plugin._emissiveSettings.lightScale = Mathf.Max(0f, v);
+                plugin._emissive?.Clear();
+                plugin._lightSampling?.Reset();
+                plugin._denoiser?.Reset();
+            }
         }
     }
 }

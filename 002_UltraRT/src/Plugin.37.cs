@@ -33,7 +33,7 @@ public partial class Plugin : BaseUnityPlugin
     /// exception thrown inside the try propagates out, so the encode and render.json steps below
     /// run only when the loop ends normally or is cancelled.
     /// </summary>
-    private IEnumerator CineRender(string dir, string name, CineRenderOptions o, CinePath sp, CineRenderResult r, bool bench)
+    private IEnumerator CineRender(CineSpline sp, CineRenderOptions o, string dir, string name, CineRenderResult r, bool bench)
     {
         string scene = SafeCurrentScene();
         r.Scene = scene;
@@ -43,10 +43,10 @@ public partial class Plugin : BaseUnityPlugin
         CineState prevCine = _cineState;
         _cineState = CineState.Render;
         _cineCancel = false;
-        // Off selects the first Pure mode, Relight the first Raster mode, and anything else keeps
-        // the current mode. FindIndex returns -1 when no mode matches, which the next check turns
-        // back into the current mode.
-        int m = ((o.mode != CineRenderMode.Off) ? ((o.mode != CineRenderMode.Relight) ? _mode : Array.FindIndex(Modes, x => x.Kind == Kind.Raster)) : Array.FindIndex(Modes, x => x.Kind == Kind.Pure));
+        // Pathtrace selects the path-trace mode, Relight the relight mode, and anything else keeps
+        // the current mode (Off disables the view below). FindIndex returns -1 when no mode
+        // matches, which the next check turns back into the current mode.
+        int m = o.mode == CineRenderMode.Pathtrace ? Array.FindIndex(Modes, IsPathTraceMode) : o.mode == CineRenderMode.Relight ? Array.FindIndex(Modes, IsRelightMode) : _mode;
         if (m < 0)
         {
             m = _mode;
@@ -54,7 +54,7 @@ public partial class Plugin : BaseUnityPlugin
         bool off = o.mode == CineRenderMode.Off;
         bool isLive = o.mode == CineRenderMode.Live;
         bool cleanDtRender = !off && !isLive;
-        r.Mode = (off ? "off" : (isLive ? (Modes[m].Name + " (live)") : Modes[m].Name));
+        r.Mode = (off ? "off" : (isLive ? (Modes[m].name + " (live)") : Modes[m].name));
         int spf = (isLive ? 1 : Mathf.Clamp(o.aa, 1, StainRecordBytes));
         r.SamplesPerFrame = spf;
         int inner = (cleanDtRender ? Mathf.Clamp(o.samples, 1, 255) : 1);
@@ -82,7 +82,7 @@ public partial class Plugin : BaseUnityPlugin
         float savedFrameTime = Denoiser.FrameTimeOverride;
         int savedVSync = QualitySettings.vSyncCount;
         int savedFps = Application.targetFrameRate;
-        CineVariantState savedVariant = SaveVariantState();
+        var savedVariant = SaveVariantState();
         int savedMode = _mode;
         bool savedView = _viewEnabled;
         bool savedGuard = _guardActive;
@@ -92,6 +92,7 @@ public partial class Plugin : BaseUnityPlugin
         bool wasBackground = Application.runInBackground;
         bool wasUpsampler = _upsampler != null && _upsampler.Settings.enabled;
         FrameSink sinkMain = null;
+        int firstMain = -1;
         Logger.LogInfo($"Cinematic render: '{name}' in {scene}, {r.Mode}, " + $"{frames} frames at {fps:F0} fps ({start:F2}..{end:F2}s of {sp.Duration:F2}s), " + $"{spf} {((subDt > 0f) ? "motion-blur" : "AA")} x {inner} samples, paths {o.paths}, bounces {o.bounces}, " + $"output x{o.outputScale:F2}, exposure {o.exposure}, game speed {timeScale:F2} -> {dir}");
         try
         {
@@ -252,6 +253,10 @@ public partial class Plugin : BaseUnityPlugin
                 if (pairOnNow)
                 {
                     sinkMain.BeginFrame(i);
+                    if (firstMain < 0)
+                    {
+                        firstMain = i;
+                    }
                 }
                 // A frame that is not captured to the main sink needs only one render per sample.
                 int innerNow = (pairOnNow ? inner : 1);
@@ -425,12 +430,10 @@ public partial class Plugin : BaseUnityPlugin
             _cinePreroll = false;
             _cineCancel = false;
             _cineProgress = "";
+            _cineHideGui = false;
             _cineJitter = Vector2.zero;
             _cineMeterFrame = false;
             _cineMeterDt = 0f;
-            _cineMeter = null;
-            _cineMeterReading = null;
-            _cineMeterReadingOff = null;
             _mode = savedMode;
             _viewEnabled = savedView;
             _guardActive = savedGuard;
@@ -443,7 +446,9 @@ public partial class Plugin : BaseUnityPlugin
             AudioListener.pause = wasPaused;
             Application.runInBackground = wasBackground;
             RestoreVariantState(savedVariant);
-            _cineState = prevCine;
+            // A CineExit during the render (scene change, failed bench job) has the last word.
+            if (_cineState == CineState.Render)
+                _cineState = prevCine;
         }
         // Encoding runs only after state is restored and only if at least one frame was written.
         // encode.cmd is written even when ffmpeg is not used, and a failure to write it is
@@ -453,6 +458,12 @@ public partial class Plugin : BaseUnityPlugin
             string baseName = CineSanitize(name ?? scene);
             string video = Path.Combine(dir, baseName + ".mp4");
             string args = FrameSink.EncodeArgs(dir, r.Fps, o.crf, video);
+            // Paired renders with pairOnFrom start their main frames past frame_00000, and
+            // ffmpeg only probes the first few numbers on its own.
+            if (firstMain > 0)
+            {
+                args = $"-start_number {firstMain} " + args;
+            }
             r.EncodeCommand = "ffmpeg " + args;
             try
             {

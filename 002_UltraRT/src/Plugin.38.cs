@@ -56,7 +56,7 @@ namespace UltraRT
             PathSpec path = sc.Path;
             if (!string.IsNullOrEmpty(path.Areas) && (method == "areas" || method == "approach"))
             {
-                var (changes, missing) = AreaState.Load(SuitePath(path.Areas, suiteDir)).Apply();
+                var (changes, missing) = AreaState.Load(ResolveCommand(path.Areas, suiteDir)).Apply();
                 res.Detail = string.Format("area state: {0} changes, {1} not found", changes, missing);
                 Logger.LogInfo(string.Format("Benchmark: area state applied ({0} changes, {1} not found)", changes, missing));
                 yield return new WaitForSecondsRealtime(1f);
@@ -65,7 +65,7 @@ namespace UltraRT
             if (method == "checkpoint" || method == "approach" || method == "approach-fast")
             {
                 var replay = new ApproachReplay();
-                Recording recording = Recording.Load(SuitePath(path.Approach, suiteDir));
+                Recording recording = Recording.Load(ResolveCommand(path.Approach, suiteDir));
                 replay.route = recording.ToPath(0f, float.MaxValue);
                 replay.speed = Mathf.Max(0.1f, path.ApproachSpeed);
                 // Plain approach runs at real speed. The other methods run at FastTimeScale, never

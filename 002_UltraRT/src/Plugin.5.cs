@@ -236,9 +236,9 @@ namespace UltraRT
                     string delta = off != null && kv.Key != "off"
                         ? (m.AvgMs - off.AvgMs).ToString("+0.000;-0.000") : "";
                     string gpu = m.GpuMs.Count == 0 ? "" :
-                        $"{Mc(m.GpuMs, "total")}/{Mc(m.GpuMs, "dispatch")}/{Mc(m.GpuMs, "denoise")}";
+                        $"{FormatF3(m.GpuMs, "total")}/{FormatF3(m.GpuMs, "dispatch")}/{FormatF3(m.GpuMs, "denoise")}";
                     b.AppendLine($"| {s.Name} | {kv.Key} | {m.AvgMs:F3} | {m.AvgFps:F0} | {m.Low1Fps:F0} | {m.P99Ms:F3} | {m.MaxMs:F1} | {m.Over16} | {delta} | {gpu} | " +
-                        $"{m.ScriptsMs:F2}/{m.RenderMs:F2} | {Mc(m.CpuMs, "trace")}/{Mc(m.CpuMaxMs, "trace")} |");
+                        $"{m.ScriptsMs:F2}/{m.RenderMs:F2} | {FormatF3(m.CpuMs, "trace")}/{FormatF3(m.CpuMaxMs, "trace")} |");
                 }
             }
             b.AppendLine();
@@ -253,7 +253,7 @@ namespace UltraRT
                 {
                     if (kv.Key == "off") continue;
                     var m = kv.Value;
-                    b.AppendLine($"| {s.Name} | {kv.Key} | " + string.Join(" | ", System.Linq.Enumerable.Select(Perf.Names, n => $"{Mc(m.CpuMs, n)}/{Mc(m.CpuMaxMs, n)}"))
+                    b.AppendLine($"| {s.Name} | {kv.Key} | " + string.Join(" | ", System.Linq.Enumerable.Select(Perf.Names, n => $"{FormatF3(m.CpuMs, n)}/{FormatF3(m.CpuMaxMs, n)}"))
                         + $" | {m.GcCollections} | {m.AllocKbPerFrame:F1} |");
                 }
             }
@@ -271,7 +271,7 @@ namespace UltraRT
                 {
                     if (s.Error != null) continue;
                     foreach (var kv in s.Modes)
-                        b.AppendLine($"| {s.Name} | {kv.Key} | {kv.Value.AvgMs:F2} | " + string.Join(" | ", System.Linq.Enumerable.Select(slots, n => $"{Me(kv.Value.GpuMs, n)}/{Me(kv.Value.RenderThreadMs, n)}")) + " |");
+                        b.AppendLine($"| {s.Name} | {kv.Key} | {kv.Value.AvgMs:F2} | " + string.Join(" | ", System.Linq.Enumerable.Select(slots, n => $"{FormatF2(kv.Value.GpuMs, n)}/{FormatF2(kv.Value.RenderThreadMs, n)}")) + " |");
                 }
             }
             b.AppendLine();

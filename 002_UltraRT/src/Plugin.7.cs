@@ -31,7 +31,7 @@ namespace UltraRT
             // The summaries cover the whole list, settle frames included.
             Logger.LogInfo(
                 FormattableString.Invariant($"Burst AE '{scenario}' {spec}: settle {settle.y:+0.000;-0.000} -> {t[start].info.y:+0.000;-0.000} EV ({start} frames); capture {t.Count - start} frames: ") +
-                $"EV {t.Summarize(x => x.info.y)}; target {t.Summarize(x => x.info.w)}; band mean log2 {t.Summarize(x => x.info.z)}; meter {t.Summarize(x => x.ae.w)}");
+                $"EV {SeriesSummary(x => x.info.y, t, 0)}; target {SeriesSummary(x => x.info.w, t, 0)}; band mean log2 {SeriesSummary(x => x.info.z, t, 0)}; meter {SeriesSummary(x => x.ae.w, t, 0)}");
         }
         static (double left, double center, double right) Laplacian(Color32[] px, int w, int h)
         {
@@ -251,7 +251,7 @@ namespace UltraRT
             if (mode < CacheDebugModeBase || _radianceCache == null) return;
             // An explicit debug view set by argument or ctrl+F3 wins. Otherwise the view is the
             // offset of mode above CacheDebugModeBase, e.g. base + 2 gives view 2.
-            var view = _cacheSettings.debugView != RadianceCacheDebug.Off
+            var view = _cacheSettings.debugView != RadianceCacheDebug.None
                 ? _cacheSettings.debugView
                 : (RadianceCacheDebug)(mode - CacheDebugModeBase);
             // Scene and relight bindings are set only when the cache is active and has an update

@@ -5,9 +5,7 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using UltraRT.Bench;
-using UltraRT.Output;
 using UltraRT.Cinematics;
-using UltraRT.Render;
 
 namespace UltraRT
 {
@@ -351,6 +349,8 @@ namespace UltraRT
                     {
                         _cineCur = sp.Sample(t);
                         _cineOnTime?.Invoke(t);
+                        // FreezeAt holds the world still from its time on.
+                        CineSetSpeed(_cineFrozen ? 0f : cs.timeScale);
                         // One screenshot only, at the first frame past half the clip. Waiting for
                         // the end of the frame captures the finished image.
                         if (!shot && t >= sp.Duration * 0.5f)

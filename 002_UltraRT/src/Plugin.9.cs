@@ -26,20 +26,23 @@ namespace UltraRT
 {
     public partial class Plugin : BaseUnityPlugin
     {
-        // A bench camera route as a cinematic path: one linear key per 1/30 s of the route.
+        // A bench camera route as a cinematic path: evenly spaced linear keys, at least 0.05 s
+        // apart, the floor CineKey.Resolve and CineSpline put on a key's duration, so the clip's
+        // time stays the route's time.
         private static CinePathFile RouteAsPath(CameraPath route, string name)
         {
             var file = new CinePathFile { Name = name, Scene = SafeCurrentScene() };
-            // A 1 s route gives about 31 keys from t = 0 to 1, and keys past the end are clamped
-            // to the end time. A zero-length route still gives two keys.
-            int count = Mathf.Max(2, Mathf.CeilToInt(route.Duration / (1f / 30f)) + 1);
-            for (int i = 0; i < count; i++)
+            // A 1 s route gives 21 keys from t = 0 to 1, 0.05 s apart; 1.01 s gives 21 keys
+            // 0.0505 s apart. A zero-length route still gives two keys.
+            int segments = Mathf.Max(1, Mathf.FloorToInt(route.Duration / 0.05f));
+            float step = route.Duration / segments;
+            for (int i = 0; i <= segments; i++)
             {
-                float t = Mathf.Min(route.Duration, i * (1f / 30f));
+                float t = Mathf.Min(route.Duration, i * step);
                 CamPose pose = route.Sample(t);
                 // Each key lasts until the next sample time. The last key ends where it starts, so
                 // durations are held to at least 0.001 s.
-                float end = Mathf.Min(route.Duration, (i + 1) * (1f / 30f));
+                float end = Mathf.Min(route.Duration, (i + 1) * step);
                 file.Keys.Add(new CineKey
                 {
                     Player = new[] { pose.Position.x, pose.Position.y, pose.Position.z },
@@ -100,67 +103,32 @@ namespace UltraRT
 
         private void CineSettingsMenu(SettingsMenu m)
         {
-            // Each setter writes into _cine and saves the settings at once.
+            // The SettingsMenu binds each entry to [Cinematics] in the config file and saves it.
             m.Group = "Cinematics (camera paths and offline render: docs/cinematics.md)";
-            // The tips arrays are indexed by the enum's integer value, so they need one entry per
-            // value, in value order.
-            m.Choice("Cinematics", "Mode", "Render: view mode", () => _cine.renderMode,
-                v => { _cine.renderMode = v; CineSettings.Save(_cine); },
-                v => v.ToString(), v => RenderModeTips[(int)v]);
-            m.Float("Cinematics", "Fps", "Render: frames per second", 12f, RescanInterval, 0,
-                () => _cine.fps,
-                v => { _cine.fps = v; CineSettings.Save(_cine); });
-            m.Float("Cinematics", "Samples", "Render: accumulated frames per AA sample (spp)", 1f, 256f, 0,
-                () => _cine.accumFps,
-                v => { _cine.accumFps = v; CineSettings.Save(_cine); });
-            m.Float("Cinematics", "AA", "Render: anti-aliasing / motion-blur samples per frame", 1f, 16f, 0,
-                () => _cine.subframes,
-                v => { _cine.subframes = v; CineSettings.Save(_cine); });
-            m.Float("Cinematics", "Paths", "Render (pathtrace): paths per pixel per frame", 1f, 4f, 0,
-                () => _cine.ptSamples,
-                v => { _cine.ptSamples = v; CineSettings.Save(_cine); });
-            m.Float("Cinematics", "Bounces", "Render (pathtrace): bounces", 1f, 4f, 0,
-                () => _cine.ptBounces,
-                v => { _cine.ptBounces = v; CineSettings.Save(_cine); });
-            m.Bool("Cinematics", "CacheTail", "Render (pathtrace): radiance cache after the last bounce",
-                () => _cine.ptCacheTail,
-                v => { _cine.ptCacheTail = v; CineSettings.Save(_cine); });
-            m.Float("Cinematics", "OutputScale", "Render: output size (below 1 = supersampled)", 0.25f, 1f, 2,
-                () => _cine.outputScale,
-                v => { _cine.outputScale = v; CineSettings.Save(_cine); });
-            m.Bool("Cinematics", "MotionBlur", "Render: motion blur (AA samples spread over the shutter)",
-                () => _cine.motionBlur,
-                v => { _cine.motionBlur = v; CineSettings.Save(_cine); });
-            m.Float("Cinematics", "Shutter", "Render: shutter (fraction of a frame)", 0.05f, 1f, 2,
-                () => _cine.shutter,
-                v => { _cine.shutter = v; CineSettings.Save(_cine); });
-            m.Choice("Cinematics", "Exposure", "Render: exposure", () => _cine.exposure,
-                v => { _cine.exposure = v; CineSettings.Save(_cine); },
-                v => v.ToString(), v => ExposureTips[(int)v]);
-            m.Float("Cinematics", "TimeScale", "Game speed during playback / render (0 = frozen)", 0f, 2f, 2,
-                () => _cine.timeScale,
-                v => { _cine.timeScale = v; CineSettings.Save(_cine); });
-            m.Bool("Cinematics", "Png16", "Render: 16-bit PNG", () => _cine.png16,
-                v => { _cine.png16 = v; CineSettings.Save(_cine); });
-            m.Bool("Cinematics", "Encode", "Render: encode MP4 with ffmpeg (when found)", () => _cine.encode,
-                v => { _cine.encode = v; CineSettings.Save(_cine); });
-            m.Float("Cinematics", "Crf", "Render: H.264 quality (CRF, lower = better)", 0f, 35f, 0,
-                () => _cine.crf,
-                v => { _cine.crf = v; CineSettings.Save(_cine); });
-            m.Float("Cinematics", "MoveSpeed", "Free camera speed (m/s; mouse wheel)", 0.5f, MotionClip, 1,
-                () => _cine.moveSpeed,
-                v => { _cine.moveSpeed = v; CineSettings.Save(_cine); });
-            m.Float("Cinematics", "LookSpeed", "Free camera mouse sensitivity", 0.1f, 4f, 2,
-                () => _cine.lookSpeed,
-                v => { _cine.lookSpeed = v; CineSettings.Save(_cine); });
-            m.Bool("Cinematics", "ProtectPlayer", "Enemies ignore the player while the camera is free",
-                () => _cine.protectPlayer,
-                v => { _cine.protectPlayer = v; CineSettings.Save(_cine); CineProtect(v); });
-            m.Bool("Cinematics", "TracePlayer", "V1's reflection and shadow stay while the camera is free",
-                () => _cine.tracePlayer,
-                v => { _cine.tracePlayer = v; CineSettings.Save(_cine); SceneProxies.TracePlayerModel = v && _cineSavedPlayerModel; });
-            m.Action("Cinematic camera on / off  [Home]", () => { if (_cineState == CineState.Off) CineEnter(); else CineExit(); });
-            m.Action("Cinematic: play the path  [P]", () => CineToggle(Plugin.CineState.Play));
+            m.Choice("Cinematics", "Mode", "Render: view mode", GetCineMode, SetCineMode, CineRenderModeKey, CineRenderModeLabel);
+            m.Float("Cinematics", "Fps", "Render: frames per second", 12f, 120f, 0, GetCineFps, SetCineFps);
+            m.Float("Cinematics", "Samples", "Render: accumulated frames per AA sample (spp)", 1f, 256f, 0, GetCineSamples, SetCineSamples);
+            m.Float("Cinematics", "AA", "Render: anti-aliasing / motion-blur samples per frame", 1f, 16f, 0, GetCineAa, SetCineAa);
+            m.Float("Cinematics", "Paths", "Render (pathtrace): paths per pixel per frame", 1f, 4f, 0, GetCinePaths, SetCinePaths);
+            m.Float("Cinematics", "Bounces", "Render (pathtrace): bounces", 1f, 4f, 0, GetCineBounces, SetCineBounces);
+            m.Bool("Cinematics", "CacheTail", "Render (pathtrace): radiance cache after the last bounce", GetCineCacheTail, SetCineCacheTail);
+            m.Float("Cinematics", "OutputScale", "Render: output size (below 1 = supersampled)", 0.25f, 1f, 2, GetCineOutputScale, SetCineOutputScale);
+            m.Bool("Cinematics", "MotionBlur", "Render: motion blur (AA samples spread over the shutter)", GetCineMotionBlur, SetCineMotionBlur);
+            m.Float("Cinematics", "Shutter", "Render: shutter (fraction of a frame)", 0.05f, 1f, 2, GetCineShutter, SetCineShutter);
+            m.Choice("Cinematics", "Exposure", "Render: exposure", GetCineExposure, SetCineExposure, CineExposureKey, CineExposureLabel);
+            m.Float("Cinematics", "TimeScale", "Game speed during playback / render (0 = frozen)", 0f, 2f, 2, GetCineTimeScale, SetCineTimeScale);
+            m.Bool("Cinematics", "Png16", "Render: 16-bit PNG", GetCinePng16, SetCinePng16);
+            m.Bool("Cinematics", "Encode", "Render: encode MP4 with ffmpeg (when found)", GetCineEncode, SetCineEncode);
+            m.Float("Cinematics", "Crf", "Render: H.264 quality (CRF, lower = better)", 0f, 35f, 0, GetCineCrf, SetCineCrf);
+            m.Float("Cinematics", "MoveSpeed", "Free camera speed (m/s; mouse wheel)", 0.5f, 40f, 1, GetCineMoveSpeed, SetCineMoveSpeed);
+            m.Float("Cinematics", "LookSpeed", "Free camera mouse sensitivity", 0.1f, 4f, 2, GetCineLookSpeed, SetCineLookSpeed);
+            // Protection changes at once only while the user's camera is on; otherwise it waits
+            // for the next entry.
+            m.Bool("Cinematics", "ProtectPlayer", "Enemies ignore the player while the camera is free", GetCineProtectPlayer,
+                v => { SetCineProtectPlayer(v); CineProtect(v && _cineState != CineState.Off && !_cineBench); });
+            m.Bool("Cinematics", "TracePlayer", "V1's reflection and shadow stay while the camera is free", GetCineTracePlayer, SetCineTracePlayer);
+            m.Action("Cinematic camera on / off  [Home]", ToggleCinematic);
+            m.Action("Cinematic: play the path  [P]", () => CineToggle(CineState.Play));
             m.Action("Cinematic: render the path  [End]", CineStartRender);
             m.Action("Cinematic: save the path  [Ctrl+S]", CineSave);
             m.Action("Cinematic: load the next saved path  [L]", CineLoadNext);

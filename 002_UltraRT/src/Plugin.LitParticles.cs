@@ -298,8 +298,6 @@ public partial class Plugin
     private float _particleNextScan;
     private float _particleNextLog;
     private double _particleScanMs;
-    private int _particleSoftScanned = -1;              // soft value the transparent-material scan ran with
-    private int _particleSoftKinds;                     // softKinds value the scan ran with
     private float _particleAtmosScanned = -1f;          // atmosphereSize value the scan ran with; -1 unset
     private bool _particleSurveyEnabled;
     private ParticleSurvey _particleSurvey;

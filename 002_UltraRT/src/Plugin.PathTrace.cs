@@ -11,10 +11,7 @@ public partial class Plugin
 {
     #region Path tracing (full-indirect ground truth)
 
-    private PathTracer _pathTracer;
     private AssetBundle _pathTracerBundle;                          // bundle the shaders were loaded from, to notice reloads
-    private GraphicsFence _pathTraceFence;                          // completion fence for the target lifetimes below
-    private readonly RTTargetPool _ptPool = new();                  // release once the trace completes
 
     private static readonly int PRSkyId = Shader.PropertyToID("_UltraRTPRSky");
     private static readonly int TraceSourceId = Shader.PropertyToID("_UltraRTTraceSrc");
@@ -36,7 +33,6 @@ public partial class Plugin
     private static readonly int PathHitColorPackId = Shader.PropertyToID("_UltraRTPathHitColorPack");
     private static readonly int PathNormalPackId = Shader.PropertyToID("_UltraRTPathNormalPack");
 
-    private PathTraceSettings _ptSettings = new PathTraceSettings();
     private int _relightBuffer;                                     // safety buffer: the relight pass executes here instead of a target
     private int _relightPrev = -1;                                  // previous frame's sun lightmap - read on consecutive frames only
     private int _relightTracedFrame = -1000;                        // last trace completion frame; pooled release waits for completion

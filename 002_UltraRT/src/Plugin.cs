@@ -315,7 +315,7 @@ namespace UltraRT
         private string _classSolo;
         private int _toggleVersion;
         private bool _lightCensus;
-        private (bool, object, bool, object, bool, float, float, (int, int, int)) _emitterQuick;
+        private (bool, object, bool, object, bool, float, float, int, int, int) _emitterQuick;
         private object _pathGlowRulesKey;
         private LightRule _matchedRule;
         private bool _classifyLights;
@@ -350,15 +350,6 @@ namespace UltraRT
         private int _moverCount;
         private float _nextChangeLog;
         private object _globalLightsOwner;
-        private ParticleLighting _particleLight;
-        private LitParticles _litParticles;
-        private ParticleSurvey _particleSurvey;
-        private AssetBundle _particleBundle;
-        private bool _particleArgsParsed;
-        private bool _particleSurveyEnabled;
-        private float _particleNextScan;
-        private float _particleNextLog;
-        private double _particleScanMs;
         private const int SlotParticles = 16;
         private bool _particlesOff;
         private const string PathTraceModeName = "pathtrace";

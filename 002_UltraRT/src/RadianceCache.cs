@@ -55,7 +55,7 @@ internal sealed class RadianceCache : IDisposable
     /// </summary>
     private float _keyCell, _keyLod, _keyOffset; // grid identity the resolved cells must match
 
-    public bool Active => Settings.enabled && Settings.mode != CacheMode.Off && UpdateShader != null
+    public bool Active => Settings.enabled && Settings.mode != RadianceCacheMode.Off && UpdateShader != null
                           && _resolve != null;
 
     public int Capacity => _capacity;

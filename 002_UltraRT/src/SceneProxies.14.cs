@@ -15,7 +15,6 @@ namespace UltraRT
     // these vanish. The source renderers are disabled and an identical proxy is traced instead.
     internal sealed partial class SceneProxies : IDisposable
     {
-        private int _transparentStatic;
         public int WarmHitGroupCount { get; private set; }
 
         // Portal veils get a dynamic proxy in the transparent mask; statically batched ones go through TryAddStaticVeil.

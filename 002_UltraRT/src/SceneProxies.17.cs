@@ -511,11 +511,11 @@ namespace UltraRT
             public Material[] Materials;
         }
         /// <summary>
-        /// Reports where float n comes from: the shared ProbeBlock first, then info.m0, else "-",
+        /// Reports where float n comes from: the shared ProbeBlock first, then the material m0, else "-",
         /// always followed by the global value. An example result is "mpb 0.5/global 1". ProbeBlock
         /// must already hold the renderer's block when this is called.
         /// </summary>
-        static string ro(string n, ref UltraRT.SceneProxies.ht info) => (ProbeBlock.HasFloat(n) ? $"mpb {ProbeBlock.GetFloat(n):G4}" : info.m0 != null && info.m0.HasFloat(n) ? $"mat {info.m0.GetFloat(n):G4}" : "-") + $"/global {Shader.GetGlobalFloat(n):G4}";
+        static string ro(string n, Material m0) => (ProbeBlock.HasFloat(n) ? $"mpb {ProbeBlock.GetFloat(n):G4}" : m0 != null && m0.HasFloat(n) ? $"mat {m0.GetFloat(n):G4}" : "-") + $"/global {Shader.GetGlobalFloat(n):G4}";
         /// <summary>
         /// Passes only materials that Traceable accepts and whose shader name lacks "Stationary".
         /// Contains is ordinal and case-sensitive. A null shader passes the name test.

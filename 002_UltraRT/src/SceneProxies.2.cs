@@ -167,7 +167,7 @@ sealed partial class SceneProxies : IDisposable
     readonly HashSet<GameObject> _toggles = new();
     readonly List<CheckpointWatch> _checkpoints = new();
     readonly List<GameObject> _pendingRoots = new();
-    readonly List<(Mesh, int)> _retired = new();
+    readonly List<(Mesh Mesh, int Frame)> _retired = new();
     readonly List<Transform> _chain = new(16);
     readonly HashSet<Slot> _foldedSlots = new();
     readonly Dictionary<(Mesh, int), LiftedSlot> _lifted = new();

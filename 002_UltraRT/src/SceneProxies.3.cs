@@ -384,7 +384,7 @@ sealed partial class SceneProxies : IDisposable
         {
             if (AnyTraceable(mats)) IsLightFixture(r);
             if (batches == null) { if (AddLateStaticSource(r, mesh)) stats.LateStatic++; return; }
-            NoteUndisplaced(r, mats, batched: true);
+            NoteUndisplaced(r, mats, staticBatch: true);
             if (!batches.TryGetValue(mesh, out var group))
                 batches[mesh] = group = new List<MeshRenderer>();
             group.Add(r);
@@ -424,7 +424,7 @@ sealed partial class SceneProxies : IDisposable
         var mats = r.sharedMaterials;
         if (!AnyTraceable(mats)) { stats.SkippedMaterial++; return; }
         NoteEnemyMaterials(r, mats);
-        NoteUndisplaced(r, mats, batched: false);
+        NoteUndisplaced(r, mats, staticBatch: false);
         var proxy = CreateSkinnedProxy(r, mats, player);
         AddDynamic(r, proxy, SubmeshFlags(mats, r.sharedMesh.subMeshCount), mats, player ? (uint?)PlayerMask : (portal ? PortalLayerMask : null));
         TrackSync(_dynamic[_dynamic.Count - 1], mats, r.sharedMesh);

@@ -68,7 +68,7 @@ internal sealed partial class SceneProxies : IDisposable
         smr.updateWhenOffscreen = true;
         // One material per source slot keeps submesh indices aligned. Untraceable slots get the
         // disabled material instead of being dropped.
-        smr.sharedMaterials = mats.Select(player ? PlayerProxyOrDisabled : ProxyOrDisabled).ToArray();
+        smr.sharedMaterials = mats.Select(player ? (Func<Material, Material>)PlayerProxyOrDisabled : ProxyOrDisabled).ToArray();
         smr.shadowCastingMode = ShadowCastingMode.Off;
         smr.receiveShadows = false;
         smr.rayTracingMode = RayTracingMode.DynamicGeometry;

@@ -142,8 +142,8 @@ internal sealed partial class SceneProxies : IDisposable
         // DynamicGeometry is used only while the compute shader is writing the buffer. Frozen and
         // original meshes stay Static.
         d.Proxy.rayTracingMode =
-            want == DispState.Displacing ? RayTracingMode.DynamicGeometry : RayTracingMode.Static;
-        if (want != DispState.Displacing)
+            want == DispState.Moving ? RayTracingMode.DynamicGeometry : RayTracingMode.Static;
+        if (want != DispState.Moving)
         {
             // Leaving Displacing drops LastFrame to at most 0, so DisplacedMotion no longer sees a
             // pose from the previous frame. Negative values stay negative.
@@ -648,14 +648,14 @@ internal sealed partial class SceneProxies : IDisposable
             // bounds.
             DispState want = DisplacementRange < 0f
                 ? DispState.Original
-                : Mathf.Sqrt(e.Proxy.bounds.SqrDistance(cameraPos)) > DisplacementRange + (disp.State == DispState.Displacing ? 5f : 0f) && disp.LastFrame >= 0
+                : Mathf.Sqrt(e.Proxy.bounds.SqrDistance(cameraPos)) > DisplacementRange + (disp.State == DispState.Moving ? 5f : 0f) && disp.LastFrame >= 0
                     ? DispState.Frozen
-                    : DispState.Displacing;
+                    : DispState.Moving;
             if (want != disp.State)
             {
                 SetDisplacedState(disp, want);
             }
-            if (disp.State != DispState.Displacing)
+            if (disp.State != DispState.Moving)
             {
                 DisplaceFrozen++;
                 continue;

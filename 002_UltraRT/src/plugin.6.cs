@@ -383,12 +383,12 @@ namespace UltraRT {
                     // ReSTIR was removed; old specs fall back to ris with a warning
                     if (v == "restir") Logger.LogWarning("Burst: lights=restir: ReSTIR was removed on 2026-11-19; using ris");
                     // Any value other than "ref" selects Ris.
-                    _lightSamplingSettings.mode = v == "ref" ? LightSamplingMode.BruteForce : LightSamplingMode.Ris;
+                    _lightSamplingSettings.mode = v == "ref" ? LightSamplingMode.Reference : LightSamplingMode.Ris;
                     break;
                 case "cache":
-                    // Any value other than "off" or "primary" selects DirectSeed.
+                    // Any value other than "off" or "primary" selects Bounce.
                     if (v == "off") _cacheSettings.mode = RadianceCacheMode.Off;
-                    else _cacheSettings.mode = v == "primary" ? RadianceCacheMode.DirectPrimarySeed : RadianceCacheMode.DirectSeed;
+                    else _cacheSettings.mode = v == "primary" ? RadianceCacheMode.Primary : RadianceCacheMode.Bounce;
                     break;
                 case "refl":
                     _reflSettings.enabled = on; break;

@@ -1,0 +1,20 @@
+// Stand-in only (no Unity counterpart): the host program's handle on the engine stand-in.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public static class StandInHost
+    {
+        public static bool SupportsRayTracing = true;            // SystemInfo.supportsRayTracing reads this
+        public static readonly HashSet<KeyCode> HeldKeys = new(); // keys the host holds down this frame
+        public static Action<string> BuildScene;                  // fills the level in SceneManager.LoadScene, after the new scene is active and before sceneLoaded
+        public static readonly List<string> ScreenText = new();   // text that GUI/GUILayout drew during the last OnGUI pass
+        public static bool QuitRequested;                         // set by Application.Quit
+
+        // One frame: Time, Input, Start/Update, Invokes, coroutines, LateUpdate, camera renders, end-of-frame coroutines, OnGUI, pending Destroys.
+        public static void Frame(float deltaTime = 1f / 60f) => Runtime.Frame(deltaTime);
+        // Application quit: OnApplicationQuit, then OnDisable/OnDestroy on every live behaviour.
+        public static void Quit() => Runtime.Quit();
+    }
+}

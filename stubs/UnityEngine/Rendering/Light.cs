@@ -1,0 +1,17 @@
+// Stand-in for Unity's Light (UnityEngine): the light's settings, kept as set.
+namespace UnityEngine
+{
+    public enum LightType { Spot = 0, Directional = 1, Point = 2, Rectangle = 3, Disc = 4 }
+    public enum LightShadows { None, Hard, Soft }
+
+    public sealed class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+        public float spotAngle { get; set; } = 30f;
+        public LightShadows shadows { get; set; } = LightShadows.None;
+        public int cullingMask { get; set; } = -1;
+    }
+}

@@ -1,0 +1,300 @@
+// Stand-in for Unity's textures (UnityEngine): Texture, Texture2D (pixels kept, PNG/JPG through Stb), arrays, cubes, RenderTexture, ImageConversion, ScreenCapture.
+using System;
+using System.IO;
+using UnityEngine.Experimental.Rendering;
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, R8 = 63 }
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, DefaultHDR = 9, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16, ARGBInt = 17, RGB111110Float = 22 }
+    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum CubemapFace { Unknown = -1, PositiveX, NegativeX, PositiveY, NegativeY, PositiveZ, NegativeZ }
+    public enum RenderTextureSubElement { Color, Depth, Stencil, Default }
+
+    public class Texture : Object
+    {
+        internal Color[] pixels; // level 0, rows bottom-up, as GetPixels returns them; null when never written
+        public virtual int width { get; set; }
+        public virtual int height { get; set; }
+        public virtual TextureDimension dimension { get; set; } = TextureDimension.Tex2D;
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public TextureWrapMode wrapMode { get; set; }
+        public virtual int mipmapCount => 1;
+        public virtual GraphicsFormat graphicsFormat => GraphicsFormat.R8G8B8A8_UNorm;
+        public IntPtr GetNativeTexturePtr() => IntPtr.Zero; // no native device behind the stand-in
+        internal virtual int BytesPerPixel => 4;
+
+        internal Color[] Pixels() => pixels ??= new Color[Math.Max(0, width * height)];
+
+        // Nearest-neighbour copy of another texture's kept pixels through uv * scale + offset (what a plain Blit shows here).
+        internal void CopyFrom(Texture source, Vector2? scale = null, Vector2? offset = null)
+        {
+            if (source?.pixels == null) { pixels = null; return; }
+            Vector2 s = scale ?? Vector2.one, o = offset ?? Vector2.zero;
+            static int At(float uv, int size) => Math.Clamp((int)((uv - MathF.Floor(uv)) * size), 0, size - 1);
+            var dst = new Color[width * height];
+            for (int y = 0; y < height; y++)
+                for (int x = 0; x < width; x++)
+                    dst[y * width + x] = source.pixels[At((y + 0.5f) / height * s.y + o.y, source.height) * source.width + At((x + 0.5f) / width * s.x + o.x, source.width)];
+            pixels = dst;
+        }
+    }
+
+    public class Texture2D : Texture
+    {
+        static Texture2D _white, _black, _gray;
+        public TextureFormat format { get; private set; }
+        readonly int _mips;
+
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear = false)
+        {
+            this.width = width; this.height = height; format = textureFormat;
+            _mips = mipChain ? 1 + (int)Math.Floor(Math.Log2(Math.Max(1, Math.Max(width, height)))) : 1;
+        }
+
+        public static Texture2D whiteTexture => _white ??= Filled("UnityWhite", Color.white);
+        public static Texture2D blackTexture => _black ??= Filled("UnityBlack", new Color(0, 0, 0, 0));
+        public static Texture2D grayTexture => _gray ??= Filled("UnityGrey", new Color(0.5f, 0.5f, 0.5f, 0.5f));
+        static Texture2D Filled(string name, Color c)
+        {
+            var t = new Texture2D(4, 4) { name = name };
+            Array.Fill(t.Pixels(), c);
+            return t;
+        }
+
+        public override int mipmapCount => _mips;
+        public override GraphicsFormat graphicsFormat => GraphicsFormats.Of(format);
+        internal override int BytesPerPixel => GraphicsFormats.Size(format);
+
+        public Color[] GetPixels() => (Color[])Pixels().Clone();
+        public Color32[] GetPixels32() => Array.ConvertAll(Pixels(), c => (Color32)c);
+        public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
+        public void SetPixels32(Color32[] colors) => pixels = Array.ConvertAll(colors, c => (Color)c);
+        public void SetPixel(int x, int y, Color color) => Pixels()[y * width + x] = color;
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
+
+        // Copies the region of RenderTexture.active (its kept pixels, else black) into this texture at (destX, destY).
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
+        {
+            var src = RenderTexture.active;
+            var dst = Pixels();
+            for (int y = 0; y < (int)source.height; y++)
+                for (int x = 0; x < (int)source.width; x++)
+                {
+                    int sx = (int)source.x + x, sy = (int)source.y + y, dx = destX + x, dy = destY + y;
+                    if (dx < 0 || dy < 0 || dx >= width || dy >= height) continue;
+                    dst[dy * width + dx] = src?.pixels != null && sx < src.width && sy < src.height ? src.pixels[sy * src.width + sx] : new Color(0, 0, 0, 1);
+                }
+        }
+
+        internal void Load(int w, int h, byte[] rgba)
+        {
+            width = w; height = h; format = TextureFormat.RGBA32;
+            pixels = new Color[w * h];
+            for (int y = 0; y < h; y++)
+                for (int x = 0; x < w; x++)
+                {
+                    int o = ((h - 1 - y) * w + x) * 4;
+                    pixels[y * w + x] = new Color32(rgba[o], rgba[o + 1], rgba[o + 2], rgba[o + 3]);
+                }
+        }
+
+        byte[] Rows(int components)
+        {
+            var px = Pixels();
+            var data = new byte[width * height * components];
+            for (int y = 0; y < height; y++)
+                for (int x = 0; x < width; x++)
+                {
+                    Color32 c = px[y * width + x];
+                    int o = ((height - 1 - y) * width + x) * components;
+                    data[o] = c.r; data[o + 1] = c.g; data[o + 2] = c.b;
+                    if (components == 4) data[o + 3] = c.a;
+                }
+            return data;
+        }
+
+        public byte[] EncodeToPNG()
+        {
+            using var s = new MemoryStream();
+            new StbImageWriteSharp.ImageWriter().WritePng(Rows(4), width, height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, s);
+            return s.ToArray();
+        }
+
+        public byte[] EncodeToJPG(int quality = 75)
+        {
+            using var s = new MemoryStream();
+            new StbImageWriteSharp.ImageWriter().WriteJpg(Rows(3), width, height, StbImageWriteSharp.ColorComponents.RedGreenBlue, s, quality);
+            return s.ToArray();
+        }
+    }
+
+    public static class ImageConversion
+    {
+        // Decodes PNG/JPG bytes into the texture (resized to the image); false for bytes that are no image.
+        public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable = false)
+        {
+            try
+            {
+                var img = StbImageSharp.ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha);
+                tex.Load(img.Width, img.Height, img.Data);
+                return true;
+            }
+            catch (Exception) { return false; }
+        }
+    }
+
+    public class Texture2DArray : Texture
+    {
+        public Texture2DArray(int width, int height, int depth, TextureFormat textureFormat, bool mipChain)
+        {
+            this.width = width; this.height = height;
+            dimension = TextureDimension.Tex2DArray;
+        }
+        public void SetPixels32(Color32[] colors, int arrayElement, int miplevel = 0) { }
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
+    }
+
+    public class Cubemap : Texture
+    {
+        public Cubemap(int width, TextureFormat textureFormat, bool mipChain)
+        {
+            this.width = height = width;
+            dimension = TextureDimension.Cube;
+        }
+    }
+
+    public struct RenderBuffer { internal RenderTexture owner; }
+
+    public struct RenderTextureDescriptor
+    {
+        public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat, int depthBufferBits) : this()
+        {
+            this.width = width; this.height = height; this.colorFormat = colorFormat; this.depthBufferBits = depthBufferBits;
+            dimension = TextureDimension.Tex2D; volumeDepth = 1; msaaSamples = 1; sRGB = colorFormat == RenderTextureFormat.ARGB32;
+            graphicsFormat = GraphicsFormats.Of(colorFormat, sRGB);
+        }
+        public int width { get; set; }
+        public int height { get; set; }
+        public int volumeDepth { get; set; }
+        public int msaaSamples { get; set; }
+        public int depthBufferBits { get; set; }
+        public RenderTextureFormat colorFormat { get; set; }
+        public GraphicsFormat graphicsFormat { get; set; }
+        public GraphicsFormat depthStencilFormat => depthBufferBits > 0 ? GraphicsFormat.D24_UNorm_S8_UInt : GraphicsFormat.None;
+        public TextureDimension dimension { get; set; }
+        public bool enableRandomWrite { get; set; }
+        public bool useMipMap { get; set; }
+        public bool autoGenerateMips { get; set; }
+        public bool sRGB { get; set; }
+    }
+
+    public class RenderTexture : Texture
+    {
+        RenderTextureDescriptor _desc;
+        bool _created;
+        static RenderTexture _active;
+
+        public RenderTexture(RenderTextureDescriptor desc) { _desc = desc; dimension = desc.dimension; }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)
+            : this(new RenderTextureDescriptor(width, height, format, depth) { sRGB = readWrite == RenderTextureReadWrite.sRGB }) { }
+        public RenderTexture(int width, int height, int depth, GraphicsFormat format)
+            : this(new RenderTextureDescriptor(width, height, RenderTextureFormat.Default, depth) { graphicsFormat = format }) { }
+
+        public static RenderTexture active { get => _active; set { _active = value; value?.Create(); } }
+
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default,
+            RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default) => new(width, height, depthBuffer, format, readWrite) { name = "TempBuffer" };
+        public static void ReleaseTemporary(RenderTexture temp) { temp?.Release(); Destroy(temp); }
+
+        public RenderTextureDescriptor descriptor => _desc;
+        public override int width { get => _desc.width; set => _desc.width = value; }
+        public override int height { get => _desc.height; set => _desc.height = value; }
+        public override TextureDimension dimension { get => _desc.dimension; set => _desc.dimension = value; }
+        public int volumeDepth { get => _desc.volumeDepth; set => _desc.volumeDepth = value; }
+        public int depth { get => _desc.depthBufferBits; set => _desc.depthBufferBits = value; }
+        public int antiAliasing { get => _desc.msaaSamples; set => _desc.msaaSamples = value; }
+        public RenderTextureFormat format { get => _desc.colorFormat; set { _desc.colorFormat = value; _desc.graphicsFormat = GraphicsFormats.Of(value, _desc.sRGB); } }
+        public override GraphicsFormat graphicsFormat => _desc.graphicsFormat;
+        public GraphicsFormat depthStencilFormat => _desc.depthStencilFormat;
+        public bool enableRandomWrite { get => _desc.enableRandomWrite; set => _desc.enableRandomWrite = value; }
+        public bool useMipMap { get => _desc.useMipMap; set => _desc.useMipMap = value; }
+        public bool autoGenerateMips { get => _desc.autoGenerateMips; set => _desc.autoGenerateMips = value; }
+        public bool sRGB => _desc.sRGB;
+        public override int mipmapCount => useMipMap ? 1 + (int)Math.Floor(Math.Log2(Math.Max(1, Math.Max(width, height)))) : 1;
+        internal override int BytesPerPixel => GraphicsFormats.Size(_desc.graphicsFormat);
+        public RenderBuffer colorBuffer => new() { owner = this };
+        public RenderBuffer depthBuffer => new() { owner = this };
+
+        public bool Create() { _created = true; return true; }
+        public bool IsCreated() => _created;
+        public void Release() { _created = false; pixels = null; }
+        public void GenerateMips() { }
+    }
+
+    public static class ScreenCapture
+    {
+        // Nothing is drawn by the stand-in, so the screen is black.
+        public static Texture2D CaptureScreenshotAsTexture()
+        {
+            var t = new Texture2D(Math.Max(1, Screen.width), Math.Max(1, Screen.height), TextureFormat.RGBA32, false);
+            Array.Fill(t.Pixels(), new Color(0, 0, 0, 1));
+            return t;
+        }
+        public static void CaptureScreenshot(string filename)
+        {
+            var t = CaptureScreenshotAsTexture();
+            File.WriteAllBytes(filename, t.EncodeToPNG());
+            Object.Destroy(t);
+        }
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4, Tex2DArray = 5, CubeArray = 6 }
+}
+
+namespace UnityEngine.Experimental.Rendering
+{
+    public enum GraphicsFormat
+    {
+        None, R8G8B8A8_SRGB, R8_UNorm, R8G8B8A8_UNorm, R16_SFloat, R16G16_SFloat, R16G16B16A16_SFloat, R32_SFloat, R32G32_SFloat,
+        R32G32B32A32_SFloat, R32G32_UInt, R32G32B32A32_SInt, B10G11R11_UFloatPack32, D24_UNorm_S8_UInt
+    }
+    public enum DefaultFormat { LDR, HDR }
+
+    // Maps the classic format enums to GraphicsFormat and gives bytes per pixel (readback sizes).
+    static class GraphicsFormats
+    {
+        internal static GraphicsFormat Of(TextureFormat f) => f switch
+        {
+            TextureFormat.RHalf => GraphicsFormat.R16_SFloat, TextureFormat.RGHalf => GraphicsFormat.R16G16_SFloat,
+            TextureFormat.RGBAHalf => GraphicsFormat.R16G16B16A16_SFloat, TextureFormat.RFloat => GraphicsFormat.R32_SFloat,
+            TextureFormat.RGFloat => GraphicsFormat.R32G32_SFloat, TextureFormat.RGBAFloat => GraphicsFormat.R32G32B32A32_SFloat,
+            TextureFormat.R8 => GraphicsFormat.R8_UNorm, _ => GraphicsFormat.R8G8B8A8_UNorm
+        };
+        internal static GraphicsFormat Of(RenderTextureFormat f, bool sRGB) => f switch
+        {
+            RenderTextureFormat.ARGBHalf or RenderTextureFormat.DefaultHDR => GraphicsFormat.R16G16B16A16_SFloat,
+            RenderTextureFormat.ARGBFloat => GraphicsFormat.R32G32B32A32_SFloat, RenderTextureFormat.RGFloat => GraphicsFormat.R32G32_SFloat,
+            RenderTextureFormat.RGHalf => GraphicsFormat.R16G16_SFloat, RenderTextureFormat.RFloat => GraphicsFormat.R32_SFloat,
+            RenderTextureFormat.RHalf => GraphicsFormat.R16_SFloat, RenderTextureFormat.R8 => GraphicsFormat.R8_UNorm,
+            RenderTextureFormat.ARGBInt => GraphicsFormat.R32G32B32A32_SInt, RenderTextureFormat.RGB111110Float => GraphicsFormat.B10G11R11_UFloatPack32,
+            RenderTextureFormat.Depth => GraphicsFormat.None,
+            _ => sRGB ? GraphicsFormat.R8G8B8A8_SRGB : GraphicsFormat.R8G8B8A8_UNorm
+        };
+        internal static int Size(TextureFormat f) => Size(Of(f)) - (f == TextureFormat.RGB24 ? 1 : 0);
+        internal static int Size(GraphicsFormat f) => f switch
+        {
+            GraphicsFormat.R8_UNorm => 1, GraphicsFormat.R16_SFloat => 2,
+            GraphicsFormat.R16G16B16A16_SFloat or GraphicsFormat.R32G32_SFloat or GraphicsFormat.R32G32_UInt => 8,
+            GraphicsFormat.R32G32B32A32_SFloat or GraphicsFormat.R32G32B32A32_SInt => 16,
+            _ => 4
+        };
+    }
+}
