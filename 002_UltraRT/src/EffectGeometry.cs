@@ -572,7 +572,7 @@ internal sealed class EffectGeometry : System.IDisposable
         }
         var c = src != null ? LitParticles.EffectTint(src) : Color.white;
         var oneOne = src != null && LitParticles.EffectSrcOne(src);
-        var texture = Texture2D.whiteTexture;
+        Texture texture = Texture2D.whiteTexture;
         var texScale = Vector2.one;
         var texOffset = Vector2.zero;
         // Sprites take their texture at bake time

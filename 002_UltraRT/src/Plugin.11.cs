@@ -95,6 +95,7 @@ namespace UltraRT
             if (!LoadShaders())
             {
                 StayIdle(bundleMissing: true);
+                StartBenchIfRequested();
                 return;
             }
             Logger.LogInfo("BLAS scratch guard: " + UnityBlasPatch.Apply(Path.Combine(dir, "UltraRT.Native.dll")));
@@ -205,7 +206,7 @@ namespace UltraRT
                 {
                     case "-ultrart-scene": _autoScene = Next(); break;
                     case "-ultrart-view":
-                        var v = Next(); if (int.TryParse(v, out _mode)) break;
+                        var v = Next(); if (int.TryParse(v, out int vi)) { _mode = vi; break; }
                         var fromName = ModeIndex(v); _mode = fromName >= 0 ? fromName : _mode; break;
                     case "-ultrart-scale":
                         float.TryParse(Next(), System.Globalization.NumberStyles.Float,

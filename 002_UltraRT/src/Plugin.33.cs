@@ -342,7 +342,7 @@ namespace UltraRT {
         /// Starts as a zero-length array, not null, so Length reads 0 until it is replaced.
         /// </summary>
         Vector4[] _sgData = new Vector4[0];
-        readonly List<(float, SgWindow)> _sgOrder = new List<(float, SgWindow)>();
+        readonly List<(float key, SgWindow win)> _sgOrder = new List<(float key, SgWindow win)>();
         float _sgSkyLuma = -1f;
         float _sgDayLogged = -1f;
         /// <summary>

@@ -19,8 +19,8 @@ public partial class Plugin
 
     /// <summary>
     /// The command-folder server. ready.json tells a client the state ("ready", "busy:id",
-    /// "done:id", "quit"); a command is any other *.json file in the folder (ServerCommand),
-    /// read, deleted and run with its own flags, relative paths taken from the folder. Quits on
+    /// "done:id", "quit"); a command is a command*.json file in the folder (ServerCommand), oldest
+    /// first, read, deleted and run with its own flags, relative paths taken from the folder. Quits on
     /// a Quit command, or after _benchIdleMin minutes without a command (0 or less: never).
     /// </summary>
     private IEnumerator ServeBenchCommands()
@@ -32,9 +32,7 @@ public partial class Plugin
         float idleSince = Time.realtimeSinceStartup;
         while (true)
         {
-            var file = Directory.GetFiles(dir, "*.json")
-                .Where(f => !string.Equals(Path.GetFileName(f), "ready.json", StringComparison.OrdinalIgnoreCase))
-                .OrderBy(f => File.GetLastWriteTimeUtc(f)).FirstOrDefault();
+            var file = Directory.GetFiles(dir, "command*.json").OrderBy(f => File.GetLastWriteTimeUtc(f)).FirstOrDefault();
             // A half-written file reads as null and is tried again on the next poll.
             var cmd = file != null ? TryReadCommand(file) : null;
             if (cmd == null)

@@ -51,6 +51,8 @@ namespace UltraRT
                     string rule = rb.RuleObject.Name ?? rb.Rule;
                     if (!counts.TryGetValue(rule, out var c)) counts[rule] = c = new int[3];
                     HandoverParts(l, h, parts);
+                    // Proxy copies sit under their sources; the power belongs to the source renderer.
+                    parts.RemoveAll(p => SceneProxies.IsProxyObject(p.Key.gameObject));
                     // No part: ApplyHandover reports "no part" and the light stays as it is.
                     if (parts.Count == 0) { c[2]++; continue; }
                     c[h.Keep > 0f ? 1 : 0]++;
@@ -64,7 +66,7 @@ namespace UltraRT
                     foreach (var p in parts)
                     {
                         _handParts.Add(p.Value);
-                        if (OriginalMaterials.IsCaptured(p.Key))
+                        if (p.Key is MeshRenderer captured && OriginalMaterials.IsCaptured(captured))
                         {
                             // Atlas-baked: the power goes to the part's triangles inside the renderer's bounds. The
                             // entry itself is the key the emissive lights report once they emit it.

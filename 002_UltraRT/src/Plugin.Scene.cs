@@ -180,7 +180,11 @@ namespace UltraRT
                     // A changed bundle is loaded only once its write time is more than 0.5 s old,
                     // so a file that is still being written is left until it settles.
                     if (stamp != _bundleStamp && (DateTime.UtcNow - stamp).TotalSeconds > 0.5)
+                    {
+                        // Taken before the reload, so a damaged file is tried once, not every check.
+                        _bundleStamp = stamp;
                         ReloadShaders();
+                    }
                 }
                 catch (IOException)
                 {
@@ -227,7 +231,7 @@ namespace UltraRT
             }
             if (Input.GetKeyDown(KeyCode.PageDown)) CycleMode(1);
             if (Input.GetKeyDown(KeyCode.PageUp)) CycleMode(-1);
-            if (DevKey(Input.GetKeyDown(KeyCode.F9), "F9")) ReloadShaders();
+            if (DevKey(Input.GetKeyDown(KeyCode.F9) && !CtrlHeld(), "F9")) ReloadShaders();
             if (DevKey(Input.GetKeyDown(KeyCode.F2) && !CtrlHeld() && !ShiftHeld(), "F2") && _upsampler != null)
             {
                 _upsampler.Settings.enabled = !_upsampler.Settings.enabled;

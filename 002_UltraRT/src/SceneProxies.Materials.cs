@@ -22,9 +22,8 @@ internal sealed partial class SceneProxies : IDisposable
         => m != null && (m.HasProperty("_CullMode") && Mathf.RoundToInt(m.GetFloat("_CullMode")) == (int)CullMode.Off
                          || m.HasProperty("_Cull") && Mathf.RoundToInt(m.GetFloat("_Cull")) == (int)CullMode.Off);
 
-    /// <summary>A sky or backdrop material drawn on level geometry: an image box that hides the world behind it.</summary>
-    private static bool SourceSkyWall(Material m)
-        => m != null && m.shader != null && m.shader.name.IndexOf("Sky", StringComparison.OrdinalIgnoreCase) >= 0;
+    /// <summary>A Limbo sky wall (LIMBO_WALLS): an image box that shows the sky and hides the world behind it.</summary>
+    private static bool SourceSkyWall(Material m) => m != null && HasKeyword(m, "LIMBO_WALLS");
 
     /// <summary>The game material clips by alpha: the alpha-test keyword or flag, or the alpha-test queue with a cutoff.</summary>
     internal static bool SourceAlphaTested(Material m)
@@ -152,7 +151,7 @@ internal sealed partial class SceneProxies : IDisposable
 
     /// <summary>
     /// Whether a renderer houses a point or spot light: the light sits in its bounds (or within
-    /// FixtureSupportGap of them) and the housing is no bigger than HousingMaxSize. Each light
+    /// half a metre of them) and the housing is no bigger than HousingMaxSize. Each light
     /// records its housing bounds; a light inside a static-batched housing is enclosed, and a
     /// small round housing centred on its light is an orb. Answered once per renderer.
     /// </summary>
@@ -166,7 +165,7 @@ internal sealed partial class SceneProxies : IDisposable
         if (b.size.magnitude <= HousingMaxSize)
         {
             Bounds near = b;
-            near.Expand(2f * FixtureSupportGap);
+            near.Expand(1f);
             Vector3Int lo = LightCellOf(near.min), hi = LightCellOf(near.max);
             _lightCandidates.Clear();
             for (int x = lo.x; x <= hi.x; x++)
@@ -184,7 +183,7 @@ internal sealed partial class SceneProxies : IDisposable
                 if (r.isPartOfStaticBatch && b.Contains(p)) StaticEnclosed.Add(l);
                 Vector3 e = b.extents;
                 float small = Mathf.Min(e.x, Mathf.Min(e.y, e.z)), large = Mathf.Max(e.x, Mathf.Max(e.y, e.z));
-                if (OrbEmitters && large > 0f && large < 1.5f * small && large < 1f && (b.center - p).magnitude < OrbCentre * large * 2f)
+                if (OrbEmitters && large > 0f && large < 1.5f * small && large < 1f && (b.center - p).magnitude < 0.5f * large)
                 {
                     NoteOrbLight(r, l);
                     OrbFixtures[r] = b;

@@ -179,7 +179,7 @@ namespace UltraRT
             // the file.
             if (!BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("com.eternalUnion.pluginConfigurator"))
             {
-                _log.LogInfo("Settings menu: PluginConfigurator is not installed, so there is no in-game menu (settings are in BepInEx/config/com.example.ultrart.cfg)");
+                _log.LogInfo("Settings menu: PluginConfigurator is not installed, so there is no in-game menu (settings are in BepInEx/config/" + PluginInfo.Guid + ".cfg)");
                 return;
             }
             try

@@ -1,5 +1,6 @@
-// Stand-in for the game's player, camera, input, time and options classes (Assembly-CSharp).
+// Stand-in for the game's player, camera, input, time, options and save classes (Assembly-CSharp).
 using System.Collections.Generic;
+using System.IO;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -97,7 +98,12 @@ public class GunControl : MonoSingleton<GunControl>
     }
 }
 
-public class ItemIdentifier : MonoBehaviour { }
+public enum ItemType { None, Torch, Skull, Soap }
+
+public class ItemIdentifier : MonoBehaviour
+{
+    public ItemType itemType;
+}
 
 public class Torch : MonoBehaviour { }
 
@@ -152,8 +158,30 @@ public class OptionsManager : MonoSingleton<OptionsManager>
 
 public class PrefsManager : MonoSingleton<PrefsManager>
 {
-    // Nothing is saved in the stand-in, so every preference reads as its fallback.
-    public float GetFloat(string key, float fallback = 0f) => fallback;
+    private readonly Dictionary<string, float> floats = new Dictionary<string, float>();
+
+    public float GetFloat(string key, float fallback = 0f) => floats.TryGetValue(key, out var value) ? value : fallback;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetFloat(string key, float value) => floats[key] = value;
+}
+
+// The player's save file (the bench blocks its writes by name).
+public static class GameProgressSaver
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static void WriteFile(string path, string json)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
+        File.WriteAllText(path, json);
+    }
+}
+
+// Score uploads (the bench blocks them by name); the stand-in has no leaderboard service to send to.
+public class LeaderboardController : MonoSingleton<LeaderboardController>
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SubmitLevelScore(string levelName, int difficulty, float seconds) { }
 }
 
 public class TimeController : MonoSingleton<TimeController>
@@ -174,7 +202,7 @@ public enum LockMode { None, Lock, Unlock }
 
 public class GameState
 {
-    public readonly string key;
+    internal readonly string key;
     public LockMode playerInputLock, cameraInputLock, cursorLock;
 
     public GameState(string key) => this.key = key;
@@ -191,7 +219,7 @@ public class GameStateManager : MonoSingleton<GameStateManager>
 
 namespace GameConsole
 {
-    public class Console : MonoSingleton<Console>
+    public static class Console
     {
         public static bool IsOpen { get; private set; }
     }

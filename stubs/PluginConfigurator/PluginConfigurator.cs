@@ -12,7 +12,7 @@ namespace PluginConfig.API
         // Every configurator made so far, for the host to find menu fields in.
         public static readonly List<PluginConfigurator> Configurators = new List<PluginConfigurator>();
 
-        public readonly string displayName, guid;
+        private readonly string guid;
         public bool saveToFile = true;
         // The root page first, then each sub-page as it is made.
         public readonly List<ConfigPanel> panels = new List<ConfigPanel>();
@@ -21,7 +21,6 @@ namespace PluginConfig.API
 
         private PluginConfigurator(string displayName, string guid)
         {
-            this.displayName = displayName;
             this.guid = guid;
             if (File.Exists(FilePath))
                 foreach (var line in File.ReadAllLines(FilePath))
@@ -56,8 +55,9 @@ namespace PluginConfig.API
     // An entry on a menu page, in the order it was added.
     public abstract class ConfigField
     {
-        public readonly string displayName, guid;
-        public readonly ConfigPanel parentPanel;
+        public readonly string displayName;
+        private readonly string guid;
+        private readonly ConfigPanel parentPanel;
         private readonly bool saveToConfig;
 
         protected ConfigField(ConfigPanel parentPanel, string displayName, string guid, bool saveToConfig)

@@ -37,12 +37,12 @@ namespace UltraRT.Tests
         public void FlagFindsTheNativeDllAndLogsTheLoadFailure()
         {
             var game = HostRun.NewGame();
-            Assert.Contains("no UltraRT.Native.dll was found", HostRun.Run(game, "-ultrart-hdr"));
+            Assert.Contains("no UltraRT.Native.dll was found", HostRun.Run(game, "--frames", "0", "-ultrart-hdr"));
             var dll = Plugin(game, "UltraRT", true, DateTime.UtcNow);
-            var output = HostRun.Run(game, "-ultrart-hdr");
+            var output = HostRun.Run(game, "--frames", "0", "-ultrart-hdr");
             Assert.Contains("HDR output: using " + dll, output);
             Assert.Contains("[Warning", output);
-            Assert.DoesNotContain("UltraRT.Preload", HostRun.Run(game));
+            Assert.DoesNotContain("UltraRT.Preload]", HostRun.Run(game, "--frames", "0"));
         }
 
         [Theory]
@@ -51,7 +51,7 @@ namespace UltraRT.Tests
         [InlineData("false")]
         public void FlagValueTurnsItOff(string value)
         {
-            Assert.DoesNotContain("UltraRT.Preload", HostRun.Run(HostRun.NewGame(), "-ultrart-hdr", value));
+            Assert.DoesNotContain("UltraRT.Preload]", HostRun.Run(HostRun.NewGame(), "--frames", "0", "-ultrart-hdr", value));
         }
 
         [Fact]

@@ -30,11 +30,10 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         readonly Dictionary<int, float> values = new();
-        AnimatorStateInfo[] states = { new() };
+        readonly AnimatorStateInfo[] states = { new() };
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public AnimatorCullingMode cullingMode { get; set; }
         public AnimatorUpdateMode updateMode { get; set; }
-        public float speed { get; set; } = 1f;
         public bool hasTransformHierarchy => true;
         public int layerCount => states.Length;
         public AnimatorControllerParameter[] parameters => runtimeAnimatorController ? runtimeAnimatorController.parameters : new AnimatorControllerParameter[0];
@@ -69,7 +68,7 @@ namespace UnityEngine
             states[l] = new AnimatorStateInfo { fullPathHash = stateNameHash, shortNameHash = stateNameHash, normalizedTime = float.IsNegativeInfinity(normalizedTime) ? 0 : normalizedTime };
         }
         // Advances every layer's state time by deltaTime (states last one second).
-        public void Update(float deltaTime) { for (int i = 0; i < states.Length; i++) states[i].normalizedTime += deltaTime * speed; }
+        public void Update(float deltaTime) { for (int i = 0; i < states.Length; i++) states[i].normalizedTime += deltaTime; }
     }
 
     public class Animation : Behaviour { }

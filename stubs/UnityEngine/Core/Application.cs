@@ -12,7 +12,6 @@ namespace UnityEngine
         internal static void BeforeRender() => onBeforeRender?.Invoke();
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; }
-        public static bool isPlaying => true;
         public static string dataPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "Data");
         public static void Quit() => StandInHost.QuitRequested = true;
     }
@@ -42,14 +41,6 @@ namespace UnityEngine
     {
         // Every loaded object of the type, inactive and non-scene ones too.
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Find<T>(typeof(T), true).ToArray();
-        public static Object[] FindObjectsOfTypeAll(Type type) => Object.Find<Object>(type, true).ToArray();
-        public static AsyncOperation UnloadUnusedAssets() => new();
-    }
-
-    public class AsyncOperation : YieldInstruction
-    {
-        public bool isDone => true;
-        public float progress => 1;
     }
 }
 
@@ -61,7 +52,6 @@ namespace UnityEngine.LowLevel
         public Type type;
         public PlayerLoopSystem[] subSystemList;
         public UpdateFunction updateDelegate;
-        public override string ToString() => type?.Name ?? "";
     }
 
     public static class PlayerLoop

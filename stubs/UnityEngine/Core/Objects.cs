@@ -37,14 +37,11 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public static implicit operator bool(Object o) => o is not null && !o.destroyed;
 
-        // Called when the object goes away (u2's GPU types free their data here).
-        internal virtual void OnDestroyed() { }
-        internal void MarkDestroyed() { if (destroyed) return; destroyed = true; Live.Remove(this); OnDestroyed(); }
+        internal void MarkDestroyed() { destroyed = true; Live.Remove(this); }
 
         public static void Destroy(Object obj) => Destroy(obj, 0f);
         public static void Destroy(Object obj, float t) { if (obj) Runtime.PendingDestroys.Add((obj, Time.time + t)); }
-        public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) { if (obj) Runtime.DestroyNow(obj); }
+        public static void DestroyImmediate(Object obj) { if (obj) Runtime.DestroyNow(obj); }
         public static void DontDestroyOnLoad(Object target)
         {
             var go = target as GameObject ?? (target as Component)?.gameObject;
@@ -75,6 +72,11 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, position, rotation);
+        // The game's prefab spawns go through these non-generic overloads (the plug-in patches them).
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static Object Instantiate(Object original) => Clone(original, null, null, null);
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Clone(original, null, position, rotation);
 
         // Copy for Instantiate; GameObjects are cloned with their whole hierarchy, other objects member-wise.
         internal virtual Object CloneCopy()
@@ -110,9 +112,7 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public Transform transform { get; private set; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, true) { }
-        public GameObject(string name, params Type[] components) : this(name, true) { foreach (var t in components) AddComponent(t); }
         GameObject(string name, bool withTransform)
         {
             this.name = name; sceneHandle = SceneManager.ActiveHandle;
@@ -182,7 +182,6 @@ namespace UnityEngine
             foreach (var o in Live) if (o is GameObject g && g.name == name && g.activeInHierarchy) return g;
             return null;
         }
-
 
         internal static GameObject CloneHierarchy(GameObject source, Dictionary<Object, Object> map)
         {
@@ -308,6 +307,7 @@ namespace UnityEngine
         public Matrix4x4 localToWorldMatrix { get { var m = Matrix4x4.TRS(localPos, localRot, localScl); return parentTransform is null ? m : parentTransform.localToWorldMatrix * m; } }
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
+        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation) { position = this.position; rotation = this.rotation; }
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);

@@ -10,9 +10,7 @@ namespace UnityEngine
     {
         public int value;
         static readonly string[] builtIn = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
-        // Layer names beyond Unity's built-in ones; the game stand-in registers its own.
-        public static readonly Dictionary<string, int> Names = new();
-        public static int NameToLayer(string layerName) { int i = Array.IndexOf(builtIn, layerName); return i >= 0 && layerName != "" ? i : Names.TryGetValue(layerName, out var l) ? l : -1; }
+        public static int NameToLayer(string layerName) { int i = Array.IndexOf(builtIn, layerName); return i >= 0 && layerName != "" ? i : StandInHost.LayerNames.TryGetValue(layerName, out var l) ? l : -1; }
         public static int GetMask(params string[] layerNames) { int m = 0; foreach (var n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; } return m; }
         public static implicit operator int(LayerMask mask) => mask.value;
         public static implicit operator LayerMask(int value) => new() { value = value };

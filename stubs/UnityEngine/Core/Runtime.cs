@@ -18,7 +18,7 @@ namespace UnityEngine
             if (!gameObject.activeInHierarchy) { Debug.LogError($"Coroutine couldn't be started because the the game object '{name}' is inactive!"); return null; }
             return Runtime.Start(this, routine);
         }
-                public void StopCoroutine(Coroutine routine) { if (routine is not null && routine.owner == this) routine.Stop(); }
+        public void StopCoroutine(Coroutine routine) { if (routine is not null && routine.owner == this) routine.Stop(); }
         public void StopCoroutine(IEnumerator routine) { foreach (var c in Runtime.Coroutines.ToArray()) if (c.owner == this && c.root == routine) c.Stop(); }
         public void StopAllCoroutines() { foreach (var c in Runtime.Coroutines.ToArray()) if (c.owner == this) c.Stop(); }
 
@@ -42,8 +42,8 @@ namespace UnityEngine
     }
     public sealed class WaitForSecondsRealtime : CustomYieldInstruction
     {
+        readonly float waitTime;
         float until = -1;
-        public float waitTime { get; set; }
         public WaitForSecondsRealtime(float time) { waitTime = time; }
         public override bool keepWaiting
         {
@@ -54,7 +54,6 @@ namespace UnityEngine
                 until = -1; return false;
             }
         }
-        public override void Reset() => until = -1;
     }
 
     public sealed class Coroutine : YieldInstruction

@@ -13,7 +13,6 @@ namespace UnityEngine.SceneManagement
         internal Scene(int handle) { sceneHandle = handle; }
         public int handle => sceneHandle;
         public string name => SceneManager.Info(sceneHandle)?.name;
-        public string path => name is null ? null : "Assets/Scenes/" + name + ".unity";
         public int buildIndex => SceneManager.Info(sceneHandle)?.buildIndex ?? -1;
         public bool isLoaded => SceneManager.Info(sceneHandle)?.loaded ?? false;
         public bool IsValid() => SceneManager.Info(sceneHandle) is not null;
@@ -45,32 +44,26 @@ namespace UnityEngine.SceneManagement
         public static event UnityAction<Scene, Scene> activeSceneChanged;
 
         public static Scene GetActiveScene() => new(ActiveHandle);
-        public static void LoadScene(int sceneBuildIndex) => LoadScene(buildOrder[sceneBuildIndex]);
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-        // Loads at once: a single load destroys every scene object that is not DontDestroyOnLoad, makes the new scene active,
+        // Loads at once: destroys every scene object that is not DontDestroyOnLoad, makes the new scene active,
         // lets the host build it (StandInHost.BuildScene), then fires sceneLoaded.
-        public static void LoadScene(string sceneName, LoadSceneMode mode)
+        public static void LoadScene(string sceneName)
         {
-            if (mode == LoadSceneMode.Single)
-                foreach (var handle in new List<int>(scenes.Keys))
-                {
-                    if (handle == DontDestroyOnLoadHandle) continue;
-                    var old = new Scene(handle);
-                    foreach (var root in old.GetRootGameObjects()) Object.DestroyImmediate(root);
-                    scenes.Remove(handle);
-                    sceneUnloaded?.Invoke(old);
-                }
+            foreach (var (handle, info) in new Dictionary<int, SceneInfo>(scenes))
+            {
+                if (handle == DontDestroyOnLoadHandle || !info.loaded) continue;
+                var old = new Scene(handle);
+                foreach (var root in old.GetRootGameObjects()) Object.DestroyImmediate(root);
+                info.loaded = false;
+                sceneUnloaded?.Invoke(old);
+            }
             if (!buildOrder.Contains(sceneName)) buildOrder.Add(sceneName);
             var scene = new Scene(nextHandle);
             scenes[nextHandle++] = new SceneInfo { name = sceneName, buildIndex = buildOrder.IndexOf(sceneName) };
-            if (mode == LoadSceneMode.Single)
-            {
-                var previous = GetActiveScene(); ActiveHandle = scene.handle;
-                activeSceneChanged?.Invoke(previous, scene);
-                Time.LevelLoadTime = Time.time;
-            }
+            var previous = GetActiveScene(); ActiveHandle = scene.handle;
+            activeSceneChanged?.Invoke(previous, scene);
+            Time.LevelLoadTime = Time.time;
             StandInHost.BuildScene?.Invoke(sceneName);
-            sceneLoaded?.Invoke(scene, mode);
+            sceneLoaded?.Invoke(scene, LoadSceneMode.Single);
         }
     }
 }
@@ -80,15 +73,12 @@ namespace UnityEngine.Events
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
 
     public abstract class UnityEventBase { }
     public class UnityEvent : UnityEventBase
     {
         UnityAction calls;
         public void AddListener(UnityAction call) => calls += call;
-        public void RemoveListener(UnityAction call) => calls -= call;
-        public void RemoveAllListeners() => calls = null;
         public void Invoke() => calls?.Invoke();
     }
 }

@@ -11,6 +11,7 @@ namespace UnityEngine
         public static Action<string> BuildScene;                  // fills the level in SceneManager.LoadScene, after the new scene is active and before sceneLoaded
         public static readonly List<string> ScreenText = new();   // text that GUI/GUILayout drew during the last OnGUI pass
         public static bool QuitRequested;                         // set by Application.Quit
+        public static readonly Dictionary<string, int> LayerNames = new(); // the game's layer names (project settings) for LayerMask.NameToLayer/GetMask
 
         // One frame: Time, Input, Start/Update, Invokes, coroutines, LateUpdate, camera renders, end-of-frame coroutines, OnGUI, pending Destroys.
         public static void Frame(float deltaTime = 1f / 60f) => Runtime.Frame(deltaTime);

@@ -31,18 +31,10 @@ namespace UnityEngine.UI
         public class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new();
     }
-    public class InputField : Selectable
-    {
-        public string text { get; set; } = "";
-        public bool isFocused { get; set; }
-    }
+    public class InputField : Selectable { public bool isFocused { get; set; } }
 }
 
 namespace TMPro
 {
-    public class TMP_InputField : UnityEngine.UI.Selectable
-    {
-        public string text { get; set; } = "";
-        public bool isFocused { get; set; }
-    }
+    public class TMP_InputField : UnityEngine.UI.Selectable { public bool isFocused { get; set; } }
 }

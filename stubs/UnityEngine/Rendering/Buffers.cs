@@ -1,8 +1,9 @@
-// Stand-in for Unity's GPU buffers and readbacks: ComputeBuffer, GraphicsBuffer (data kept in memory), AsyncGPUReadback, GraphicsFence.
+// Stand-in for Unity's GPU buffers and readbacks: ComputeBuffer, GraphicsBuffer (data kept in memory), AsyncGPUReadback.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Unity.Collections;
+using UnityEngine.Experimental.Rendering;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -28,9 +29,6 @@ namespace UnityEngine
         public void SetData<T>(List<T> list) where T : struct => SetData(list.ToArray());
         public void SetData<T>(T[] array, int managedBufferStartIndex, int computeBufferStartIndex, int count) where T : struct =>
             BufferBytes.Write(data, array, managedBufferStartIndex, computeBufferStartIndex, count);
-        public void GetData<T>(T[] array) where T : struct => BufferBytes.Read(data, array, 0, 0, array.Length);
-        public void GetData<T>(T[] array, int managedBufferStartIndex, int computeBufferStartIndex, int count) where T : struct =>
-            BufferBytes.Read(data, array, managedBufferStartIndex, computeBufferStartIndex, count);
     }
 
     public sealed class GraphicsBuffer : IDisposable
@@ -51,9 +49,6 @@ namespace UnityEngine
         public void Release() => data = null;
         public void Dispose() => data = null;
         public IntPtr GetNativeBufferPtr() => IntPtr.Zero;
-        public void SetData<T>(T[] array) where T : struct => BufferBytes.Write(data, array, 0, 0, array.Length);
-        public void SetData<T>(T[] array, int managedBufferStartIndex, int graphicsBufferStartIndex, int count) where T : struct =>
-            BufferBytes.Write(data, array, managedBufferStartIndex, graphicsBufferStartIndex, count);
         public void GetData<T>(T[] array) where T : struct => BufferBytes.Read(data, array, 0, 0, Math.Min(array.Length, data.Length / Marshal.SizeOf<T>()));
         public void GetData<T>(T[] array, int managedBufferStartIndex, int graphicsBufferStartIndex, int count) where T : struct =>
             BufferBytes.Read(data, array, managedBufferStartIndex, graphicsBufferStartIndex, count);
@@ -83,18 +78,16 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public struct GraphicsFence { }
-
-    // A readback's result. Buffers give their kept bytes; textures give zeroed texels of the right size (nothing is drawn).
+    // A readback's result: buffers give their kept bytes, textures their kept pixels or zeroed texels of the right size (nothing is drawn).
     public struct AsyncGPUReadbackRequest
     {
-        sealed class State { public byte[] data; public int width, height, depth, layers; public bool done, error; public Action<AsyncGPUReadbackRequest> callback; }
+        sealed class State { public byte[] data; public int width, height, layers; public bool done, error; public Action<AsyncGPUReadbackRequest> callback; }
         State _s;
 
         internal static AsyncGPUReadbackRequest OfBuffer(object buffer, int size, int offset, Action<AsyncGPUReadbackRequest> callback)
         {
             var bytes = BufferBytes.Of(buffer);
-            var s = new State { callback = callback, layers = 1, height = 1, depth = 1, error = bytes == null };
+            var s = new State { callback = callback, layers = 1, height = 1, error = bytes == null };
             if (bytes != null)
             {
                 if (size < 0) size = bytes.Length - offset;
@@ -105,7 +98,8 @@ namespace UnityEngine.Rendering
             return new AsyncGPUReadbackRequest { _s = s };
         }
 
-        internal static AsyncGPUReadbackRequest OfTexture(Texture tex, int mip, int bytesPerPixel, Action<AsyncGPUReadbackRequest> callback)
+        // A single 2D level 0 with kept pixels reads back those pixels in the requested format; anything else reads zeros.
+        internal static AsyncGPUReadbackRequest OfTexture(Texture tex, int mip, GraphicsFormat format, Action<AsyncGPUReadbackRequest> callback)
         {
             var s = new State { callback = callback, error = tex == null || mip < 0 || mip >= tex.mipmapCount };
             if (!s.error)
@@ -113,17 +107,16 @@ namespace UnityEngine.Rendering
                 s.width = Math.Max(1, tex.width >> mip); s.height = Math.Max(1, tex.height >> mip);
                 int slices = tex is RenderTexture rt && rt.dimension != TextureDimension.Tex2D ? Math.Max(1, rt.volumeDepth) : 1;
                 bool array = tex.dimension == TextureDimension.Tex2DArray;
-                s.depth = array ? 1 : slices; s.layers = array ? slices : 1;
-                s.data = new byte[s.width * s.height * s.depth * s.layers * bytesPerPixel];
+                s.layers = array ? slices : 1;
+                s.data = mip == 0 && slices == 1 && tex.pixels != null ? GraphicsFormats.Encode(tex.pixels, format)
+                    : new byte[s.width * s.height * slices * GraphicsFormats.Size(format)];
             }
             return new AsyncGPUReadbackRequest { _s = s };
         }
 
-        public bool done => _s != null && _s.done;
         public bool hasError => _s == null || _s.error;
         public int width => _s?.width ?? 0;
         public int height => _s?.height ?? 0;
-        public int depth => _s?.depth ?? 0;
         public int layerCount => _s?.layers ?? 0;
         public int layerDataSize => _s?.data == null ? 0 : _s.data.Length / Math.Max(1, _s.layers);
 
@@ -135,7 +128,6 @@ namespace UnityEngine.Rendering
         }
 
         public void WaitForCompletion() => Complete();
-        public void Update() { }
 
         internal void Complete()
         {
@@ -154,9 +146,9 @@ namespace UnityEngine.Rendering
         public static AsyncGPUReadbackRequest Request(ComputeBuffer src, Action<AsyncGPUReadbackRequest> callback = null) => Queue(AsyncGPUReadbackRequest.OfBuffer(src, -1, 0, callback));
         public static AsyncGPUReadbackRequest Request(GraphicsBuffer src, Action<AsyncGPUReadbackRequest> callback = null) => Queue(AsyncGPUReadbackRequest.OfBuffer(src, -1, 0, callback));
         public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex = 0, Action<AsyncGPUReadbackRequest> callback = null) =>
-            Queue(AsyncGPUReadbackRequest.OfTexture(src, mipIndex, src?.BytesPerPixel ?? 4, callback));
+            Queue(AsyncGPUReadbackRequest.OfTexture(src, mipIndex, src ? src.graphicsFormat : GraphicsFormat.R8G8B8A8_UNorm, callback));
         public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, TextureFormat dstFormat, Action<AsyncGPUReadbackRequest> callback = null) =>
-            Queue(AsyncGPUReadbackRequest.OfTexture(src, mipIndex, UnityEngine.Experimental.Rendering.GraphicsFormats.Size(dstFormat), callback));
+            Queue(AsyncGPUReadbackRequest.OfTexture(src, mipIndex, GraphicsFormats.Of(dstFormat), callback));
 
         // Completes every request made since the last frame (the host's frame end).
         internal static void CompletePending()

@@ -32,7 +32,8 @@ namespace UnityEngine
 
         public int pixelWidth => targetTexture ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture ? targetTexture.height : Screen.height;
-        public float aspect => pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f;
+        float? _aspect;
+        public float aspect { get => _aspect ?? (pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f); set => _aspect = value; }
 
         static IEnumerable<Camera> Enabled() => Find<Camera>(typeof(Camera), false).Where(c => c.enabled);
         public static Camera main => Enabled().FirstOrDefault(c => c.CompareTag("MainCamera"));
@@ -49,6 +50,14 @@ namespace UnityEngine
             Vector4 clip = projectionMatrix * view;
             float w = Mathf.Abs(clip.w) > 1e-8f ? clip.w : 1e-8f;
             return new Vector3(clip.x / w * 0.5f + 0.5f, clip.y / w * 0.5f + 0.5f, -view.z);
+        }
+        // From the near plane through the point on the far plane, as Unity's rays start.
+        public Ray ViewportPointToRay(Vector3 position)
+        {
+            var inverse = (projectionMatrix * worldToCameraMatrix).inverse;
+            Vector3 At(float ndcZ) { Vector4 p = inverse * new Vector4(position.x * 2f - 1f, position.y * 2f - 1f, ndcZ, 1f); return (Vector3)p / p.w; }
+            Vector3 near = At(-1f);
+            return new Ray(near, (At(1f) - near).normalized);
         }
         public Vector3 WorldToScreenPoint(Vector3 position)
         {
@@ -90,17 +99,18 @@ namespace UnityEngine
     public static class GeometryUtility
     {
         // The six frustum planes (left, right, bottom, top, near, far), normals pointing inwards.
-        public static Plane[] CalculateFrustumPlanes(Camera camera)
+        public static Plane[] CalculateFrustumPlanes(Camera camera) { var planes = new Plane[6]; CalculateFrustumPlanes(camera, planes); return planes; }
+        public static void CalculateFrustumPlanes(Camera camera, Plane[] planes)
         {
             var m = camera.projectionMatrix * camera.worldToCameraMatrix;
             Vector4 Row(int r) => new(m[r, 0], m[r, 1], m[r, 2], m[r, 3]);
             Vector4 r0 = Row(0), r1 = Row(1), r2 = Row(2), r3 = Row(3);
-            return new[] { r3 + r0, r3 - r0, r3 + r1, r3 - r1, r3 + r2, r3 - r2 }.Select(p =>
+            var rows = new[] { r3 + r0, r3 - r0, r3 + r1, r3 - r1, r3 + r2, r3 - r2 };
+            for (int i = 0; i < 6; i++)
             {
-                var n = new Vector3(p.x, p.y, p.z);
-                float len = n.magnitude;
-                return new Plane(n / len, p.w / len);
-            }).ToArray();
+                var n = new Vector3(rows[i].x, rows[i].y, rows[i].z);
+                planes[i] = new Plane(n, rows[i].w / n.magnitude);
+            }
         }
 
         // False when the box lies entirely behind any plane.

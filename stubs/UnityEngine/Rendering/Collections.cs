@@ -14,6 +14,7 @@ namespace Unity.Collections
         public int Length => _items?.Length ?? 0;
         public T this[int index] { get => _items[index]; set => _items[index] = value; }
         public T[] ToArray() => (T[])_items.Clone();
+        public void CopyTo(T[] array) => System.Array.Copy(_items, array, Length);
     }
 }
 

@@ -14,15 +14,6 @@ namespace UnityEngine.Rendering
     }
     public enum BuiltinRenderTextureType { CameraTarget = 2, CurrentActive = 1, None = 0 }
 
-    // Stand-in only: a shader property given by name or by id, so each call below needs one overload instead of two.
-    public readonly struct ShaderPropertyRef
-    {
-        internal readonly int id;
-        ShaderPropertyRef(int id) { this.id = id; }
-        public static implicit operator ShaderPropertyRef(int nameID) => new(nameID);
-        public static implicit operator ShaderPropertyRef(string name) => new(Shader.PropertyToID(name));
-    }
-
     public readonly struct RenderTargetIdentifier
     {
         internal readonly Texture texture;
@@ -78,20 +69,18 @@ namespace UnityEngine.Rendering
         public void RequestAsyncReadback(ComputeBuffer src, Action<AsyncGPUReadbackRequest> callback) => RequestAsyncReadback(src, -1, 0, callback);
         public void RequestAsyncReadback(ComputeBuffer src, int size, int offset, Action<AsyncGPUReadbackRequest> callback) =>
             _replay.Add(() => AsyncGPUReadbackRequest.OfBuffer(src, size, offset, callback).Complete());
-        public void RequestAsyncReadback(GraphicsBuffer src, Action<AsyncGPUReadbackRequest> callback) => RequestAsyncReadback(src, -1, 0, callback);
         public void RequestAsyncReadback(GraphicsBuffer src, int size, int offset, Action<AsyncGPUReadbackRequest> callback) =>
             _replay.Add(() => AsyncGPUReadbackRequest.OfBuffer(src, size, offset, callback).Complete());
         public void RequestAsyncReadback(Texture src, Action<AsyncGPUReadbackRequest> callback) =>
-            _replay.Add(() => AsyncGPUReadbackRequest.OfTexture(src, 0, src.BytesPerPixel, callback).Complete());
+            _replay.Add(() => AsyncGPUReadbackRequest.OfTexture(src, 0, src.graphicsFormat, callback).Complete());
         public void RequestAsyncReadback(Texture src, int mipIndex, TextureFormat dstFormat, Action<AsyncGPUReadbackRequest> callback) =>
-            _replay.Add(() => AsyncGPUReadbackRequest.OfTexture(src, mipIndex, GraphicsFormats.Size(dstFormat), callback).Complete());
+            _replay.Add(() => AsyncGPUReadbackRequest.OfTexture(src, mipIndex, GraphicsFormats.Of(dstFormat), callback).Complete());
 
         public void SetGlobalFloat(ShaderPropertyRef name, float value) => _replay.Add(() => Shader.SetGlobalFloat(name.id, value));
         public void SetGlobalInt(ShaderPropertyRef name, int value) => _replay.Add(() => Shader.SetGlobalInt(name.id, value));
         public void SetGlobalVector(ShaderPropertyRef name, Vector4 value) => _replay.Add(() => Shader.SetGlobalVector(name.id, value));
         public void SetGlobalColor(ShaderPropertyRef name, Color value) => _replay.Add(() => Shader.SetGlobalColor(name.id, value));
         public void SetGlobalMatrix(ShaderPropertyRef name, Matrix4x4 value) => _replay.Add(() => Shader.SetGlobalMatrix(name.id, value));
-        public void SetGlobalVectorArray(ShaderPropertyRef name, Vector4[] values) { var copy = (Vector4[])values.Clone(); _replay.Add(() => Shader.SetGlobalVectorArray(name.id, copy)); }
         public void SetGlobalTexture(ShaderPropertyRef name, RenderTargetIdentifier value) => _replay.Add(() => Shader.SetGlobalTexture(name.id, value.texture));
         public void SetGlobalTexture(ShaderPropertyRef name, RenderTargetIdentifier value, RenderTextureSubElement element) => SetGlobalTexture(name, value);
         public void SetGlobalBuffer(ShaderPropertyRef name, ComputeBuffer value) => _replay.Add(() => Shader.SetGlobalBuffer(name.id, value));
@@ -101,7 +90,6 @@ namespace UnityEngine.Rendering
         public void SetComputeBufferParam(ComputeShader computeShader, int kernelIndex, ShaderPropertyRef name, ComputeBuffer buffer) { }
         public void SetComputeBufferParam(ComputeShader computeShader, int kernelIndex, ShaderPropertyRef name, GraphicsBuffer buffer) { }
         public void SetComputeTextureParam(ComputeShader computeShader, int kernelIndex, ShaderPropertyRef name, RenderTargetIdentifier rt) { }
-        public void SetComputeTextureParam(ComputeShader computeShader, int kernelIndex, ShaderPropertyRef name, RenderTargetIdentifier rt, int mipLevel) { }
         public void SetComputeTextureParam(ComputeShader computeShader, int kernelIndex, ShaderPropertyRef name, RenderTargetIdentifier rt, int mipLevel, RenderTextureSubElement element) { }
         public void SetComputeFloatParam(ComputeShader computeShader, ShaderPropertyRef name, float val) { }
         public void SetComputeIntParam(ComputeShader computeShader, ShaderPropertyRef name, int val) { }
@@ -114,7 +102,6 @@ namespace UnityEngine.Rendering
             _replay.Add(() => rayTracingShader.CheckRayGen(rayGenName));
         public void SetRayTracingAccelerationStructure(RayTracingShader rayTracingShader, ShaderPropertyRef name, RayTracingAccelerationStructure rayTracingAccelerationStructure) { }
         public void SetRayTracingBufferParam(RayTracingShader rayTracingShader, ShaderPropertyRef name, ComputeBuffer buffer) { }
-        public void SetRayTracingBufferParam(RayTracingShader rayTracingShader, ShaderPropertyRef name, GraphicsBuffer buffer) { }
         public void SetRayTracingTextureParam(RayTracingShader rayTracingShader, ShaderPropertyRef name, RenderTargetIdentifier rt) { }
         public void SetRayTracingFloatParam(RayTracingShader rayTracingShader, ShaderPropertyRef name, float val) { }
         public void SetRayTracingIntParam(RayTracingShader rayTracingShader, ShaderPropertyRef name, int val) { }

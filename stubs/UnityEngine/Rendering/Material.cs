@@ -11,6 +11,15 @@ namespace UnityEngine.Rendering
     public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
     public enum CullMode { Off, Front, Back }
 
+    // Stand-in only: a shader property given by name or by id, so each call takes one overload where Unity has two.
+    public readonly struct ShaderPropertyRef
+    {
+        internal readonly int id;
+        ShaderPropertyRef(int id) { this.id = id; }
+        public static implicit operator ShaderPropertyRef(int nameID) => new(nameID);
+        public static implicit operator ShaderPropertyRef(string name) => new(Shader.PropertyToID(name));
+    }
+
     public readonly struct ShaderTagId
     {
         public ShaderTagId(string name) { this.name = name ?? ""; }
@@ -60,28 +69,19 @@ namespace UnityEngine
         public ShaderPropertyType GetPropertyType(int propertyIndex) => declared.Values.ElementAt(propertyIndex);
         internal void Declare(int id, ShaderPropertyType kind) { if (!declared.ContainsKey(id)) declared[id] = kind; }
 
-        public static void SetGlobalFloat(int nameID, float value) => Globals.Set(nameID, ShaderPropertyType.Float, value);
-        public static void SetGlobalFloat(string name, float value) => SetGlobalFloat(PropertyToID(name), value);
-        public static void SetGlobalInt(int nameID, int value) => Globals.Set(nameID, ShaderPropertyType.Float, (float)value);
-        public static void SetGlobalInt(string name, int value) => SetGlobalInt(PropertyToID(name), value);
-        public static void SetGlobalVector(int nameID, Vector4 value) => Globals.Set(nameID, ShaderPropertyType.Vector, value);
-        public static void SetGlobalVector(string name, Vector4 value) => SetGlobalVector(PropertyToID(name), value);
-        public static void SetGlobalColor(int nameID, Color value) => Globals.Set(nameID, ShaderPropertyType.Color, value);
-        public static void SetGlobalMatrix(int nameID, Matrix4x4 value) => Globals.Set(nameID, ShaderPropertyType.Vector, value);
-        public static void SetGlobalTexture(int nameID, Texture value) => Globals.Set(nameID, ShaderPropertyType.Texture, value);
-        public static void SetGlobalTexture(string name, Texture value) => SetGlobalTexture(PropertyToID(name), value);
-        public static void SetGlobalBuffer(int nameID, ComputeBuffer value) => Globals.Set(nameID, ShaderPropertyType.Vector, value);
-        public static void SetGlobalBuffer(string name, ComputeBuffer value) => SetGlobalBuffer(PropertyToID(name), value);
-        public static void SetGlobalBuffer(int nameID, GraphicsBuffer value) => Globals.Set(nameID, ShaderPropertyType.Vector, value);
-        public static void SetGlobalVectorArray(int nameID, Vector4[] values) => Globals.Set(nameID, ShaderPropertyType.Vector, (Vector4[])values.Clone());
-        public static float GetGlobalFloat(int nameID) => Globals.Float(nameID);
-        public static float GetGlobalFloat(string name) => GetGlobalFloat(PropertyToID(name));
-        public static int GetGlobalInt(int nameID) => (int)Globals.Float(nameID);
-        public static int GetGlobalInt(string name) => GetGlobalInt(PropertyToID(name));
-        public static Vector4 GetGlobalVector(int nameID) => Globals.Vector(nameID);
-        public static Vector4 GetGlobalVector(string name) => GetGlobalVector(PropertyToID(name));
-        public static Texture GetGlobalTexture(int nameID) => Globals.Get<Texture>(nameID, null);
-        public static Texture GetGlobalTexture(string name) => GetGlobalTexture(PropertyToID(name));
+        public static void SetGlobalFloat(ShaderPropertyRef name, float value) => Globals.Set(name.id, ShaderPropertyType.Float, value);
+        public static void SetGlobalInt(ShaderPropertyRef name, int value) => Globals.Set(name.id, ShaderPropertyType.Float, (float)value);
+        public static void SetGlobalVector(ShaderPropertyRef name, Vector4 value) => Globals.Set(name.id, ShaderPropertyType.Vector, value);
+        public static void SetGlobalColor(ShaderPropertyRef name, Color value) => Globals.Set(name.id, ShaderPropertyType.Color, value);
+        public static void SetGlobalMatrix(ShaderPropertyRef name, Matrix4x4 value) => Globals.Set(name.id, ShaderPropertyType.Vector, value);
+        public static void SetGlobalTexture(ShaderPropertyRef name, Texture value) => Globals.Set(name.id, ShaderPropertyType.Texture, value);
+        public static void SetGlobalBuffer(ShaderPropertyRef name, ComputeBuffer value) => Globals.Set(name.id, ShaderPropertyType.Vector, value);
+        public static void SetGlobalBuffer(ShaderPropertyRef name, GraphicsBuffer value) => Globals.Set(name.id, ShaderPropertyType.Vector, value);
+        public static void SetGlobalVectorArray(ShaderPropertyRef name, Vector4[] values) => Globals.Set(name.id, ShaderPropertyType.Vector, (Vector4[])values.Clone());
+        public static float GetGlobalFloat(ShaderPropertyRef name) => Globals.Float(name.id);
+        public static int GetGlobalInt(ShaderPropertyRef name) => (int)Globals.Float(name.id);
+        public static Vector4 GetGlobalVector(ShaderPropertyRef name) => Globals.Vector(name.id);
+        public static Texture GetGlobalTexture(ShaderPropertyRef name) => Globals.Get<Texture>(name.id, null);
     }
 
     public class Material : Object
@@ -113,6 +113,7 @@ namespace UnityEngine
         }
         public int renderQueue { get => _queue >= 0 ? _queue : _shader ? _shader.renderQueue : (int)RenderQueue.Geometry; set => _queue = value; }
 
+        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => defaultValue; // stand-in shaders declare no tags
         public string[] shaderKeywords { get => _keywords.ToArray(); set => _keywords = (value ?? Array.Empty<string>()).Distinct().ToList(); }
         public void EnableKeyword(string keyword) { if (!_keywords.Contains(keyword)) _keywords.Add(keyword); }
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
@@ -128,54 +129,36 @@ namespace UnityEngine
         bool Declares(int id, params ShaderPropertyType[] kinds) =>
             _shader != null && _shader.declared.TryGetValue(id, out var k) ? kinds.Length == 0 || kinds.Contains(k) : kinds.Length == 0 ? _props.values.ContainsKey(id) : _props.Has(id, kinds);
 
-        public bool HasProperty(int nameID) => Declares(nameID);
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
-        public bool HasFloat(int nameID) => Declares(nameID, ShaderPropertyType.Float, ShaderPropertyType.Range);
-        public bool HasFloat(string name) => HasFloat(Shader.PropertyToID(name));
-        public bool HasColor(int nameID) => Declares(nameID, ShaderPropertyType.Color, ShaderPropertyType.Vector);
-        public bool HasColor(string name) => HasColor(Shader.PropertyToID(name));
-        public bool HasVector(int nameID) => HasColor(nameID);
-        public bool HasVector(string name) => HasColor(name);
-        public bool HasTexture(int nameID) => Declares(nameID, ShaderPropertyType.Texture);
-        public bool HasTexture(string name) => HasTexture(Shader.PropertyToID(name));
+        public bool HasProperty(ShaderPropertyRef name) => Declares(name.id);
+        public bool HasFloat(ShaderPropertyRef name) => Declares(name.id, ShaderPropertyType.Float, ShaderPropertyType.Range);
+        public bool HasColor(ShaderPropertyRef name) => Declares(name.id, ShaderPropertyType.Color, ShaderPropertyType.Vector);
+        public bool HasVector(ShaderPropertyRef name) => HasColor(name);
+        public bool HasTexture(ShaderPropertyRef name) => Declares(name.id, ShaderPropertyType.Texture);
 
-        public void SetFloat(int nameID, float value) => Set(nameID, ShaderPropertyType.Float, value);
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetColor(int nameID, Color value) => Set(nameID, ShaderPropertyType.Color, value);
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public void SetVector(int nameID, Vector4 value) => Set(nameID, ShaderPropertyType.Vector, value);
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-        public void SetTexture(int nameID, Texture value) => Set(nameID, ShaderPropertyType.Texture, value);
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-        public void SetMatrix(int nameID, Matrix4x4 value) => Set(nameID, ShaderPropertyType.Vector, value);
-        public void SetBuffer(int nameID, ComputeBuffer value) => _props.Set(nameID, ShaderPropertyType.Vector, value);
-        public void SetBuffer(int nameID, GraphicsBuffer value) => _props.Set(nameID, ShaderPropertyType.Vector, value);
-        public void SetVectorArray(int nameID, Vector4[] values) => _props.Set(nameID, ShaderPropertyType.Vector, (Vector4[])values.Clone());
+        public void SetFloat(ShaderPropertyRef name, float value) => Set(name.id, ShaderPropertyType.Float, value);
+        public void SetInt(ShaderPropertyRef name, int value) => SetFloat(name, value);
+        public void SetColor(ShaderPropertyRef name, Color value) => Set(name.id, ShaderPropertyType.Color, value);
+        public void SetVector(ShaderPropertyRef name, Vector4 value) => Set(name.id, ShaderPropertyType.Vector, value);
+        public void SetTexture(ShaderPropertyRef name, Texture value) => Set(name.id, ShaderPropertyType.Texture, value);
+        public void SetMatrix(ShaderPropertyRef name, Matrix4x4 value) => Set(name.id, ShaderPropertyType.Vector, value);
+        public void SetBuffer(ShaderPropertyRef name, ComputeBuffer value) => _props.Set(name.id, ShaderPropertyType.Vector, value);
+        public void SetVectorArray(ShaderPropertyRef name, Vector4[] values) => _props.Set(name.id, ShaderPropertyType.Vector, (Vector4[])values.Clone());
 
-        public float GetFloat(int nameID) => _props.Float(nameID);
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public Color GetColor(int nameID) => _props.Vector(nameID);
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => _props.Vector(nameID);
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-        public Texture GetTexture(int nameID) => _props.Get<Texture>(nameID, null);
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
+        public float GetFloat(ShaderPropertyRef name) => _props.Float(name.id);
+        public Color GetColor(ShaderPropertyRef name) => _props.Vector(name.id);
+        public Vector4 GetVector(ShaderPropertyRef name) => _props.Vector(name.id);
+        public Texture GetTexture(ShaderPropertyRef name) => _props.Get<Texture>(name.id, null);
         public string[] GetTexturePropertyNames() =>
             (_shader ? _shader.declared.Where(d => d.Value == ShaderPropertyType.Texture).Select(d => d.Key) : _props.values.Where(v => v.Value.kind == ShaderPropertyType.Texture).Select(v => v.Key))
             .Select(Shader.NameOf).ToArray();
 
         // Scale and offset live in the "<name>_ST" vector (xy scale, zw offset), as in Unity.
-        Vector4 ST(string name) { int id = Shader.PropertyToID(name + "_ST"); return _props.values.ContainsKey(id) ? _props.Vector(id) : new Vector4(1, 1, 0, 0); }
-        public Vector2 GetTextureScale(string name) { var st = ST(name); return new Vector2(st.x, st.y); }
-        public Vector2 GetTextureScale(int nameID) => GetTextureScale(Shader.NameOf(nameID));
-        public Vector2 GetTextureOffset(string name) { var st = ST(name); return new Vector2(st.z, st.w); }
-        public Vector2 GetTextureOffset(int nameID) => GetTextureOffset(Shader.NameOf(nameID));
-        public void SetTextureScale(string name, Vector2 value) { var st = ST(name); SetVector(name + "_ST", new Vector4(value.x, value.y, st.z, st.w)); }
-        public void SetTextureScale(int nameID, Vector2 value) => SetTextureScale(Shader.NameOf(nameID), value);
-        public void SetTextureOffset(string name, Vector2 value) { var st = ST(name); SetVector(name + "_ST", new Vector4(st.x, st.y, value.x, value.y)); }
-        public void SetTextureOffset(int nameID, Vector2 value) => SetTextureOffset(Shader.NameOf(nameID), value);
+        Vector4 ST(ShaderPropertyRef name) { int id = Shader.PropertyToID(Shader.NameOf(name.id) + "_ST"); return _props.values.ContainsKey(id) ? _props.Vector(id) : new Vector4(1, 1, 0, 0); }
+        void SetST(ShaderPropertyRef name, Vector4 st) => SetVector(Shader.NameOf(name.id) + "_ST", st);
+        public Vector2 GetTextureScale(ShaderPropertyRef name) { var st = ST(name); return new Vector2(st.x, st.y); }
+        public Vector2 GetTextureOffset(ShaderPropertyRef name) { var st = ST(name); return new Vector2(st.z, st.w); }
+        public void SetTextureScale(ShaderPropertyRef name, Vector2 value) { var st = ST(name); SetST(name, new Vector4(value.x, value.y, st.z, st.w)); }
+        public void SetTextureOffset(ShaderPropertyRef name, Vector2 value) { var st = ST(name); SetST(name, new Vector4(st.x, st.y, value.x, value.y)); }
 
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
@@ -189,32 +172,20 @@ namespace UnityEngine
         public void Clear() => _props.values.Clear();
         internal void CopyFrom(MaterialPropertyBlock other) { Clear(); foreach (var kv in other._props.values) _props.values[kv.Key] = kv.Value; }
 
-        public void SetFloat(int nameID, float value) => _props.Set(nameID, ShaderPropertyType.Float, value);
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public void SetColor(int nameID, Color value) => _props.Set(nameID, ShaderPropertyType.Color, value);
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public void SetVector(int nameID, Vector4 value) => _props.Set(nameID, ShaderPropertyType.Vector, value);
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-        public void SetTexture(int nameID, Texture value) => _props.Set(nameID, ShaderPropertyType.Texture, value);
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-        public void SetMatrix(int nameID, Matrix4x4 value) => _props.Set(nameID, ShaderPropertyType.Vector, value);
+        public void SetFloat(ShaderPropertyRef name, float value) => _props.Set(name.id, ShaderPropertyType.Float, value);
+        public void SetColor(ShaderPropertyRef name, Color value) => _props.Set(name.id, ShaderPropertyType.Color, value);
+        public void SetVector(ShaderPropertyRef name, Vector4 value) => _props.Set(name.id, ShaderPropertyType.Vector, value);
+        public void SetTexture(ShaderPropertyRef name, Texture value) => _props.Set(name.id, ShaderPropertyType.Texture, value);
+        public void SetMatrix(ShaderPropertyRef name, Matrix4x4 value) => _props.Set(name.id, ShaderPropertyType.Vector, value);
 
-        public bool HasFloat(int nameID) => _props.Has(nameID, ShaderPropertyType.Float);
-        public bool HasFloat(string name) => HasFloat(Shader.PropertyToID(name));
-        public bool HasColor(int nameID) => _props.Has(nameID, ShaderPropertyType.Color, ShaderPropertyType.Vector);
-        public bool HasColor(string name) => HasColor(Shader.PropertyToID(name));
-        public bool HasVector(int nameID) => HasColor(nameID);
-        public bool HasVector(string name) => HasColor(name);
-        public bool HasTexture(int nameID) => _props.Has(nameID, ShaderPropertyType.Texture);
-        public bool HasTexture(string name) => HasTexture(Shader.PropertyToID(name));
+        public bool HasFloat(ShaderPropertyRef name) => _props.Has(name.id, ShaderPropertyType.Float);
+        public bool HasColor(ShaderPropertyRef name) => _props.Has(name.id, ShaderPropertyType.Color, ShaderPropertyType.Vector);
+        public bool HasVector(ShaderPropertyRef name) => HasColor(name);
+        public bool HasTexture(ShaderPropertyRef name) => _props.Has(name.id, ShaderPropertyType.Texture);
 
-        public float GetFloat(int nameID) => _props.Float(nameID);
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public Color GetColor(int nameID) => _props.Vector(nameID);
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => _props.Vector(nameID);
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-        public Texture GetTexture(int nameID) => _props.Get<Texture>(nameID, null);
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
+        public float GetFloat(ShaderPropertyRef name) => _props.Float(name.id);
+        public Color GetColor(ShaderPropertyRef name) => _props.Vector(name.id);
+        public Vector4 GetVector(ShaderPropertyRef name) => _props.Vector(name.id);
+        public Texture GetTexture(ShaderPropertyRef name) => _props.Get<Texture>(name.id, null);
     }
 }

@@ -59,6 +59,8 @@ namespace UnityEngine
         public MainModule main { get; } = new();
         public ShapeModule shape { get; } = new();
         public int particleCount => 0; // nothing simulates, so no particle is alive
+        public void Clear(bool withChildren = true) { }
+        public void Play(bool withChildren = true) { }
     }
 
     public sealed class ParticleSystemRenderer : Renderer

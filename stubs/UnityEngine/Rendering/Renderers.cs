@@ -12,6 +12,8 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine
 {
+    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
+
     public class Renderer : Component
     {
         Material[] _materials = Array.Empty<Material>();
@@ -35,17 +37,6 @@ namespace UnityEngine
             get => _materials.Length > 0 ? _materials[0] : null;
             set { if (_materials.Length == 0) _materials = new Material[1]; _materials[0] = value; }
         }
-        // Unity gives the renderer its own copy of the shared material on first use.
-        public Material material
-        {
-            get
-            {
-                var m = sharedMaterial;
-                if (m && !m.name.EndsWith(" (Instance)")) sharedMaterial = m = new Material(m) { name = m.name + " (Instance)" };
-                return m;
-            }
-            set => sharedMaterial = value;
-        }
         public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(_materials); }
 
         public bool HasPropertyBlock() => _block != null && !_block.isEmpty || _materialBlocks.Values.Any(b => !b.isEmpty);
@@ -59,7 +50,6 @@ namespace UnityEngine
         }
 
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
-        public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
         Bounds? _localBounds;
         public Bounds localBounds { get => _localBounds ?? MeshBounds; set => _localBounds = value; }
         internal virtual Bounds MeshBounds => default;
@@ -93,6 +83,7 @@ namespace UnityEngine
         public Transform[] bones { get; set; } = Array.Empty<Transform>();
         public bool updateWhenOffscreen { get; set; }
         public bool skinnedMotionVectors { get; set; } = true;
+        public SkinQuality quality { get; set; }
         public GraphicsBuffer.Target vertexBufferTarget { get; set; } = GraphicsBuffer.Target.Vertex;
         internal override Bounds MeshBounds => sharedMesh ? sharedMesh.bounds : default;
         internal override Bounds WorldBounds => Transformed(localBounds, rootBone ? rootBone.localToWorldMatrix : localToWorldMatrix);
@@ -143,9 +134,7 @@ namespace UnityEngine
     {
         GradientColorKey[] _colors = { new(Color.white, 0), new(Color.white, 1) };
         GradientAlphaKey[] _alphas = { new(1, 0), new(1, 1) };
-        public GradientColorKey[] colorKeys { get => (GradientColorKey[])_colors.Clone(); set => _colors = value.OrderBy(k => k.time).ToArray(); }
-        public GradientAlphaKey[] alphaKeys { get => (GradientAlphaKey[])_alphas.Clone(); set => _alphas = value.OrderBy(k => k.time).ToArray(); }
-        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { _colors = colorKeys.OrderBy(k => k.time).ToArray(); _alphas = alphaKeys.OrderBy(k => k.time).ToArray(); }
 
         // Linear blend between the keys around t, colour and alpha separately.
         public Color Evaluate(float time)

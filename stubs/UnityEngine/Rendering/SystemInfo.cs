@@ -19,10 +19,11 @@ namespace UnityEngine
     {
         public static bool supportsRayTracing => StandInHost.SupportsRayTracing;
         public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Direct3D12;
-        public static string graphicsDeviceName => "NVIDIA GeForce RTX 4070";
+        public static string graphicsDeviceName => supportsRayTracing ? "NVIDIA GeForce RTX 4070" : "NVIDIA GeForce GTX 1060 6GB"; // a card without DXR when the host says so
         public static string graphicsDeviceVendor => "NVIDIA";
         public static string graphicsDeviceVersion => "Direct3D 12 [level 12.1]";
         public static bool usesReversedZBuffer => true;
+        public static bool graphicsUVStartsAtTop => true;
         public static bool supportsAsyncGPUReadback => true;
         public static HDRDisplaySupportFlags hdrDisplaySupportFlags => HDRDisplaySupportFlags.None; // the host has no HDR display
         public static bool SupportsRenderTextureFormat(RenderTextureFormat format) => true;

@@ -1,12 +1,16 @@
 // Stand-in for Unity's textures (UnityEngine): Texture, Texture2D (pixels kept, PNG/JPG through Stb), arrays, cubes, RenderTexture, ImageConversion, ScreenCapture.
 using System;
+using System.Buffers.Binary;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
 using UnityEngine.Experimental.Rendering;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, R8 = 63 }
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, R8 = 63 }
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, DefaultHDR = 9, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16, ARGBInt = 17, RGB111110Float = 22 }
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
     public enum FilterMode { Point, Bilinear, Trilinear }
@@ -25,7 +29,6 @@ namespace UnityEngine
         public virtual int mipmapCount => 1;
         public virtual GraphicsFormat graphicsFormat => GraphicsFormat.R8G8B8A8_UNorm;
         public IntPtr GetNativeTexturePtr() => IntPtr.Zero; // no native device behind the stand-in
-        internal virtual int BytesPerPixel => 4;
 
         internal Color[] Pixels() => pixels ??= new Color[Math.Max(0, width * height)];
 
@@ -68,7 +71,6 @@ namespace UnityEngine
 
         public override int mipmapCount => _mips;
         public override GraphicsFormat graphicsFormat => GraphicsFormats.Of(format);
-        internal override int BytesPerPixel => GraphicsFormats.Size(format);
 
         public Color[] GetPixels() => (Color[])Pixels().Clone();
         public Color32[] GetPixels32() => Array.ConvertAll(Pixels(), c => (Color32)c);
@@ -90,6 +92,9 @@ namespace UnityEngine
                     dst[dy * width + dx] = src?.pixels != null && sx < src.width && sy < src.height ? src.pixels[sy * src.width + sx] : new Color(0, 0, 0, 1);
                 }
         }
+
+        // Level 0 of the raw data in the texture's format becomes its pixels.
+        public void LoadRawTextureData(byte[] data) => pixels = GraphicsFormats.Decode(data, Math.Min(width * height, data.Length / GraphicsFormats.Size(graphicsFormat)), graphicsFormat);
 
         internal void Load(int w, int h, byte[] rgba)
         {
@@ -135,6 +140,20 @@ namespace UnityEngine
 
     public static class ImageConversion
     {
+        // Raw texels, rows bottom-up as textures hold them, to PNG; 16-bit formats give a 16-bit PNG.
+        public static byte[] EncodeArrayToPNG(byte[] array, GraphicsFormat format, uint width, uint height, uint rowBytes = 0)
+        {
+            int w = (int)width, h = (int)height, pixel = GraphicsFormats.Size(format), row = rowBytes > 0 ? (int)rowBytes : w * pixel;
+            if (format == GraphicsFormat.R16G16B16A16_UNorm) return Png.Write16(array, w, h, row);
+            var pixels = new Color[w * h];
+            for (int y = 0; y < h; y++)
+                Array.Copy(GraphicsFormats.Decode(array.AsSpan(y * row, w * pixel).ToArray(), w, format), 0, pixels, y * w, w);
+            var t = new Texture2D(w, h, TextureFormat.RGBA32, false) { pixels = pixels };
+            var png = t.EncodeToPNG();
+            Object.DestroyImmediate(t);
+            return png;
+        }
+
         // Decodes PNG/JPG bytes into the texture (resized to the image); false for bytes that are no image.
         public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable = false)
         {
@@ -145,6 +164,52 @@ namespace UnityEngine
                 return true;
             }
             catch (Exception) { return false; }
+        }
+    }
+
+    // Minimal PNG writer for 16-bit RGBA (Stb writes 8-bit only): unfiltered rows top-down, zlib-compressed, big-endian samples.
+    static class Png
+    {
+        static readonly uint[] Crc = Enumerable.Range(0, 256).Select(n =>
+        {
+            uint c = (uint)n;
+            for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320 ^ (c >> 1) : c >> 1;
+            return c;
+        }).ToArray();
+
+        internal static byte[] Write16(byte[] data, int w, int h, int rowBytes)
+        {
+            var packed = new MemoryStream();
+            using (var z = new ZLibStream(packed, CompressionLevel.Fastest, true))
+            {
+                var line = new byte[1 + w * 8];
+                for (int y = h - 1; y >= 0; y--)
+                {
+                    for (int i = 0; i < w * 4; i++) { int o = y * rowBytes + i * 2; line[1 + i * 2] = data[o + 1]; line[2 + i * 2] = data[o]; }
+                    z.Write(line);
+                }
+            }
+            var header = new byte[13];
+            BinaryPrimitives.WriteInt32BigEndian(header, w);
+            BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), h);
+            header[8] = 16; header[9] = 6; // bit depth, colour type RGBA
+            var png = new MemoryStream();
+            png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
+            Chunk(png, "IHDR", header);
+            Chunk(png, "IDAT", packed.ToArray());
+            Chunk(png, "IEND", Array.Empty<byte>());
+            return png.ToArray();
+        }
+
+        static void Chunk(Stream s, string type, byte[] data)
+        {
+            var body = Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
+            uint crc = 0xFFFFFFFF;
+            foreach (var b in body) crc = Crc[(crc ^ b) & 0xFF] ^ (crc >> 8);
+            var number = new byte[4];
+            BinaryPrimitives.WriteInt32BigEndian(number, data.Length); s.Write(number);
+            s.Write(body);
+            BinaryPrimitives.WriteUInt32BigEndian(number, ~crc); s.Write(number);
         }
     }
 
@@ -216,7 +281,6 @@ namespace UnityEngine
         public override int height { get => _desc.height; set => _desc.height = value; }
         public override TextureDimension dimension { get => _desc.dimension; set => _desc.dimension = value; }
         public int volumeDepth { get => _desc.volumeDepth; set => _desc.volumeDepth = value; }
-        public int depth { get => _desc.depthBufferBits; set => _desc.depthBufferBits = value; }
         public int antiAliasing { get => _desc.msaaSamples; set => _desc.msaaSamples = value; }
         public RenderTextureFormat format { get => _desc.colorFormat; set { _desc.colorFormat = value; _desc.graphicsFormat = GraphicsFormats.Of(value, _desc.sRGB); } }
         public override GraphicsFormat graphicsFormat => _desc.graphicsFormat;
@@ -224,9 +288,7 @@ namespace UnityEngine
         public bool enableRandomWrite { get => _desc.enableRandomWrite; set => _desc.enableRandomWrite = value; }
         public bool useMipMap { get => _desc.useMipMap; set => _desc.useMipMap = value; }
         public bool autoGenerateMips { get => _desc.autoGenerateMips; set => _desc.autoGenerateMips = value; }
-        public bool sRGB => _desc.sRGB;
         public override int mipmapCount => useMipMap ? 1 + (int)Math.Floor(Math.Log2(Math.Max(1, Math.Max(width, height)))) : 1;
-        internal override int BytesPerPixel => GraphicsFormats.Size(_desc.graphicsFormat);
         public RenderBuffer colorBuffer => new() { owner = this };
         public RenderBuffer depthBuffer => new() { owner = this };
 
@@ -245,6 +307,7 @@ namespace UnityEngine
             Array.Fill(t.Pixels(), new Color(0, 0, 0, 1));
             return t;
         }
+        public static void CaptureScreenshotIntoRenderTexture(RenderTexture renderTexture) => Array.Fill(renderTexture.Pixels(), new Color(0, 0, 0, 1));
         public static void CaptureScreenshot(string filename)
         {
             var t = CaptureScreenshotAsTexture();
@@ -263,12 +326,13 @@ namespace UnityEngine.Experimental.Rendering
 {
     public enum GraphicsFormat
     {
-        None, R8G8B8A8_SRGB, R8_UNorm, R8G8B8A8_UNorm, R16_SFloat, R16G16_SFloat, R16G16B16A16_SFloat, R32_SFloat, R32G32_SFloat,
-        R32G32B32A32_SFloat, R32G32_UInt, R32G32B32A32_SInt, B10G11R11_UFloatPack32, D24_UNorm_S8_UInt
+        None, R8_UNorm, R8G8B8_SRGB, R8G8B8_UNorm, R8G8B8A8_SRGB, R8G8B8A8_UNorm, R16_SFloat, R16G16_SFloat, R16G16B16A16_SFloat, R16G16B16A16_UNorm,
+        R32_SFloat, R32G32_SFloat, R32G32B32A32_SFloat, R32G32_UInt, R32G32B32A32_SInt, B10G11R11_UFloatPack32, D24_UNorm_S8_UInt
     }
     public enum DefaultFormat { LDR, HDR }
 
-    // Maps the classic format enums to GraphicsFormat and gives bytes per pixel (readback sizes).
+    // Maps the classic format enums to GraphicsFormat, and converts texels between colours and a format's bytes
+    // (unorm 8/16 bit, half and float channels; integer and packed formats read as zero).
     static class GraphicsFormats
     {
         internal static GraphicsFormat Of(TextureFormat f) => f switch
@@ -276,7 +340,7 @@ namespace UnityEngine.Experimental.Rendering
             TextureFormat.RHalf => GraphicsFormat.R16_SFloat, TextureFormat.RGHalf => GraphicsFormat.R16G16_SFloat,
             TextureFormat.RGBAHalf => GraphicsFormat.R16G16B16A16_SFloat, TextureFormat.RFloat => GraphicsFormat.R32_SFloat,
             TextureFormat.RGFloat => GraphicsFormat.R32G32_SFloat, TextureFormat.RGBAFloat => GraphicsFormat.R32G32B32A32_SFloat,
-            TextureFormat.R8 => GraphicsFormat.R8_UNorm, _ => GraphicsFormat.R8G8B8A8_UNorm
+            TextureFormat.R8 => GraphicsFormat.R8_UNorm, TextureFormat.RGB24 => GraphicsFormat.R8G8B8_UNorm, _ => GraphicsFormat.R8G8B8A8_UNorm
         };
         internal static GraphicsFormat Of(RenderTextureFormat f, bool sRGB) => f switch
         {
@@ -288,13 +352,54 @@ namespace UnityEngine.Experimental.Rendering
             RenderTextureFormat.Depth => GraphicsFormat.None,
             _ => sRGB ? GraphicsFormat.R8G8B8A8_SRGB : GraphicsFormat.R8G8B8A8_UNorm
         };
-        internal static int Size(TextureFormat f) => Size(Of(f)) - (f == TextureFormat.RGB24 ? 1 : 0);
-        internal static int Size(GraphicsFormat f) => f switch
+
+        // Channels, bytes per channel and kind: 'u' unorm, 'h' half, 'f' float, 'i' not converted.
+        static (int channels, int size, char kind) Layout(GraphicsFormat f) => f switch
         {
-            GraphicsFormat.R8_UNorm => 1, GraphicsFormat.R16_SFloat => 2,
-            GraphicsFormat.R16G16B16A16_SFloat or GraphicsFormat.R32G32_SFloat or GraphicsFormat.R32G32_UInt => 8,
-            GraphicsFormat.R32G32B32A32_SFloat or GraphicsFormat.R32G32B32A32_SInt => 16,
-            _ => 4
+            GraphicsFormat.R8_UNorm => (1, 1, 'u'), GraphicsFormat.R8G8B8_SRGB or GraphicsFormat.R8G8B8_UNorm => (3, 1, 'u'),
+            GraphicsFormat.R16_SFloat => (1, 2, 'h'), GraphicsFormat.R16G16_SFloat => (2, 2, 'h'), GraphicsFormat.R16G16B16A16_SFloat => (4, 2, 'h'),
+            GraphicsFormat.R16G16B16A16_UNorm => (4, 2, 'u'), GraphicsFormat.R32_SFloat => (1, 4, 'f'), GraphicsFormat.R32G32_SFloat => (2, 4, 'f'),
+            GraphicsFormat.R32G32B32A32_SFloat => (4, 4, 'f'), GraphicsFormat.R32G32_UInt => (2, 4, 'i'), GraphicsFormat.R32G32B32A32_SInt => (4, 4, 'i'),
+            GraphicsFormat.B10G11R11_UFloatPack32 or GraphicsFormat.D24_UNorm_S8_UInt or GraphicsFormat.None => (1, 4, 'i'),
+            _ => (4, 1, 'u')
         };
+        internal static int Size(TextureFormat f) => Size(Of(f));
+        internal static int Size(GraphicsFormat f) { var l = Layout(f); return l.channels * l.size; }
+
+        internal static byte[] Encode(Color[] pixels, GraphicsFormat f)
+        {
+            var (channels, size, kind) = Layout(f);
+            var bytes = new byte[pixels.Length * channels * size];
+            if (kind == 'i') return bytes;
+            for (int p = 0, o = 0; p < pixels.Length; p++)
+                for (int c = 0; c < channels; c++, o += size)
+                {
+                    float v = pixels[p][c];
+                    var at = bytes.AsSpan(o);
+                    if (kind == 'h') BitConverter.TryWriteBytes(at, (Half)v);
+                    else if (kind == 'f') BitConverter.TryWriteBytes(at, v);
+                    else if (size == 2) BitConverter.TryWriteBytes(at, (ushort)MathF.Round(Math.Clamp(v, 0f, 1f) * 65535f));
+                    else bytes[o] = (byte)MathF.Round(Math.Clamp(v, 0f, 1f) * 255f);
+                }
+            return bytes;
+        }
+
+        internal static Color[] Decode(byte[] bytes, int count, GraphicsFormat f)
+        {
+            var (channels, size, kind) = Layout(f);
+            var pixels = new Color[count];
+            for (int p = 0, o = 0; p < count; p++)
+            {
+                var c = new Color(0, 0, 0, 1);
+                for (int k = 0; k < channels; k++, o += size)
+                    c[k] = kind switch
+                    {
+                        'h' => (float)BitConverter.ToHalf(bytes, o), 'f' => BitConverter.ToSingle(bytes, o), 'i' => 0f,
+                        _ => size == 2 ? BitConverter.ToUInt16(bytes, o) / 65535f : bytes[o] / 255f
+                    };
+                pixels[p] = c;
+            }
+            return pixels;
+        }
     }
 }

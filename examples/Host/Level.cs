@@ -1,0 +1,111 @@
+// The game's part: a small level built in code, and the game events that the plug-in hooks.
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace UltraRT.Host
+{
+    internal static class Level
+    {
+        /// <summary>Fills the scene being loaded: player with the main camera, floor and walls, lights, an emissive panel, an enemy, water.</summary>
+        public static void Build(string scene)
+        {
+            if (scene == "Main Menu") return;
+            var master = Shader.Find("ULTRAKILL/Master") ?? new Material((Shader)null).shader;
+            Box("Floor", new Vector3(0, -0.5f, 0), new Vector3(20, 1, 20), Surface(master, "Floor", new Color(0.5f, 0.5f, 0.5f)));
+            var wall = Surface(master, "Wall", new Color(0.7f, 0.6f, 0.5f));
+            Box("Wall North", new Vector3(0, 3, 10), new Vector3(20, 6, 1), wall);
+            Box("Wall West", new Vector3(-10, 3, 0), new Vector3(1, 6, 20), wall);
+            Box("Wall East", new Vector3(10, 3, 0), new Vector3(1, 6, 20), wall);
+            var glow = Surface(master, "Glow Panel", Color.white);
+            glow.EnableKeyword("EMISSIVE");
+            glow.SetColor("_EmissiveColor", new Color(1f, 0.5f, 0.2f));
+            glow.SetFloat("_EmissiveIntensity", 4f);
+            Box("Glow Panel", new Vector3(0, 3, 9.4f), new Vector3(4, 1, 0.2f), glow);
+
+            Lamp("Point Light", LightType.Point, new Vector3(3, 4, 2), Quaternion.identity, new Color(1f, 0.8f, 0.6f));
+            Lamp("Spot Light", LightType.Spot, new Vector3(-3, 5, 2), Quaternion.Euler(90, 0, 0), new Color(0.6f, 0.8f, 1f));
+
+            var enemy = Box("Filth", new Vector3(0, 1, 4), new Vector3(1, 2, 1), Surface(master, "Filth", new Color(0.4f, 0.2f, 0.2f)));
+            enemy.AddComponent<EnemyIdentifier>().enemyType = EnemyType.Filth;
+
+            var water = Box("Water", new Vector3(5, -0.4f, -5), new Vector3(4, 0.2f, 4), Surface(master, "Water", new Color(0.2f, 0.45f, 0.55f)));
+            water.AddComponent<BoxCollider>();
+            water.AddComponent<Water>();
+            new GameObject("Gore").AddComponent<BloodsplatterManager>();
+
+            var player = new GameObject("Player");
+            player.transform.position = new Vector3(0, 1, -6);
+            player.AddComponent<Rigidbody>();
+            player.AddComponent<NewMovement>();
+            var eye = new GameObject("Main Camera") { tag = "MainCamera" };
+            eye.transform.SetParent(player.transform, false);
+            eye.transform.localPosition = new Vector3(0, 0.5f, 0);
+            eye.AddComponent<Camera>();
+            eye.AddComponent<CameraController>();
+        }
+
+        /// <summary>Mid-run, as the game does: an explosion spawned from its prefab, a blood stain, a water splash.</summary>
+        public static void Events()
+        {
+            var prefab = new GameObject("Explosion");
+            prefab.SetActive(false);
+            prefab.AddComponent<Explosion>();
+            var light = prefab.AddComponent<Light>();
+            light.color = new Color(1f, 0.6f, 0.2f);
+            light.intensity = 8f;
+            var blast = (GameObject)Object.Instantiate((Object)prefab, new Vector3(2, 1, 3), Quaternion.identity);
+            blast.SetActive(true);
+
+            MonoSingleton<BloodsplatterManager>.Instance.CreateBloodstain(new Vector3(0, 0, 3), Vector3.up, true, null);
+            var body = new GameObject("Splashing Body").AddComponent<Rigidbody>();
+            body.position = new Vector3(5, 0, -5);
+            Object.FindObjectOfType<Water>().TrySpawnSplash(new WaterObject { Rb = body });
+        }
+
+        private static Material Surface(Shader shader, string name, Color color)
+        {
+            var m = new Material(shader) { name = name };
+            m.SetColor("_Color", color);
+            return m;
+        }
+
+        private static void Lamp(string name, LightType type, Vector3 at, Quaternion rotation, Color color)
+        {
+            var go = new GameObject(name);
+            go.transform.SetPositionAndRotation(at, rotation);
+            var l = go.AddComponent<Light>();
+            l.type = type;
+            l.color = color;
+            l.intensity = 3f;
+            l.range = 12f;
+        }
+
+        /// <summary>A box of the given size with a mesh, renderer and material.</summary>
+        private static GameObject Box(string name, Vector3 center, Vector3 size, Material material)
+        {
+            var go = new GameObject(name);
+            go.transform.position = center;
+            go.transform.localScale = size;
+            var verts = new Vector3[24];
+            var normals = new Vector3[24];
+            var tris = new int[36];
+            Vector3[] axes = { Vector3.right, Vector3.left, Vector3.up, Vector3.down, Vector3.forward, Vector3.back };
+            for (int f = 0; f < 6; f++)
+            {
+                Vector3 n = axes[f], u = f < 2 ? Vector3.forward : Vector3.right, v = Vector3.Cross(n, u);
+                for (int c = 0; c < 4; c++)
+                {
+                    verts[f * 4 + c] = 0.5f * (n + ((c & 1) == 0 ? -u : u) + (c < 2 ? -v : v));
+                    normals[f * 4 + c] = n;
+                }
+                int[] quad = { 0, 2, 1, 1, 2, 3 };
+                for (int k = 0; k < 6; k++) tris[f * 6 + k] = f * 4 + quad[k];
+            }
+            var mesh = new Mesh { name = name, vertices = verts, normals = normals, triangles = tris };
+            mesh.RecalculateBounds();
+            go.AddComponent<MeshFilter>().sharedMesh = mesh;
+            go.AddComponent<MeshRenderer>().sharedMaterial = material;
+            return go;
+        }
+    }
+}
