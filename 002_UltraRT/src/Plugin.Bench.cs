@@ -184,8 +184,8 @@ public partial class Plugin
     /// <summary>
     /// Noise in motion: the route window from at (sc.Motion seconds) is replayed twice per mode
     /// at a fixed step, the viewmodel animators put back each time, and the two replays' screen
-    /// luma compared pixel by pixel, grouped by the denoiser's motion class of the pixel and
-    /// apart for the viewmodel. Pixels that differ between two 'off' replays are the game's own
+    /// luma compared pixel by pixel, grouped by the denoiser's motion class of the pixel, the
+    /// viewmodel's pixels apart. Pixels that differ between two 'off' replays are the game's own
     /// motion and are left out.
     /// </summary>
     private IEnumerator RunMotionNoise(Scenario sc, ScenarioResult sr, string outDir, CameraPath path, float at)

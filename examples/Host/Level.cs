@@ -9,6 +9,12 @@ namespace UltraRT.Host
         /// <summary>Fills the scene being loaded: player with the main camera, floor and walls, lights, an emissive panel, an enemy, water.</summary>
         public static void Build(string scene)
         {
+            var managers = new GameObject("Managers");
+            managers.AddComponent<GameStateManager>();
+            managers.AddComponent<TimeController>();
+            managers.AddComponent<EnemyTracker>();
+            managers.AddComponent<CheatsManager>();
+            managers.AddComponent<CheatsController>();
             if (scene == "Main Menu") return;
             var master = Shader.Find("ULTRAKILL/Master") ?? new Material((Shader)null).shader;
             Box("Floor", new Vector3(0, -0.5f, 0), new Vector3(20, 1, 20), Surface(master, "Floor", new Color(0.5f, 0.5f, 0.5f)));
@@ -47,6 +53,7 @@ namespace UltraRT.Host
         /// <summary>Mid-run, as the game does: an explosion spawned from its prefab, a blood stain, a water splash.</summary>
         public static void Events()
         {
+            if (MonoSingleton<BloodsplatterManager>.Instance == null) return;
             var prefab = new GameObject("Explosion");
             prefab.SetActive(false);
             prefab.AddComponent<Explosion>();
