@@ -419,10 +419,15 @@ public sealed class LightAddEntry {
         Pos is { Length: >= 3 } ? new Vector3(Pos[0], Pos[1], Pos[2]) : Vector3.zero;
 
     /// <summary>
-    /// This is a shallow copy, so Pos, Size, Color, Normal and Tangent arrays are shared with the
-    /// original.
+    /// The arrays are copied too, so editing the copy never changes the original.
     /// </summary>
-    public LightAddEntry Clone() => (LightAddEntry)MemberwiseClone();
+    public LightAddEntry Clone()
+    {
+        var c = (LightAddEntry)MemberwiseClone();
+        c.Pos = (float[])Pos?.Clone(); c.Size = (float[])Size?.Clone(); c.Color = (float[])Color?.Clone();
+        c.Normal = (float[])Normal?.Clone(); c.Tangent = (float[])Tangent?.Clone();
+        return c;
+    }
 }
 
 /// <summary>
@@ -609,5 +614,12 @@ public sealed class LightOverrideEntry
 
     [JsonIgnore] public string Origin;
 
-    public LightOverrideEntry Clone() => (LightOverrideEntry)MemberwiseClone();
+    /// <summary>The arrays are copied too, so editing the copy never changes the original.</summary>
+    public LightOverrideEntry Clone()
+    {
+        var c = (LightOverrideEntry)MemberwiseClone();
+        c.Pos = (float[])Pos?.Clone(); c.Color = (float[])Color?.Clone(); c.Size = (float[])Size?.Clone();
+        c.Normal = (float[])Normal?.Clone(); c.Tangent = (float[])Tangent?.Clone(); c.Offset = (float[])Offset?.Clone();
+        return c;
+    }
 }

@@ -334,6 +334,8 @@ namespace UltraRT
             // same light returns the same user entry.
             if (_user.TryGetValue(key, out var existing)) return existing;
             var inherit = Find(path, name, originalPos);
+            // A user entry kept under a shipped entry's key is this light's own: edit it in place.
+            if (inherit?.Origin == "user") return inherit;
             // Cloning the effective entry makes the first edit start from the shipped values
             // rather than the game's.
             var e = inherit != null ? inherit.Clone() : new LightOverrideEntry();

@@ -89,7 +89,8 @@ namespace UltraRT
                     Merge(r, new LightPolicy { Intensity = entry.Intensity, Color = entry.Color,
                         Range = entry.Range, Reach = entry.Reach, Surfaces = entry.Surfaces,
                         Medium = entry.Medium, Shadows = entry.Shadows, Disabled = entry.Disabled });
-                    if (entry.OwnsGeometry) r.Entry = entry;
+                    // A spot's own normal or cone angle is read from the entry as well.
+                    if (entry.OwnsGeometry || entry.Normal != null || entry.Angle.HasValue) r.Entry = entry;
                 }
                 if (handover) r.Handed = ApplyHandover(l, r, handoverRule);
             }

@@ -112,6 +112,7 @@ namespace UltraRT
                 GameControl.TakeControl(replay.route.Sample(from));
                 Logger.LogInfo(string.Format("Benchmark: approach {0:F1}s of route at {1}x, game speed {2}x", replay.route.Duration - from, replay.speed, gameSpeed));
                 int killed = 0;
+                KilledTypes.Clear();   // kills before the replay (pose checks, routes) are not its own
                 replay.at = from;
                 // The deadline allows four times the expected wall time plus 30 s. For example, 60
                 // s of route at speed 1 and game speed 2 takes 60 / 2 * 4 + 30 = 150 s.

@@ -47,6 +47,9 @@ namespace UltraRT
 
         public override void BindEntry(ConfigFile cfg, bool apply)
         {
+            // Values set before binding (launch flags, entries bound elsewhere) are the start, not
+            // changes outside the menu.
+            shown = Get();
             if (IsSessionOnly)
             {
                 return;

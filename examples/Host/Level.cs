@@ -17,7 +17,9 @@ namespace UltraRT.Host
             managers.AddComponent<CheatsController>();
             if (scene == "Main Menu") return;
             var master = Shader.Find("ULTRAKILL/Master") ?? new Material((Shader)null).shader;
-            Box("Floor", new Vector3(0, -0.5f, 0), new Vector3(20, 1, 20), Surface(master, "Floor", new Color(0.5f, 0.5f, 0.5f)));
+            var floor = Surface(master, "Floor", new Color(0.5f, 0.5f, 0.5f));
+            floor.SetTexture("_MainTex", new Texture2D(8, 8) { name = "Floor Tiles" });
+            Box("Floor", new Vector3(0, -0.5f, 0), new Vector3(20, 1, 20), floor);
             var wall = Surface(master, "Wall", new Color(0.7f, 0.6f, 0.5f));
             Box("Wall North", new Vector3(0, 3, 10), new Vector3(20, 6, 1), wall);
             Box("Wall West", new Vector3(-10, 3, 0), new Vector3(1, 6, 20), wall);
@@ -28,11 +30,15 @@ namespace UltraRT.Host
             glow.SetFloat("_EmissiveIntensity", 4f);
             Box("Glow Panel", new Vector3(0, 3, 9.4f), new Vector3(4, 1, 0.2f), glow);
 
-            Lamp("Point Light", LightType.Point, new Vector3(3, 4, 2), Quaternion.identity, new Color(1f, 0.8f, 0.6f));
+            Lamp("Point Light", LightType.Point, new Vector3(1, 3, 4), Quaternion.identity, new Color(1f, 0.8f, 0.6f));
             Lamp("Spot Light", LightType.Spot, new Vector3(-3, 5, 2), Quaternion.Euler(90, 0, 0), new Color(0.6f, 0.8f, 1f));
 
             var enemy = Box("Filth", new Vector3(0, 1, 4), new Vector3(1, 2, 1), Surface(master, "Filth", new Color(0.4f, 0.2f, 0.2f)));
             enemy.AddComponent<EnemyIdentifier>().enemyType = EnemyType.Filth;
+            // A dormant enemy, as levels keep them until their arena starts.
+            var stray = Box("Stray", new Vector3(-4, 1, 6), new Vector3(1, 2, 1), Surface(master, "Stray", new Color(0.3f, 0.3f, 0.35f)));
+            stray.AddComponent<EnemyIdentifier>().enemyType = EnemyType.Stray;
+            stray.SetActive(false);
 
             var water = Box("Water", new Vector3(5, -0.4f, -5), new Vector3(4, 0.2f, 4), Surface(master, "Water", new Color(0.2f, 0.45f, 0.55f)));
             water.AddComponent<BoxCollider>();

@@ -14,6 +14,7 @@ namespace UltraRT.Tests
             Assert.Contains("Instantiate hooks installed", output);
             Assert.Contains("Settings menu: PluginConfigurator page created", output);
             Assert.Contains("Scene RT setup took", output);
+            Assert.Contains("Emissive lights: 1 emitters (0 static, 1 dynamic; 0 handover parts, 0 lava), 12 triangles", output);
             Assert.Contains("First trace OK", output);
             Assert.Contains("Screen effects: shockwave for 'Explosion(Clone)'", output);
             Assert.DoesNotContain("Trace failed", output);
@@ -56,6 +57,14 @@ namespace UltraRT.Tests
             File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("DefaultMode = pathtrace", "DefaultMode = relight"));
             Assert.DoesNotContain("old default", HostRun.Run(game, "--frames", "0"));
             Assert.Contains("DefaultMode = relight", File.ReadAllText(cfg));
+        }
+
+        [Fact]
+        public void AutoExposureFlagsAreClamped()
+        {
+            var output = HostRun.Run(HostRun.NewGame(), "--frames", "0", "-ultrart-relight-autoexposure", "off",
+                "-ultrart-ae-key", "5", "-ultrart-ae-min", "1", "-ultrart-ae-max", "2", "-ultrart-rt-brightness", "x");
+            Assert.Contains("Relight: auto exposure off (key 1, EV 0..2, RT brightness 0.5,", output);
         }
 
         [Fact]
