@@ -80,8 +80,7 @@ namespace UltraRT.Tests
             Assert.Contains("Light overrides on (Keypad *)", output);
             Assert.Contains("Your edit removed (shipped values, if any, apply again)", output);
             Assert.Contains("Added a 0.5 m rect light at the crosshair", output);
-            var saved = output.Split('\n').Where(l => l.Contains("Light overrides saved: ")).ToList();
-            Assert.Equal(2, saved.Count);
+            Assert.Equal(2, output.Split('\n').Count(l => l.Contains("Light overrides saved: ")));
             Assert.Contains("Deleted 'user-", output);
             var final = JObject.Parse(File.ReadAllText(file));
             Assert.Empty(final["lights"]);
