@@ -428,8 +428,10 @@ namespace UltraRT
                         // the loop, even when a take fails.
                         ApplyBenchMode(string.IsNullOrEmpty(take.View) ? live : take.View);
                         var r = new CineRenderResult();
+                        // A single render above keeps its row next to the takes.
+                        sr.CinematicTakes ??= sr.Cinematic != null ? new List<CineRenderResult> { sr.Cinematic } : new List<CineRenderResult>();
                         sr.Cinematic = r;
-                        (sr.CinematicTakes ??= new List<CineRenderResult>()).Add(r);
+                        sr.CinematicTakes.Add(r);
                         // Without a name, the folder is named from view and mode, for example
                         // relight_Off.
                         string name = string.IsNullOrEmpty(take.Name) ? (take.View ?? live) + "_" + tcs.mode : take.Name;
