@@ -85,4 +85,9 @@ namespace UltraRT
         /// <summary>The GUID of [BepInPlugin], which also names the config file.</summary>
         public const string Guid = "ooo.pelnolor.ultrart";
     }
+
+    /// <summary>Left from the path-tracing module that Plugin.PathTrace.cs replaced; its fields still name these.</summary>
+    internal sealed class PathTracer { }
+
+    internal sealed class RTTargetPool { }
 }

@@ -5,7 +5,9 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using UltraRT.Bench;
+using UltraRT.Output;
 using UltraRT.Cinematics;
+using UltraRT.Render;
 
 namespace UltraRT
 {

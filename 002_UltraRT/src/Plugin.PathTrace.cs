@@ -11,7 +11,10 @@ public partial class Plugin
 {
     #region Path tracing (full-indirect ground truth)
 
+    private PathTracer _pathTracer;
     private AssetBundle _pathTracerBundle;                          // bundle the shaders were loaded from, to notice reloads
+    private GraphicsFence _pathTraceFence;                          // completion fence for the target lifetimes below
+    private readonly RTTargetPool _ptPool = new();                  // release once the trace completes
 
     private static readonly int PRSkyId = Shader.PropertyToID("_UltraRTPRSky");
     private static readonly int TraceSourceId = Shader.PropertyToID("_UltraRTTraceSrc");

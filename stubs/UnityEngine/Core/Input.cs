@@ -35,16 +35,7 @@ namespace UnityEngine
         }
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => held.Contains(key) && !previous.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => !held.Contains(key) && previous.Contains(key);
-        public static bool anyKey => held.Count > 0;
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static Vector3 mousePosition => new(Screen.width / 2f, Screen.height / 2f, 0);
-        public static float GetAxis(string axisName) => axisName switch
-        {
-            "Horizontal" => (GetKey(KeyCode.D) || GetKey(KeyCode.RightArrow) ? 1 : 0) - (GetKey(KeyCode.A) || GetKey(KeyCode.LeftArrow) ? 1 : 0),
-            "Vertical" => (GetKey(KeyCode.W) || GetKey(KeyCode.UpArrow) ? 1 : 0) - (GetKey(KeyCode.S) || GetKey(KeyCode.DownArrow) ? 1 : 0),
-            _ => 0
-        };
     }
 }
 

@@ -14,7 +14,6 @@ namespace UnityEngine.SceneManagement
         public int handle => sceneHandle;
         public string name => SceneManager.Info(sceneHandle)?.name;
         public int buildIndex => SceneManager.Info(sceneHandle)?.buildIndex ?? -1;
-        public bool isLoaded => SceneManager.Info(sceneHandle)?.loaded ?? false;
         public bool IsValid() => SceneManager.Info(sceneHandle) is not null;
         public GameObject[] GetRootGameObjects()
         {
@@ -75,10 +74,9 @@ namespace UnityEngine.Events
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
     public abstract class UnityEventBase { }
+    // Listeners are wired in the editor; none are in the stand-in, so Invoke calls nothing.
     public class UnityEvent : UnityEventBase
     {
-        UnityAction calls;
-        public void AddListener(UnityAction call) => calls += call;
-        public void Invoke() => calls?.Invoke();
+        public void Invoke() { }
     }
 }

@@ -5,6 +5,8 @@ using UnityEngine.Experimental.Rendering;
 
 namespace UnityEngine.Rendering
 {
+    public struct GraphicsFence { }
+
     public enum CameraEvent
     {
         BeforeDepthTexture, AfterDepthTexture, BeforeDepthNormalsTexture, AfterDepthNormalsTexture, BeforeGBuffer, AfterGBuffer,

@@ -114,8 +114,6 @@ namespace UnityEngine
         public ushort[] triangles => new ushort[] { 0, 1, 2, 2, 3, 0 };
         public Bounds bounds { get { var min = -_pivot / pixelsPerUnit; var b = new Bounds(); b.SetMinMax(min, min + new Vector2(rect.width, rect.height) / pixelsPerUnit); return b; } }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
-            new() { texture = texture, rect = rect, _pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, name = texture ? texture.name : "" };
     }
 
     public sealed class SpriteRenderer : Renderer

@@ -145,13 +145,12 @@ namespace UnityEngine
         {
             int w = (int)width, h = (int)height, pixel = GraphicsFormats.Size(format), row = rowBytes > 0 ? (int)rowBytes : w * pixel;
             if (format == GraphicsFormat.R16G16B16A16_UNorm) return Png.Write16(array, w, h, row);
-            var pixels = new Color[w * h];
-            for (int y = 0; y < h; y++)
-                Array.Copy(GraphicsFormats.Decode(array.AsSpan(y * row, w * pixel).ToArray(), w, format), 0, pixels, y * w, w);
-            var t = new Texture2D(w, h, TextureFormat.RGBA32, false) { pixels = pixels };
-            var png = t.EncodeToPNG();
-            Object.DestroyImmediate(t);
-            return png;
+            // 8-bit texels (grey, RGB or RGBA by the format's size) straight to Stb, rows flipped to PNG's top-down order; no Unity object, so any thread may call it.
+            var data = new byte[w * h * pixel];
+            for (int y = 0; y < h; y++) Array.Copy(array, y * row, data, (h - 1 - y) * w * pixel, w * pixel);
+            using var s = new MemoryStream();
+            new StbImageWriteSharp.ImageWriter().WritePng(data, w, h, (StbImageWriteSharp.ColorComponents)pixel, s);
+            return s.ToArray();
         }
 
         // Decodes PNG/JPG bytes into the texture (resized to the image); false for bytes that are no image.
@@ -224,14 +223,7 @@ namespace UnityEngine
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 
-    public class Cubemap : Texture
-    {
-        public Cubemap(int width, TextureFormat textureFormat, bool mipChain)
-        {
-            this.width = height = width;
-            dimension = TextureDimension.Cube;
-        }
-    }
+    public class Cubemap : Texture { }
 
     public struct RenderBuffer { internal RenderTexture owner; }
 
