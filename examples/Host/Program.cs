@@ -96,7 +96,7 @@ namespace UltraRT.Host
         /// <summary>"Panel/Field=value" sets a menu field as the menu does; "Panel/Button" clicks a button.</summary>
         private static void SetMenu(string spec)
         {
-            int slash = spec.IndexOf('/'), eq = spec.IndexOf('=');
+            int slash = spec.IndexOf('/'), eq = spec.LastIndexOf('=');
             string panel = spec.Substring(0, slash), field = eq < 0 ? spec.Substring(slash + 1) : spec.Substring(slash + 1, eq - slash - 1);
             var target = PluginConfigurator.Configurators.SelectMany(c => c.panels)
                 .Where(p => p.displayName == panel).SelectMany(p => p.fields).FirstOrDefault(x => x.displayName == field);
