@@ -95,7 +95,6 @@ namespace UltraRT
             if (!LoadShaders())
             {
                 StayIdle(bundleMissing: true);
-                StartBenchIfRequested();
                 return;
             }
             Logger.LogInfo("BLAS scratch guard: " + UnityBlasPatch.Apply(Path.Combine(dir, "UltraRT.Native.dll")));

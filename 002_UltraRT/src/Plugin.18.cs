@@ -168,7 +168,7 @@ namespace UltraRT
             {
                 // Only finds a library that is already loaded; nothing is loaded here, so
                 // UltraRT.Native.dll has to be brought in by the preloader.
-                IntPtr module = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? GetModuleHandleW("UltraRT.Native.dll") : IntPtr.Zero;
+                IntPtr module = GetModuleHandleW("UltraRT.Native.dll");
                 IntPtr getState = module != IntPtr.Zero ? GetProcAddress(module, "UltraRT_Hdr_GetState") : IntPtr.Zero;
                 // A state of 0 means the swapchain hooks were never installed.
                 if (getState == IntPtr.Zero || Marshal.GetDelegateForFunctionPointer<HdrIntFn>(getState)() == 0)

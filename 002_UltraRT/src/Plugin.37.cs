@@ -92,7 +92,6 @@ public partial class Plugin : BaseUnityPlugin
         bool wasBackground = Application.runInBackground;
         bool wasUpsampler = _upsampler != null && _upsampler.Settings.enabled;
         FrameSink sinkMain = null;
-        int firstMain = -1;
         Logger.LogInfo($"Cinematic render: '{name}' in {scene}, {r.Mode}, " + $"{frames} frames at {fps:F0} fps ({start:F2}..{end:F2}s of {sp.Duration:F2}s), " + $"{spf} {((subDt > 0f) ? "motion-blur" : "AA")} x {inner} samples, paths {o.paths}, bounces {o.bounces}, " + $"output x{o.outputScale:F2}, exposure {o.exposure}, game speed {timeScale:F2} -> {dir}");
         try
         {
@@ -253,10 +252,6 @@ public partial class Plugin : BaseUnityPlugin
                 if (pairOnNow)
                 {
                     sinkMain.BeginFrame(i);
-                    if (firstMain < 0)
-                    {
-                        firstMain = i;
-                    }
                 }
                 // A frame that is not captured to the main sink needs only one render per sample.
                 int innerNow = (pairOnNow ? inner : 1);
@@ -458,12 +453,6 @@ public partial class Plugin : BaseUnityPlugin
             string baseName = CineSanitize(name ?? scene);
             string video = Path.Combine(dir, baseName + ".mp4");
             string args = FrameSink.EncodeArgs(dir, r.Fps, o.crf, video);
-            // Paired renders with pairOnFrom start their main frames past frame_00000, and
-            // ffmpeg only probes the first few numbers on its own.
-            if (firstMain > 0)
-            {
-                args = $"-start_number {firstMain} " + args;
-            }
             r.EncodeCommand = "ffmpeg " + args;
             try
             {

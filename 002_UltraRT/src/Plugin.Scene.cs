@@ -180,11 +180,7 @@ namespace UltraRT
                     // A changed bundle is loaded only once its write time is more than 0.5 s old,
                     // so a file that is still being written is left until it settles.
                     if (stamp != _bundleStamp && (DateTime.UtcNow - stamp).TotalSeconds > 0.5)
-                    {
-                        // Taken before the reload, so a damaged file is tried once, not every check.
-                        _bundleStamp = stamp;
                         ReloadShaders();
-                    }
                 }
                 catch (IOException)
                 {

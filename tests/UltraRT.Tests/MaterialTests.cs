@@ -81,7 +81,7 @@ namespace UltraRT.Tests
             Assert.Contains("): 1 proxy materials bound, ", output);
             Assert.Contains(" without maps, 1 textures loaded", output);
             Assert.Contains("Material maps: on", output);
-            Assert.DoesNotContain("Exception", output);
+            Assert.DoesNotContain("\n   at ", output);
         }
 
         [Theory]

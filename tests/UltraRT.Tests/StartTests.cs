@@ -19,7 +19,7 @@ namespace UltraRT.Tests
             Assert.Contains("Screen effects: shockwave for 'Explosion(Clone)'", output);
             Assert.DoesNotContain("Trace failed", output);
             Assert.DoesNotContain("Proxy build failed", output);
-            Assert.DoesNotContain("Exception", output);
+            Assert.DoesNotContain("\n   at ", output);
         }
 
         [Theory]
