@@ -257,7 +257,8 @@ namespace UnityEngine
         static RenderTexture _active;
 
         public RenderTexture(RenderTextureDescriptor desc) { _desc = desc; dimension = desc.dimension; }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
             : this(new RenderTextureDescriptor(width, height, format, depth) { sRGB = readWrite == RenderTextureReadWrite.sRGB }) { }
         public RenderTexture(int width, int height, int depth, GraphicsFormat format)
             : this(new RenderTextureDescriptor(width, height, RenderTextureFormat.Default, depth) { graphicsFormat = format }) { }
