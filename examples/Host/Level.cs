@@ -19,16 +19,16 @@ namespace UltraRT.Host
             var master = Shader.Find("ULTRAKILL/Master") ?? new Material((Shader)null).shader;
             var floor = Surface(master, "Floor", new Color(0.5f, 0.5f, 0.5f));
             floor.SetTexture("_MainTex", new Texture2D(8, 8) { name = "Floor Tiles" });
-            Box("Floor", new Vector3(0, -0.5f, 0), new Vector3(20, 1, 20), floor);
+            Solid(Box("Floor", new Vector3(0, -0.5f, 0), new Vector3(20, 1, 20), floor));
             var wall = Surface(master, "Wall", new Color(0.7f, 0.6f, 0.5f));
-            Box("Wall North", new Vector3(0, 3, 10), new Vector3(20, 6, 1), wall);
-            Box("Wall West", new Vector3(-10, 3, 0), new Vector3(1, 6, 20), wall);
-            Box("Wall East", new Vector3(10, 3, 0), new Vector3(1, 6, 20), wall);
+            Solid(Box("Wall North", new Vector3(0, 3, 10), new Vector3(20, 6, 1), wall));
+            Solid(Box("Wall West", new Vector3(-10, 3, 0), new Vector3(1, 6, 20), wall));
+            Solid(Box("Wall East", new Vector3(10, 3, 0), new Vector3(1, 6, 20), wall));
             var glow = Surface(master, "Glow Panel", Color.white);
             glow.EnableKeyword("EMISSIVE");
             glow.SetColor("_EmissiveColor", new Color(1f, 0.5f, 0.2f));
             glow.SetFloat("_EmissiveIntensity", 4f);
-            Box("Glow Panel", new Vector3(0, 3, 9.4f), new Vector3(4, 1, 0.2f), glow);
+            Solid(Box("Glow Panel", new Vector3(0, 3, 9.4f), new Vector3(4, 1, 0.2f), glow));
 
             Lamp("Point Light", LightType.Point, new Vector3(1, 3, 4), Quaternion.identity, new Color(1f, 0.8f, 0.6f));
             Lamp("Spot Light", LightType.Spot, new Vector3(-3, 5, 2), Quaternion.Euler(90, 0, 0), new Color(0.6f, 0.8f, 1f));
@@ -91,6 +91,14 @@ namespace UltraRT.Host
             l.color = color;
             l.intensity = 3f;
             l.range = 12f;
+        }
+
+        /// <summary>Level geometry that stops rays and bodies: a box collider on the Environment layer.</summary>
+        private static GameObject Solid(GameObject go)
+        {
+            go.layer = LayerMask.NameToLayer("Environment");
+            go.AddComponent<BoxCollider>();
+            return go;
         }
 
         /// <summary>A box of the given size with a mesh, renderer and material.</summary>

@@ -46,6 +46,9 @@ namespace UltraRT.Host
             Application.dataPath = Path.Combine(Path.GetDirectoryName(Paths.BepInExRootPath), "Game_Data");
             LoadPlugin(pluginDir);
             StandInHost.BuildScene = Level.Build;
+            // The game's own layers, as its project settings name them.
+            StandInHost.LayerNames["Environment"] = 8;
+            StandInHost.LayerNames["Outdoors"] = 24;
             SceneHelper.LoadScene(scene);
             foreach (var m in menu) SetMenu(m);
 
