@@ -1,4 +1,5 @@
 // The game's part: a small level built in code, and the game events that the plug-in hooks.
+using System.Collections.Generic;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -54,6 +55,7 @@ namespace UltraRT.Host
             eye.transform.localPosition = new Vector3(0, 0.5f, 0);
             eye.AddComponent<Camera>();
             eye.AddComponent<CameraController>();
+            Combat(managers, eye.transform, master);
         }
 
         /// <summary>Mid-run, as the game does: an explosion spawned from its prefab, a blood stain, a water splash.</summary>
@@ -73,6 +75,126 @@ namespace UltraRT.Host
             var body = new GameObject("Splashing Body").AddComponent<Rigidbody>();
             body.position = new Vector3(5, 0, -5);
             Object.FindObjectOfType<Water>().TrySpawnSplash(new WaterObject { Rb = body });
+        }
+
+        /// <summary>What a game level has for the player's fighting and its effects: the weapons in GunControl's slots, the fist, the input manager,
+        /// the effect prefabs with their pools and references, gasoline stains, a decorative lightning, a torch, an item and a brazier.</summary>
+        private static void Combat(GameObject managers, Transform eye, Shader master)
+        {
+            // Prefabs are assets outside the scene in the game; here they wait under an inactive holder, and their copies come out active.
+            var prefabs = new GameObject("Prefabs").transform;
+            prefabs.gameObject.SetActive(false);
+            var refs = managers.AddComponent<DefaultReferenceManager>();
+            refs.explosion = Blast(prefabs, "Explosion", 5f);
+            refs.superExplosion = Blast(prefabs, "Super Explosion", 10f);
+            refs.projectile = Child(prefabs, "Projectile", new Color(1f, 0.3f, 0.1f), 4f);
+            var pool = managers.AddComponent<FireObjectPool>();
+            pool.fire = Child(prefabs, "Fire", new Color(1f, 0.5f, 0.15f), 6f);
+            Particles(pool.fire, Glow("Fire", new Color(1f, 0.5f, 0.2f, 0.5f)), true, 1f, 20f);
+            pool.simpleFire = Child(prefabs, "Simple Fire", new Color(1f, 0.5f, 0.15f), 4f);
+            managers.AddComponent<StainVoxelManager>();
+            managers.AddComponent<InputManager>();
+            var gasoline = Child(prefabs, "GasolineProjectile");
+            gasoline.AddComponent<Rigidbody>();
+            gasoline.AddComponent<GasolineProjectile>();
+            AssetHelper.Prefabs["Assets/Prefabs/Attacks and Projectiles/GasolineProjectile.prefab"] = gasoline;
+            var dust = Child(prefabs, "Impact Dust");
+            Particles(dust, new Material(Shader.Find("Particles/Alpha Blended")) { name = "Dust", renderQueue = 3000 }, false, 1f, 100f);
+            eye.GetComponentInParent<NewMovement>().impactDust = dust;
+
+            // The game's slots: 1 revolver, 2 shotgun, 3 nailgun (not stood in), 4 railcannon; the revolver is out.
+            var guns = Child(eye, "Guns");
+            var revolver = Child(guns.transform, "Revolver").AddComponent<Revolver>();
+            revolver.revolverBeam = Beam(prefabs, "Revolver Beam", BeamType.Revolver, new Color(1f, 0.9f, 0.5f));
+            revolver.coin = Child(prefabs, "Coin", new Color(1f, 0.8f, 0.3f), 1f);
+            revolver.coin.AddComponent<Rigidbody>();
+            revolver.gunBarrel = Child(revolver.transform, "Barrel");
+            revolver.gunBarrel.transform.localPosition = new Vector3(0.35f, -0.3f, 0.6f);
+            var shotgun = Child(guns.transform, "Shotgun");
+            shotgun.AddComponent<Shotgun>().bullet = Child(prefabs, "Shotgun Pellets", new Color(1f, 0.7f, 0.3f), 3f);
+            var railcannon = Child(guns.transform, "Railcannon");
+            railcannon.AddComponent<Railcannon>().beam = Beam(prefabs, "Railcannon Beam", BeamType.Railgun, new Color(0.3f, 0.8f, 1f));
+            var control = guns.AddComponent<GunControl>();
+            control.slots.AddRange(new List<GameObject>[] { new() { revolver.gameObject }, new() { shotgun }, new(), new() { railcannon } });
+            shotgun.SetActive(false);
+            railcannon.SetActive(false);
+            control.currentWeapon = revolver.gameObject;
+            control.currentSlotIndex = 1;
+
+            // FistControl finds its punch as it wakes.
+            var arm = Child(eye, "Arm");
+            Child(arm.transform, "Punch").AddComponent<Punch>();
+            arm.AddComponent<FistControl>();
+
+            var torch = Box("Torch", new Vector3(-2, 0.3f, -3), new Vector3(0.1f, 0.6f, 0.1f), Surface(master, "Torch", new Color(0.4f, 0.25f, 0.1f)));
+            torch.AddComponent<ItemIdentifier>().itemType = ItemType.Torch;
+            torch.AddComponent<Torch>();
+            Child(torch.transform, "Flame", new Color(1f, 0.55f, 0.2f), 4f);
+            Box("Skull", new Vector3(2, 0.15f, -3), Vector3.one * 0.3f, Surface(master, "Skull", new Color(0.8f, 0.75f, 0.65f))).AddComponent<ItemIdentifier>().itemType = ItemType.Skull;
+            Box("Brazier", new Vector3(3, 0.5f, 0), Vector3.one, Surface(master, "Brazier", new Color(0.25f, 0.25f, 0.25f))).AddComponent<Flammable>();
+
+            // The bolt reads its flash as it wakes.
+            var bolt = new GameObject("Lightning");
+            bolt.SetActive(false);
+            bolt.transform.position = new Vector3(-6, 0, 8);
+            var strike = bolt.AddComponent<LightningStrikeDecorative_Animated>();
+            strike.flash = Child(bolt.transform, "Flash", new Color(0.7f, 0.8f, 1f), 40f).GetComponent<Light>();
+            strike.lightningAnim = bolt.AddComponent<AnimatedTexture>();
+            bolt.SetActive(true);
+        }
+
+        /// <summary>A child object, with a point light when range is above 0.</summary>
+        private static GameObject Child(Transform parent, string name, Color color = default, float range = 0f)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent, false);
+            if (range <= 0f) return go;
+            var light = go.AddComponent<Light>();
+            light.color = color;
+            light.intensity = 4f;
+            light.range = range;
+            return go;
+        }
+
+        /// <summary>An additive material, as the game's glowing effects are drawn with.</summary>
+        private static Material Glow(string name, Color tint)
+        {
+            var material = new Material(Shader.Find("Particles/Additive")) { name = name, renderQueue = 3000 };
+            material.SetColor("_TintColor", tint);
+            return material;
+        }
+
+        /// <summary>A particle system emitting at rate for a moment, or all along when it loops.</summary>
+        private static void Particles(GameObject go, Material material, bool loop, float lifetime, float rate)
+        {
+            var system = go.AddComponent<ParticleSystem>();
+            system.main.loop = loop;
+            system.main.duration = 0.2f;
+            system.main.startLifetime = lifetime;
+            system.main.maxParticles = 50;
+            system.emission.rateOverTime = rate;
+            go.AddComponent<ParticleSystemRenderer>().sharedMaterial = material;
+        }
+
+        /// <summary>An explosion that grows to size, with its light and a burst of particles.</summary>
+        private static GameObject Blast(Transform prefabs, string name, float size)
+        {
+            var go = Child(prefabs, name, new Color(1f, 0.6f, 0.2f), size * 2f);
+            go.AddComponent<Explosion>().maxSize = size;
+            Particles(go, Glow(name, new Color(1f, 0.6f, 0.2f, 0.5f)), false, 0.5f, 250f);
+            return go;
+        }
+
+        /// <summary>A beam: its light and a two-point line.</summary>
+        private static GameObject Beam(Transform prefabs, string name, BeamType type, Color color)
+        {
+            var go = Child(prefabs, name, color, 5f);
+            go.AddComponent<RevolverBeam>().beamType = type;
+            var line = go.AddComponent<LineRenderer>();
+            line.positionCount = 2;
+            line.widthMultiplier = 0.2f;
+            line.sharedMaterial = Glow(name, color);
+            return go;
         }
 
         private static Material Surface(Shader shader, string name, Color color)

@@ -1,4 +1,5 @@
 // Stand-in for the game's weapons, explosions, fire and lightning classes (Assembly-CSharp).
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -85,17 +86,11 @@ public class FireObjectPool : MonoSingleton<FireObjectPool>
 {
     public GameObject fire, simpleFire;
 
-    // A fire under the pool: a copy of the prefab, or a bare orange point light when there is none.
+    // A fire under the pool, copied from its prefab.
     public GameObject GetFire(bool isSimple)
     {
-        var prefab = isSimple ? simpleFire : fire;
-        if (prefab != null) return Instantiate(prefab, transform);
-        var made = new GameObject(isSimple ? "Simple Fire" : "Fire");
-        made.transform.SetParent(transform, false);
-        var light = made.AddComponent<Light>();
-        light.type = LightType.Point;
-        light.color = new Color(1f, 0.5f, 0.15f);
-        light.range = 6f;
+        var made = Instantiate(isSimple ? simpleFire : fire, transform.position, transform.rotation);
+        made.transform.SetParent(transform, true);
         return made;
     }
 }
@@ -115,8 +110,10 @@ public class Flammable : MonoBehaviour
 
 public static class AssetHelper
 {
-    // The game's addressable prefabs are not in the stand-in.
-    public static GameObject LoadPrefab(string address) => null;
+    // The game's addressable prefabs by address, as the host puts them in.
+    public static readonly Dictionary<string, GameObject> Prefabs = new Dictionary<string, GameObject>();
+
+    public static GameObject LoadPrefab(string address) => Prefabs.TryGetValue(address, out var prefab) ? prefab : null;
 }
 
 public class AnimatedTexture : MonoBehaviour { }

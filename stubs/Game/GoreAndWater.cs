@@ -1,4 +1,4 @@
-// Stand-in for the game's blood, gore, gasoline stain and water classes (Assembly-CSharp).
+// Stand-in for the game's blood, gore, gasoline and water classes (Assembly-CSharp).
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -111,12 +111,34 @@ public class GoreZone : MonoBehaviour
     public BloodstainParent stains;
 }
 
+// The gasoline stains on the level; IgniteAll sets them alight with fires from the pool.
 public class StainVoxelManager : MonoSingleton<StainVoxelManager>
 {
     public Material gasStainMat, gasolineCompositeMaterial;
+    private readonly List<Vector3> stains = new List<Vector3>();
 
-    // No gasoline is modelled in the stand-in, so there is nothing to set alight.
-    public void IgniteAll() { }
+    public void AddStain(Vector3 position) => stains.Add(position);
+
+    public void IgniteAll()
+    {
+        foreach (var stain in stains) MonoSingleton<FireObjectPool>.Instance.GetFire(false).transform.position = stain;
+        stains.Clear();
+    }
+}
+
+// A drop of gasoline: flies with its body's velocity until it meets level geometry, where it leaves a stain.
+public class GasolineProjectile : MonoBehaviour
+{
+    private void Update()
+    {
+        var step = GetComponent<Rigidbody>().velocity * Time.deltaTime;
+        if (Physics.Raycast(transform.position, step, out var hit, step.magnitude, LayerMaskDefaults.Get(LMD.Environment), QueryTriggerInteraction.Ignore))
+        {
+            MonoSingleton<StainVoxelManager>.Instance.AddStain(hit.point);
+            Destroy(gameObject);
+        }
+        else transform.position += step;
+    }
 }
 
 public class WaterObject

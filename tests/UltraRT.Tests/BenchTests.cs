@@ -155,6 +155,28 @@ namespace UltraRT.Tests
         }
 
         [Fact]
+        public void EffectKindsSpawnFromTheLevelsWeaponsPrefabsAndPoolsAndTheEffectLightsTakeThemUp()
+        {
+            var game = HostRun.NewGame();
+            File.WriteAllText(Path.Combine(game, "suite.json"), """
+                {"Name": "fx", "Scenarios": [{"Name": "all", "Scene": "Level 0-1", "Modes": ["relight"], "Segment": 1, "Screenshots": [1], "Weapon": 2,
+                  "Path": {"Type": "static", "Position": [0, 1, -6], "Duration": 8},
+                  "Effects": {"Kinds": ["revolver", "revolverbeam", "shotgun", "explosion", "superexplosion", "projectile", "firesimple", "fire", "gasoline",
+                    "gasignite", "blood", "bloodstain", "bloodstainahead", "dust", "cointoss", "coinfront", "coin", "opendoors", "flash", "blast", "holdtorch",
+                    "holditem", "lightbrazier", "whiplashlong", "whiplash", "melee", "parry", "parrygame", "lightning", "boltlight", "beamchain", "railbeam",
+                    "enemy:filth", "call:Managers:NoSuchMethod"], "PeriodicKinds": ["gasignite"], "Every": 2}}]}
+                """);
+            var output = HostRun.Run(game, "--frames", "3000", "--scene", "Main Menu", "-ultrart-bench", "suite.json", "-ultrart-bench-out", "out", "-ultrart-quit");
+            // Every kind runs; only the call to a method that does not exist fails, with its own message.
+            var failure = Assert.Single(output.Split('\n'), l => l.Contains("' failed: "));
+            Assert.EndsWith("call: no public method 'nosuchmethod' without required arguments on 'managers'", failure.TrimEnd());
+            Assert.Contains("Effect spawner: enemy 'filth'", output);
+            Assert.Matches(@"Light sampling: .*\+Revolver Beam\(Clone\)", output);
+            // The gasoline landed and the stains burn with fires from the pool, whose particles make their lights flicker.
+            Assert.Contains("flicker now: Particles 'Managers/Fire(Clone)'", output);
+        }
+
+        [Fact]
         public void PlanRunsStandStillFirstAndChainsRoutesThatContinueEachOther()
         {
             var dir = HostRun.NewGame();

@@ -1,4 +1,4 @@
-// Stand-in for Unity's ParticleSystem and ParticleSystemRenderer (UnityEngine): module settings are kept; nothing simulates.
+// Stand-in for Unity's ParticleSystem and ParticleSystemRenderer (UnityEngine): module settings are kept; particles are counted from the time played, not simulated.
 
 namespace UnityEngine
 {
@@ -43,6 +43,15 @@ namespace UnityEngine
             public float startSizeXMultiplier { get; set; } = 1f;
             public float startSizeYMultiplier { get; set; } = 1f;
             public ParticleSystemScalingMode scalingMode { get; set; } = ParticleSystemScalingMode.Local;
+            public float duration { get; set; } = 5f;
+            public bool loop { get; set; } = true;
+            public MinMaxCurve startLifetime { get; set; } = 5f;
+            public int maxParticles { get; set; } = 1000;
+        }
+
+        public sealed class EmissionModule
+        {
+            public MinMaxCurve rateOverTime { get; set; } = 10f;
         }
 
         public sealed class ShapeModule
@@ -57,10 +66,33 @@ namespace UnityEngine
         }
 
         public MainModule main { get; } = new();
+        public EmissionModule emission { get; } = new();
         public ShapeModule shape { get; } = new();
-        public int particleCount => 0; // nothing simulates, so no particle is alive
-        public void Clear(bool withChildren = true) { }
-        public void Play(bool withChildren = true) { }
+        // Plays from when it is made or copied, as Unity plays a system on awake; Clear drops the particles emitted until then.
+        float playedAt = Time.time, clearedAt = float.NegativeInfinity;
+
+        internal override Object CloneCopy()
+        {
+            var copy = (ParticleSystem)base.CloneCopy();
+            copy.playedAt = Time.time;
+            return copy;
+        }
+
+        // Emitted at rateOverTime since played (for its duration, unless it loops) and not cleared, each alive for startLifetime; at most maxParticles.
+        public int particleCount
+        {
+            get
+            {
+                if (!gameObject.activeInHierarchy) return 0;
+                float now = Time.time, until = main.loop ? now : Mathf.Min(now, playedAt + main.duration);
+                float since = Mathf.Max(playedAt, clearedAt, now - main.startLifetime.constant);
+                return Mathf.Clamp((int)(emission.rateOverTime.constant * (until - since)), 0, main.maxParticles);
+            }
+        }
+        public void Clear(bool withChildren = true) { foreach (var ps in Systems(withChildren)) ps.clearedAt = Time.time; }
+        // Starts again once it has stopped emitting.
+        public void Play(bool withChildren = true) { foreach (var ps in Systems(withChildren)) if (!ps.main.loop && Time.time >= ps.playedAt + ps.main.duration) ps.playedAt = Time.time; }
+        ParticleSystem[] Systems(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
     }
 
     public sealed class ParticleSystemRenderer : Renderer
