@@ -81,9 +81,10 @@ namespace UltraRT.Host
         /// the effect prefabs with their pools and references, gasoline stains, a decorative lightning, a torch, an item and a brazier.</summary>
         private static void Combat(GameObject managers, Transform eye, Shader master)
         {
-            // Prefabs are assets outside the scene in the game; here they wait under an inactive holder, and their copies come out active.
+            // Prefabs are assets outside the scene; they wait under an inactive holder, and their copies come out active.
             var prefabs = new GameObject("Prefabs").transform;
             prefabs.gameObject.SetActive(false);
+            StandInHost.MakeAsset(prefabs.gameObject);
             var refs = managers.AddComponent<DefaultReferenceManager>();
             refs.explosion = Blast(prefabs, "Explosion", 5f);
             refs.superExplosion = Blast(prefabs, "Super Explosion", 10f);

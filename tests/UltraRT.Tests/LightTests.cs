@@ -93,7 +93,7 @@ namespace UltraRT.Tests
             var game = HostRun.NewGame();
             var output = HostRun.Run(game, "--frames", "3000", "-ultrart-lights-preview", "--press", "70:LeftControl+F9");
             var classified = Path.Combine(UserDir(game), "classified", Scene);
-            Assert.Contains($"Light classifier 'Level 0-1': 2 lights (point 2); 0 fixes -> {classified}.json", output);
+            Assert.Contains($"Light classifier 'Level 0-1': 4 lights (point 2, enemy/item 1, fixture:torch 1); 0 fixes -> {classified}.json", output);
             Assert.Equal(Scene, (string)JObject.Parse(File.ReadAllText(classified + ".json"))["scene"]);
             Assert.StartsWith("# Light classification: Level 0-1", File.ReadAllText(classified + ".report.md"));
             Assert.Contains($"Light overrides: {classified}.json changed, reloading", output);

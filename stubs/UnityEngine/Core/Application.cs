@@ -40,7 +40,7 @@ namespace UnityEngine
     public static class Resources
     {
         // Every loaded object of the type, inactive and non-scene ones too.
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Find<T>(typeof(T), true).ToArray();
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Find<T>(typeof(T), true, true).ToArray();
     }
 }
 

@@ -54,15 +54,15 @@ namespace UnityEngine
         public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object { var a = Find<T>(typeof(T), includeInactive); return a.Count > 0 ? a[0] : null; }
 
-        // Live objects of a type; components and game objects only while active unless includeInactive.
-        internal static List<T> Find<T>(Type type, bool includeInactive) where T : Object
+        // Live objects of a type; components and game objects only while active unless includeInactive, and in a scene unless assets.
+        internal static List<T> Find<T>(Type type, bool includeInactive, bool assets = false) where T : Object
         {
             var list = new List<T>();
             foreach (var o in Live.ToArray())
             {
                 if (o.destroyed || !type.IsInstanceOfType(o)) continue;
                 var go = o as GameObject ?? (o as Component)?.gameObject;
-                if (go is not null && !includeInactive && !go.activeInHierarchy) continue;
+                if (go is not null && (!includeInactive && !go.activeInHierarchy || !assets && !go.scene.IsValid())) continue;
                 list.Add((T)o);
             }
             return list;

@@ -13,6 +13,8 @@ namespace UnityEngine
         public static bool QuitRequested;                         // set by Application.Quit
         public static readonly Dictionary<string, int> LayerNames = new(); // the game's layer names (project settings) for LayerMask.NameToLayer/GetMask
 
+        // Makes a root object and its children an asset (a prefab): in no scene, so FindObjectsOfType passes over it and scene loads keep it.
+        public static void MakeAsset(GameObject root) => root.sceneHandle = 0;
         // One frame: Time, Input, Start/Update, Invokes, coroutines, LateUpdate, camera renders, end-of-frame coroutines, OnGUI, pending Destroys.
         public static void Frame(float deltaTime = 1f / 60f) => Runtime.Frame(deltaTime);
         // Application quit: OnApplicationQuit, then OnDisable/OnDestroy on every live behaviour.

@@ -153,7 +153,14 @@ namespace UnityEngine
     // Stand-in only (Unity derives both from Renderer). Line and trail renderers: a polyline with a width and a colour gradient; BakeMesh gives the camera-facing ribbon in world space.
     public abstract class PolylineRenderer : Renderer
     {
-        internal readonly List<Vector3> points = new();
+        internal List<Vector3> points = new();
+        // A copy draws its own line.
+        internal override Object CloneCopy()
+        {
+            var copy = (PolylineRenderer)base.CloneCopy();
+            copy.points = new List<Vector3>(points);
+            return copy;
+        }
         public float widthMultiplier { get; set; } = 1f;
         public Gradient colorGradient { get; set; } = new();
         public Color startColor { get => colorGradient.Evaluate(0); set => SetEnds(value, endColor); }
