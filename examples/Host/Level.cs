@@ -54,6 +54,37 @@ namespace UltraRT.Host
             eye.transform.localPosition = new Vector3(0, 0.5f, 0);
             eye.AddComponent<Camera>();
             eye.AddComponent<CameraController>();
+            Portals(master);
+        }
+
+        /// <summary>
+        /// A portal pair with its manager: the entry left of the start faces +z, the exit ahead on the right
+        /// faces back, so through the entry the glow panel shows and the point light shines out of it. 2 s in (after the plug-in's
+        /// scene build, so the clone is one made during play) the level drops a portal-aware crate beside the entry, and the
+        /// portal manager has its clone made at the exit.
+        /// </summary>
+        private static void Portals(Shader master)
+        {
+            var root = new GameObject("Portals");
+            var manager = root.AddComponent<ULTRAKILL.Portal.PortalManagerV2>();
+            var portal = new GameObject("Portal").AddComponent<ULTRAKILL.Portal.Portal>();
+            portal.transform.SetParent(root.transform, false);
+            portal.entry = new GameObject("Entry").transform;
+            portal.entry.SetParent(portal.transform, false);
+            portal.entry.position = new Vector3(-4, 1.5f, 0);
+            portal.exit = new GameObject("Exit").transform;
+            portal.exit.SetParent(portal.transform, false);
+            portal.exit.SetPositionAndRotation(new Vector3(4, 1.5f, 3.3f), Quaternion.Euler(0, 180, 0));
+            var crate = Box("Crate", new Vector3(-5.5f, 0.4f, -0.6f), Vector3.one * 0.8f, Surface(master, "Crate", new Color(0.5f, 0.35f, 0.2f)));
+            crate.AddComponent<ULTRAKILL.Portal.PortalAwareRenderer>();
+            crate.SetActive(false);
+            manager.StartCoroutine(Drop(crate));
+        }
+
+        private static System.Collections.IEnumerator Drop(GameObject crate)
+        {
+            yield return new WaitForSeconds(2f);
+            crate.SetActive(true);
         }
 
         /// <summary>Mid-run, as the game does: an explosion spawned from its prefab, a blood stain, a water splash.</summary>

@@ -73,6 +73,11 @@ namespace ULTRAKILL.Portal
             var manager = MonoSingleton<PortalManagerV2>.Instance;
             if (manager != null && !manager.portalComponents.Contains(this)) manager.portalComponents.Add(this);
         }
+
+        // What goes into one end along its forward axis comes out of the other end, turned half round about the up axis (the render's travel).
+        internal static Quaternion Turn(Transform from, Transform to) => to.rotation * Quaternion.Euler(0f, 180f, 0f) * Quaternion.Inverse(from.rotation);
+
+        internal static Vector3 Travel(Transform from, Transform to, Vector3 point) => to.position + Turn(from, to) * (point - from.position);
     }
 
     public class PortalScene
@@ -88,6 +93,7 @@ namespace ULTRAKILL.Portal
         public Camera mainCamera, portalCamera;
         private bool initialized;
         internal List<Portal> portalComponents = new List<Portal>();
+        private readonly HashSet<(PortalAwareRenderer, Portal)> cloned = new HashSet<(PortalAwareRenderer, Portal)>();
 
         private void Start()
         {
@@ -113,7 +119,13 @@ namespace ULTRAKILL.Portal
 
         private void LateUpdate()
         {
-            if (initialized && mainCamera != null) render.Render(mainCamera);
+            if (!initialized) return;
+            // A portal-aware renderer that comes within 2 m of an entry gets its clone at the exit, once.
+            foreach (var aware in FindObjectsOfType<PortalAwareRenderer>())
+                foreach (var portal in portalComponents)
+                    if (portal.isActiveAndEnabled && aware.GetComponent<Renderer>().bounds.SqrDistance(portal.entry.position) < 4f && cloned.Add((aware, portal)))
+                        aware.CreateClone(portal);
+            if (mainCamera != null) render.Render(mainCamera);
         }
     }
 
@@ -168,16 +180,15 @@ namespace ULTRAKILL.Portal
         public GameObject GameObject;
     }
 
-    // A renderer that is drawn again on the far side of a portal.
+    // A renderer that is drawn again on the far side of a portal: its clone, on the portal layer, is seen through the portal.
     public class PortalAwareRenderer : MonoBehaviour
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
         public PortalRendererClone CreateClone(Portal portal)
         {
-            var clone = new GameObject(name + " (portal clone)");
-            var local = portal.entry.InverseTransformPoint(transform.position);
-            clone.transform.position = portal.exit.TransformPoint(local);
-            clone.transform.rotation = portal.exit.rotation * Quaternion.Inverse(portal.entry.rotation) * transform.rotation;
+            var clone = new GameObject(name + " (portal clone)") { layer = 30 };
+            clone.transform.SetPositionAndRotation(Portal.Travel(portal.entry, portal.exit, transform.position), Portal.Turn(portal.entry, portal.exit) * transform.rotation);
+            clone.transform.localScale = transform.lossyScale;
             var filter = GetComponent<MeshFilter>();
             var source = GetComponent<MeshRenderer>();
             if (filter != null) clone.AddComponent<MeshFilter>().sharedMesh = filter.sharedMesh;
@@ -194,13 +205,48 @@ public struct PortalTraversal
 
 public static class PortalPhysicsV2
 {
-    // A raycast that reports the portals it went through (none in the stand-in's plain cast).
+    // A raycast that goes on through the portals: a ray into an end's quad (each end the render settings show) carries on
+    // from the matching point at the other end, turned as the portal turns it, for the distance left; each crossing is reported.
     public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, out RaycastHit hit,
         out PortalTraversal[] portals, out Vector3 endPoint, QueryTriggerInteraction triggerInteraction)
     {
-        portals = Array.Empty<PortalTraversal>();
-        var any = Physics.Raycast(origin, direction, out hit, maxDistance, layerMask, triggerInteraction);
-        endPoint = any ? hit.point : origin + direction.normalized * maxDistance;
-        return any;
+        var crossed = new List<PortalTraversal>();
+        var manager = MonoSingleton<PortalManagerV2>.Instance;
+        direction = direction.normalized;
+        while (true)
+        {
+            var any = Physics.Raycast(origin, direction, out hit, maxDistance, layerMask, triggerInteraction);
+            var reach = any ? hit.distance : maxDistance;
+            Transform from = null, to = null;
+            if (manager != null)
+                foreach (var portal in manager.portalComponents)
+                {
+                    if (!portal.isActiveAndEnabled || !(portal.shape is PlaneShape plane)) continue;
+                    if ((portal.renderSettings & PortalSideFlags.DisplayEnter) != 0 && Through(portal.entry, plane, origin, direction, ref reach)) (from, to) = (portal.entry, portal.exit);
+                    if ((portal.renderSettings & PortalSideFlags.DisplayExit) != 0 && Through(portal.exit, plane, origin, direction, ref reach)) (from, to) = (portal.exit, portal.entry);
+                }
+            if (from == null)
+            {
+                portals = crossed.ToArray();
+                endPoint = any ? hit.point : origin + direction * maxDistance;
+                return any;
+            }
+            origin = Portal.Travel(from, to, origin + direction * reach);
+            direction = Portal.Turn(from, to) * direction;
+            maxDistance -= reach;
+            crossed.Add(new PortalTraversal { exitDirection = direction });
+        }
+    }
+
+    // Whether the ray goes into the end's quad along its forward axis before reach; reach becomes the distance to it.
+    private static bool Through(Transform end, PlaneShape plane, Vector3 origin, Vector3 direction, ref float reach)
+    {
+        var facing = Vector3.Dot(direction, end.forward);
+        if (facing <= 0f) return false;
+        var t = Vector3.Dot(end.position - origin, end.forward) / facing;
+        var local = end.InverseTransformPoint(origin + direction * t);
+        if (t <= 0f || t >= reach || Mathf.Abs(local.x) > plane.width / 2f || Mathf.Abs(local.y) > plane.height / 2f) return false;
+        reach = t;
+        return true;
     }
 }
