@@ -162,7 +162,7 @@ namespace UltraRT.Tests
                 {"Name": "fx", "Scenarios": [{"Name": "all", "Scene": "Level 0-1", "Modes": ["relight"], "Segment": 1, "Screenshots": [1], "Weapon": 2,
                   "Path": {"Type": "static", "Position": [0, 1, -6], "Duration": 8},
                   "Effects": {"Kinds": ["revolver", "revolverbeam", "shotgun", "explosion", "superexplosion", "projectile", "firesimple", "fire", "gasoline",
-                    "gasignite", "blood", "bloodstain", "bloodstainahead", "dust", "cointoss", "coinfront", "coin", "opendoors", "flash", "blast", "holdtorch",
+                    "gasignite", "blood", "bloodstain", "bloodstainahead", "bloodstainglow", "dust", "cointoss", "coinfront", "coin", "opendoors", "flash", "blast", "holdtorch",
                     "holditem", "lightbrazier", "whiplashlong", "whiplash", "melee", "parry", "parrygame", "lightning", "boltlight", "beamchain", "railbeam",
                     "enemy:filth", "call:Managers:NoSuchMethod"], "PeriodicKinds": ["gasignite"], "Every": 2}}]}
                 """);
