@@ -273,6 +273,8 @@ namespace UltraRT.Cinematics
             // CompleteAdding ends the consuming loop so Join can return. Callbacks that arrive
             // later hit the caught InvalidOperationException. Drain then waits for thread-pool
             // writes still in flight.
+            // Readbacks still in flight are completed first so their samples reach the queue.
+            UnityEngine.Rendering.AsyncGPUReadback.WaitAllRequests();
             _jobs.CompleteAdding();
             _worker.Join(30000);
             Drain(30000);

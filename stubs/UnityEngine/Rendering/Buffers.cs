@@ -150,6 +150,8 @@ namespace UnityEngine.Rendering
         public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, TextureFormat dstFormat, Action<AsyncGPUReadbackRequest> callback = null) =>
             Queue(AsyncGPUReadbackRequest.OfTexture(src, mipIndex, GraphicsFormats.Of(dstFormat), callback));
 
+        public static void WaitAllRequests() => CompletePending();
+
         // Completes every request made since the last frame (the host's frame end).
         internal static void CompletePending()
         {
