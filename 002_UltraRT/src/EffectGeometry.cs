@@ -358,7 +358,7 @@ internal sealed class EffectGeometry : System.IDisposable
     {
         if (e.Go == null) Create(e);
         // The source material can change at runtime, and the proxy's pooled material follows it.
-        if (e.R.sharedMaterial != e.Source) { e.Source = e.R.sharedMaterial; ConfigureMaterial(e); }
+        if (e.R.sharedMaterial != e.Source || e.Mat == null) { e.Source = e.R.sharedMaterial; ConfigureMaterial(e); }
         var src = e.R.transform;
 
         if (e.Kind == Kind.Mesh)
