@@ -687,7 +687,7 @@ namespace UltraRT
                 {
                     Vector3 axisA = plane.Item1;
                     Vector3 axisB = plane.Item2;
-                    for (int seg = 0; seg < SlotCount; seg++)
+                    for (int seg = 0; seg < 24; seg++)
                     {
                         float from = seg * Mathf.PI / 12f;
                         float to = (seg + 1) * Mathf.PI / 12f;
