@@ -77,7 +77,7 @@ namespace UltraRT
             {
                 // The clamp keeps a*a at 0.0025 or more, so the gain never reaches 0.
                 float a = Mathf.Clamp(_relightRef, 0.05f, 1f);
-                return Mathf.Pow(1f / (1f + ValidateImagePct * a * a), 2.2f) * a * a;
+                return Mathf.Pow(1f / (1f + 25f * a * a), 2.2f) * a * a;
             }
         }
 
