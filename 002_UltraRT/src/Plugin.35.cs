@@ -238,7 +238,7 @@ namespace UltraRT
             {
                 if (_rt == null)
                 {
-                    _rt = new RenderTexture(512, MaxLights, 0, RenderTextureFormat.ARGBHalf, RenderTextureReadWrite.Linear)
+                    _rt = new RenderTexture(512, 256, 0, RenderTextureFormat.ARGBHalf, RenderTextureReadWrite.Linear)
                     {
                         useMipMap = true,
                         autoGenerateMips = false,
@@ -257,7 +257,7 @@ namespace UltraRT
                 cmd.Blit(tex, new RenderTargetIdentifier(_rt));
                 // Mips must be generated before the readback, or mip 3 would hold stale data.
                 cmd.GenerateMips(_rt);
-                cmd.RequestAsyncReadback(_rt, Mip, (TextureFormat)SlotVfxLate, r => OnReadback(r, id, tint, tex.name));
+                cmd.RequestAsyncReadback(_rt, Mip, TextureFormat.RGBAFloat, r => OnReadback(r, id, tint, tex.name));
             }
 
             void OnReadback(AsyncGPUReadbackRequest r, int id, Color tint, string name)
