@@ -116,10 +116,9 @@ public partial class Plugin : BaseUnityPlugin
     private void UpdateHotkeyGuard()
     {
         var busy = ConsoleOpen() || TextFieldFocused();
-        // By the code, keys stay live whenever nothing is busy, and also on the first busy frame,
-        // when busy is true but the previous frame was not. They are held only while typing has
-        // lasted two frames in a row.
-        _keysLive = !busy || !_keyboardBusyPrev;
+        // Keys are live only when nothing is busy this frame or the previous one. They are held
+        // on every busy frame and on the first frame after busy ends.
+        _keysLive = !busy && !_keyboardBusyPrev;
         _keyboardBusyPrev = busy;
     }
 
