@@ -141,15 +141,15 @@ public partial class Plugin : BaseUnityPlugin
         rt.Create();
     }
 
-    /// <summary>Command buffer slot: SlotVmComposite for cameras that clear to a skybox,
-    /// SlotViewmodel for every other camera.</summary>
+    /// <summary>Command buffer slot: AfterSkybox for cameras that clear to a skybox,
+    /// AfterForwardOpaque for every other camera.</summary>
     private CameraEvent InjectEventFor(Camera cam)
     {
         // Because of the short-circuit, a camera's own Skybox component is consulted only when
         // RenderSettings.skybox is null.
         bool usesSkybox = cam.clearFlags == CameraClearFlags.Skybox &&
             (RenderSettings.skybox != null || cam.TryGetComponent<Skybox>(out var sb) && sb.enabled && sb.material != null);
-        return usesSkybox ? (CameraEvent)SlotVmComposite : (CameraEvent)SlotViewmodel;
+        return usesSkybox ? CameraEvent.AfterSkybox : CameraEvent.AfterForwardOpaque;
     }
 
     /// <summary>Runs the pipeline; called on every rendered camera, records the RT pass for the main camera.</summary>

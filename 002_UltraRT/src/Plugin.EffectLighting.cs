@@ -435,7 +435,7 @@ namespace UltraRT
                 // stays false and the next call tries again.
                 if (PpOutlineCb?.GetValue(handler) is CommandBuffer cb)
                 {
-                    handler.mainCam.RemoveCommandBuffer((CameraEvent)SlotVfxLate, cb);
+                    handler.mainCam.RemoveCommandBuffer(CameraEvent.AfterEverything, cb);
                     if (!_outlinesRemoved)
                         Logger.LogInfo("Enemy outlines: off (the game's outline buffer is off the camera)");
                     _outlinesRemoved = true;

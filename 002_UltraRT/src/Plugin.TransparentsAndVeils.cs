@@ -296,10 +296,10 @@ namespace UltraRT
                 _lateTarget = target;
                 if (_volLateCam != null && _volLateCmd != null)
                 {
-                    _volLateCam.RemoveCommandBuffer((CameraEvent)SlotRR, _volLateCmd);
-                    _volLateCam.AddCommandBuffer((CameraEvent)SlotRR, _volLateCmd);
+                    _volLateCam.RemoveCommandBuffer(CameraEvent.AfterForwardAlpha, _volLateCmd);
+                    _volLateCam.AddCommandBuffer(CameraEvent.AfterForwardAlpha, _volLateCmd);
                 }
-                if (_vfxLateCam != null && _vfxLateCmd != null) _vfxLateCam.RemoveCommandBuffer((CameraEvent)SlotRR, _vfxLateCmd);
+                if (_vfxLateCam != null && _vfxLateCmd != null) _vfxLateCam.RemoveCommandBuffer(CameraEvent.AfterForwardAlpha, _vfxLateCmd);
                 _vfxLateCam = null;
             }
             if (_vfxLateCmd == null) _vfxLateCmd = new CommandBuffer { name = "UltraRT Screen effects (after transparents)" };
@@ -307,8 +307,8 @@ namespace UltraRT
             _vfxHdr = null;
             // The buffer is moved, not added twice, so it runs on one camera only.
             if (_vfxLateCam == cam) return;
-            if (_vfxLateCam != null) _vfxLateCam.RemoveCommandBuffer((CameraEvent)SlotRR, _vfxLateCmd);
-            if (cam != null) cam.AddCommandBuffer((CameraEvent)SlotRR, _vfxLateCmd);
+            if (_vfxLateCam != null) _vfxLateCam.RemoveCommandBuffer(CameraEvent.AfterForwardAlpha, _vfxLateCmd);
+            if (cam != null) cam.AddCommandBuffer(CameraEvent.AfterForwardAlpha, _vfxLateCmd);
             _vfxLateCam = cam;
         }
 

@@ -346,9 +346,9 @@ namespace UltraRT
                 // A new HUD camera instance (scene change, resume): move the buffer over.
                 if (_vmCam != null)
                 {
-                    _vmCam.RemoveCommandBuffer((CameraEvent)SlotViewmodel, _vmCmd);
+                    _vmCam.RemoveCommandBuffer(CameraEvent.AfterForwardOpaque, _vmCmd);
                 }
-                cam.AddCommandBuffer((CameraEvent)SlotViewmodel, _vmCmd);
+                cam.AddCommandBuffer(CameraEvent.AfterForwardOpaque, _vmCmd);
                 _vmCam = cam;
                 _vmHistValid = false;
                 // Once per camera instance.
