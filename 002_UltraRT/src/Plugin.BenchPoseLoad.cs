@@ -28,10 +28,10 @@ namespace UltraRT
 
             float started = Time.realtimeSinceStartup;
             // The scene counts as live only when no load is pending, proxies exist (unless there
-            // is no scene) and the expected scene is current. The timeout reuses RescanInterval.
+            // is no scene) and the expected scene is current. The timeout is 120 s.
             while (SceneHelper.PendingScene != null || (_proxies == null && !_noScene) || SafeCurrentScene() != sc.Scene)
             {
-                if (Time.realtimeSinceStartup - started > RescanInterval)
+                if (Time.realtimeSinceStartup - started > 120f)
                     throw new TimeoutException("loading " + sc.Scene);
                 yield return null;
             }

@@ -113,9 +113,9 @@ public partial class Plugin
         // wanted, shot times are still queued, because the burst is triggered from the shot
         // branch.
         var shots = new Queue<float>(_benchNoShots && !wantBurst ? new List<float>() : sc.Screenshots.OrderBy(x => x));
-        // Only the first SlotVmComposite Perf sections are timed; Perf.Names must have at least
+        // Only the first Perf.Sec.Count Perf sections are timed; Perf.Names must have at least
         // this many entries for the CSV columns and CpuMs keys.
-        const int nSec = Plugin.SlotVmComposite;
+        const int nSec = (int)Perf.Sec.Count;
         var secMs = new float[nSec];
         var cpuSum = sc.Modes.ToDictionary(m => m, _ => new double[nSec]);
         var cpuMax = sc.Modes.ToDictionary(m => m, _ => new float[nSec]);
@@ -214,7 +214,7 @@ public partial class Plugin
                     if (SceneProxies.ViewProbe && _proxies != null && m != "off" && !probed)
                     {
                         probed = true;
-                        foreach (var line in _proxies.DescribeView((Bench.GameControl.Cam != null ? Bench.GameControl.Cam.cam : null), 30f, MotionClip, 60))
+                        foreach (var line in _proxies.DescribeView((Bench.GameControl.Cam != null ? Bench.GameControl.Cam.cam : null), 30f, 40f, 60))
                             Logger.LogInfo("  view probe: " + line);
                         foreach (var line in _proxies.DescribeRtasExtremes(12))
                             Logger.LogInfo("  rtas probe: " + line);

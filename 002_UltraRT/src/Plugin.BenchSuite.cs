@@ -87,7 +87,7 @@ public partial class Plugin : BaseUnityPlugin
                 skippedIntro = true;
                 SceneHelper.LoadScene("Main Menu");
             }
-            if (Time.realtimeSinceStartup - t0 > RescanInterval)
+            if (Time.realtimeSinceStartup - t0 > 120f)
             {
                 Logger.LogError("Benchmark: timed out waiting for main menu"); yield break;
             }

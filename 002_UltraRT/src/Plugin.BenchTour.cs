@@ -109,17 +109,17 @@ namespace UltraRT {
                     yield return null;
                 }
                 // An entry can lie over the void; a stop there would screenshot the backdrop.
-                // Reload, give the game MotionClip seconds to place the player, and take the position from where it lands
+                // Reload, give the game 40 seconds to place the player, and take the position from where it lands
                 if (TourInVoid(pose.Position)) {
                     Logger.LogInfo($"Benchmark: tour stop {index}: no ground under '{name}': reloading and letting the game place the player");
                     GameControl.ReleaseControl();
                     yield return LoadLevel(sc);
                     _level = new LevelState { Key = key, Spawn = GameControl.CurrentPose() };
                     ApplyBenchMode("off");
-                    // The wait is real time, capped at MotionClip seconds. It ends early only
+                    // The wait is real time, capped at 40 seconds. It ends early only
                     // after more than 1 s of unbroken ground contact, and leaving the ground
                     // restarts the count.
-                    float give = Time.realtimeSinceStartup + MotionClip;
+                    float give = Time.realtimeSinceStartup + 40f;
                     float grounded = -1f;
                     while (Time.realtimeSinceStartup < give) {
                         GameControl.HideCheatPanels();
@@ -136,7 +136,7 @@ namespace UltraRT {
                     // A skipped stop adds nothing to sr.Tour. The next stop still reloads because
                     // fresh is already false.
                     if (grounded < 0f || TourInVoid(pose.Position)) {
-                        Logger.LogWarning($"Benchmark: tour stop {index} '{name}' has no level around it (still no ground after {MotionClip:0} s); skipped");
+                        Logger.LogWarning($"Benchmark: tour stop {index} '{name}' has no level around it (still no ground after 40 s); skipped");
                         continue;
                     }
                     Logger.LogInfo($"Benchmark: tour stop {index}: landed at ({pose.Position.x:F1}, {pose.Position.y:F1}, {pose.Position.z:F1})");

@@ -181,8 +181,8 @@ public partial class Plugin : BaseUnityPlugin
             cam.AddCommandBuffer(target, _cmd);
             _attachedCam = cam;
             _attachedEvent = target;
-            // Attachment logs stop once the counter reaches SlotVfxLate.
-            if (_camSwitchLogs++ < SlotVfxLate) Logger.LogInfo(
+            // Attachment logs stop once the counter reaches 20.
+            if (_camSwitchLogs++ < 20) Logger.LogInfo(
                 $"RT attached to camera {GameControl.PathOf(cam.transform)} at {target} (id {cam.GetInstanceID()}, " +
                 $"clear {cam.clearFlags}, target {(cam.targetTexture != null ? cam.targetTexture.name : "screen")}, mask {cam.cullingMask:X}, " +
                 $"near {cam.nearClipPlane} far {cam.farClipPlane}{(cam.farClipPlane / cam.nearClipPlane > 1e7f ? ": far plane past float precision (UltraRTCamera.hlsl)" : "")})");
@@ -234,7 +234,7 @@ public partial class Plugin : BaseUnityPlugin
         // Unscaled time is used, so the time scale doesn't hide spikes. A delta of 0.125 s is 125
         // ms and gets logged.
         float ms = Time.unscaledDeltaTime * 1000f;
-        if (ms > 100 && _longFrameLogs < SlotVfxLate)
+        if (ms > 100 && _longFrameLogs < 20)
         {
             _longFrameLogs++;
             Logger.LogInfo(

@@ -375,9 +375,9 @@ namespace UltraRT
                 {
                     if (c == null || !c.isRootCanvas || !c.enabled)
                         continue;
-                    // Only root canvases drawn by the HUD camera or on the SlotVmRays layer are
+                    // Only root canvases drawn by the HUD camera or on layer 13 are
                     // hidden here.
-                    if (c.worldCamera != _cineHudCam && c.gameObject.layer != SlotVmRays)
+                    if (c.worldCamera != _cineHudCam && c.gameObject.layer != 13)
                         continue;
                     // A shop's own canvases are left as they are.
                     if (c.GetComponentInParent<ShopZone>() != null)
@@ -497,9 +497,9 @@ namespace UltraRT
                 foreach (Renderer r in pa.GetComponentsInChildren<Renderer>(true))
                 {
                     // Only renderers that are on get recorded, so renderers already off stay off
-                    // when the model is shown again. Renderers on the SlotVmRays layer are left
+                    // when the model is shown again. Renderers on layer 13 are left
                     // visible.
-                    if (!r.enabled || r.gameObject.layer == SlotVmRays)
+                    if (!r.enabled || r.gameObject.layer == 13)
                         continue;
                     r.enabled = false;
                     _cineHiddenPlayerRenderers.Add(r);
@@ -745,7 +745,7 @@ namespace UltraRT
             {
                 // During playback a jump of more than 3 m or a sharp turn is a cut: reset the trails.
                 if (UnityEngine.Vector3.Distance(_cinePrevPos, s.Position) > 3f
-                    || UnityEngine.Quaternion.Angle(_cinePrevRot, s.Rotation) > ValidateImagePct)
+                    || UnityEngine.Quaternion.Angle(_cinePrevRot, s.Rotation) > 25f)
                 {
                     CineCut();
                 }

@@ -55,7 +55,7 @@ public partial class Plugin : BaseUnityPlugin
         bool isLive = o.mode == CineRenderMode.Live;
         bool cleanDtRender = !off && !isLive;
         r.Mode = (off ? "off" : (isLive ? (Modes[m].name + " (live)") : Modes[m].name));
-        int spf = (isLive ? 1 : Mathf.Clamp(o.aa, 1, StainRecordBytes));
+        int spf = (isLive ? 1 : Mathf.Clamp(o.aa, 1, 64));
         r.SamplesPerFrame = spf;
         int inner = (cleanDtRender ? Mathf.Clamp(o.samples, 1, 255) : 1);
         r.SubframesPerFrame = spf * inner;
@@ -393,9 +393,9 @@ public partial class Plugin : BaseUnityPlugin
             r.RenderSeconds = (float)renderClock.Elapsed.TotalSeconds;
             r.MsPerSubframe = (float)(renderClock.Elapsed.TotalMilliseconds / (double)Math.Max(1L, subframes));
             Time.timeScale = 0f;
-            // Draining is bounded by RescanInterval seconds. Frames still pending after that are
+            // Draining is bounded by 120 seconds. Frames still pending after that are
             // not counted in Written.
-            float drainEnd = Time.realtimeSinceStartup + RescanInterval;
+            float drainEnd = Time.realtimeSinceStartup + 120f;
             while ((sinkMain.Pending > 0 || (sinkOff != null && sinkOff.Pending > 0)) && sinkMain.LastError == null && Time.realtimeSinceStartup < drainEnd)
             {
                 _cineProgress = $"Render '{name}': writing {sinkMain.Pending + ((sinkOff != null) ? sinkOff.Pending : 0)} frame(s)";

@@ -179,10 +179,10 @@ namespace UltraRT
             if (!effects && !combat) return;
             long t = Perf.Now;
             _effectLights.ProcessSpawns(_effectSurvey);
-            GlMark(SlotVolLate, ref t);
+            GlMark(10, ref t);
             if (effects)
                 _lightCount = _effectLights.Append(_proxies, _activeLights, _activeLightsVersion, _lightData, _lightMasks, _packedLights, _lightIds, _lightCount, MaxLights, _camera.transform.position);
-            GlMark(SlotViewmodel, ref t);
+            GlMark(11, ref t);
             if (combat && _combatLights != null)
                 _lightCount = _combatLights.Append(_lightData, _lightMasks, _packedLights, _lightIds, _lightMedium, _lightCount, MaxLights, 8, _camera.transform.position);
         }

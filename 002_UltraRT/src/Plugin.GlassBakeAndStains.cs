@@ -60,8 +60,8 @@ namespace UltraRT
                     props.SetVector(IdSgOrigin, new Vector4(origin.x, origin.y, origin.z, w.Atlas ? 1f : 0f));
                     props.SetVector(IdSgU, w.U * (0.5f / w.HalfW));
                     props.SetVector(IdSgV, w.V * (0.5f / w.HalfH));
-                    // The w component carries FixtureRadiusMin alongside the normal.
-                    props.SetVector(IdSgN, new Vector4(w.Normal.x, w.Normal.y, w.Normal.z, FixtureRadiusMin));
+                    // The w component carries 0.08 alongside the normal.
+                    props.SetVector(IdSgN, new Vector4(w.Normal.x, w.Normal.y, w.Normal.z, 0.08f));
                     // A dedicated bake mesh is always drawn as submesh 0. The source mesh uses the
                     // window's own submesh.
                     if (w.BakeMesh != null)

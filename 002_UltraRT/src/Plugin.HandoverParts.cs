@@ -279,10 +279,10 @@ namespace UltraRT
                 found[tex] = (e.count + 1, glow, e.path ?? GameControlPathOf(sr.transform));
             }
             _glowTextures.RemoveWhere(t => t == null);
-            // Takes the SlotCount most used textures and shows each one's original filter where it
+            // Takes the 24 most used textures and shows each one's original filter where it
             // was changed.
             string summary = string.Join(", ", System.Linq.Enumerable.Select(
-                System.Linq.Enumerable.Take(System.Linq.Enumerable.OrderByDescending(found, kv => kv.Value.count), SlotCount),
+                System.Linq.Enumerable.Take(System.Linq.Enumerable.OrderByDescending(found, kv => kv.Value.count), 24),
                 kv => $"{kv.Key.name} {kv.Key.width}x{kv.Key.height} {(_glowTexOriginal.TryGetValue(kv.Key, out var f) ? f : kv.Key.filterMode)}{(kv.Value.glow ? " GLOW" : "")} x{kv.Value.count} ('{kv.Value.path}')"));
             // Logs only when the summary changes, not on every five-second rescan.
             if (summary != _glowSpriteLogged)
@@ -332,8 +332,8 @@ namespace UltraRT
             {
                 var renderers = t.GetComponentsInChildren<MeshRenderer>(true);
                 if (renderers.Length == 0) continue;      // a pivot with no geometry - keep climbing
-                // A root with more renderers than atlas slots is part of the level geometry, not a lamp.
-                if (renderers.Length > SlotCount) return; // empty parts
+                // A root with more than 24 renderers is part of the level geometry, not a lamp.
+                if (renderers.Length > 24) return; // empty parts
                 foreach (var r in renderers)
                 {
                     if (r == null) continue;

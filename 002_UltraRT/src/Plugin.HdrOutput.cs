@@ -154,7 +154,7 @@ namespace UltraRT
             }
             // Zero or below keeps the meaning "from Windows or the display", so only positive
             // values are clamped.
-            if (_hdrPaperWhite > 0f) _hdrPaperWhite = Mathf.Clamp(_hdrPaperWhite, MotionClip, 1000f);
+            if (_hdrPaperWhite > 0f) _hdrPaperWhite = Mathf.Clamp(_hdrPaperWhite, 40f, 1000f);
             // 10000 nits is the top of the HDR10 (PQ) range.
             if (_hdrPeak > 0f) _hdrPeak = Mathf.Clamp(_hdrPeak, 80f, 10000f);
             _hdrEmissive = Mathf.Clamp(_hdrEmissive, 1f, 4f);
@@ -526,10 +526,10 @@ namespace UltraRT
             // On a match the rebuild count resets, and the format is logged the first time and
             // after any rebuild.
             if (isFloat == want) { if (_hdrNativeReinits > 0 || !_hdrNativeTargetLogged) Logger.LogInfo("HDR output: the game's colour target is " + srv.format + " " + srv.width + "x" + srv.height + " (" + (want ? "native float HDR" : "8-bit") + ")"); _hdrNativeReinits = 0; _hdrNativeTargetLogged = true; return; }
-            // Rebuilds are spaced PlayerModelLayer frames apart, and a count of 3 stops them until
+            // Rebuilds are spaced 30 frames apart, and a count of 3 stops them until
             // a match resets it.
             if (_hdrNativeReinits >= 3 || PpReinit == null || Time.frameCount < _hdrNativeNextReinit) return;
-            _hdrNativeNextReinit = Time.frameCount + PlayerModelLayer;
+            _hdrNativeNextReinit = Time.frameCount + 30;
             // The third mismatch gives up, after two rebuilds.
             _hdrNativeReinits++; if (_hdrNativeReinits == 3) { Logger.LogWarning("HDR output: the game's colour target is still " + srv.format + " after 2 rebuilds; giving up (native float HDR stays off)"); return; }
             Logger.LogInfo("HDR output: rebuilding the game's render targets as " + (want ? "ARGBHalf (native float HDR)" : "ARGB32"));

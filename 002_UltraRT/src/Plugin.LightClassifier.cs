@@ -263,7 +263,7 @@ namespace UltraRT
                     // Confidence starts at 0.4, rises with range beyond 12 m and with luminance
                     // below 1.2, and gains 0.1 with no wall hit. E.g. range 12, luminance 0.2 and
                     // no hits give 0.7, which halves the intensity.
-                    float conf = Mathf.Clamp01(0.4f + (l.range - 12f) / MotionClip + (1.2f - lum) * 0.2f + (hits == 0 ? 0.1f : 0f));
+                    float conf = Mathf.Clamp01(0.4f + (l.range - 12f) / 40f + (1.2f - lum) * 0.2f + (hits == 0 ? 0.1f : 0f));
                     info.Confidence = conf;
                     info.Note = string.Format("no source within reach, range {0:F0} m, intensity {1:F2}, {2:F1} m from walls", l.range, lum, wd);
                     if (taste) { info.Note += "; taste call (mood lighting?): not dimmed"; }
@@ -355,9 +355,9 @@ namespace UltraRT
                 e.Size = round ? new[] { LightOverrides.Round(Mathf.Max(w, h)), LightOverrides.Round(Mathf.Max(w, h)) } : new[] { LightOverrides.Round(w), LightOverrides.Round(h) };
                 e.Normal = new[] { LightOverrides.Round(n.x), LightOverrides.Round(n.y), LightOverrides.Round(n.z) };
                 e.Tangent = new[] { LightOverrides.Round(tan.x), LightOverrides.Round(tan.y), LightOverrides.Round(tan.z) };
-                // The area light sits EnclosedLightRadius out from the glow's area-weighted centre
+                // The area light sits 3 cm out from the glow's area-weighted centre
                 // along its normal. The offset is relative to the light.
-                var off = c + n * EnclosedLightRadius - p; // just off the glowing surface, outward
+                var off = c + n * 0.03f - p; // just off the glowing surface, outward
                 e.Offset = new[] { LightOverrides.Round(off.x), LightOverrides.Round(off.y), LightOverrides.Round(off.z) };
                 info.Fix = string.Format("{0} {1:F2} x {2:F2} m on its glowing part (moved {3:F2} m)", e.Shape, e.Size[0], e.Size[1], off.magnitude);
             }
@@ -398,8 +398,8 @@ namespace UltraRT
             e.Size = round ? new[] { LightOverrides.Round(Mathf.Max(w, h)), LightOverrides.Round(Mathf.Max(w, h)) } : new[] { LightOverrides.Round(w), LightOverrides.Round(h) };
             e.Normal = new[] { 0f, -1f, 0f };
             e.Tangent = new[] { 1f, 0f, 0f };
-            // Centred under the housing's footprint, EnclosedLightRadius below its bottom.
-            var off = new Vector3(fb.center.x - p.x, fb.min.y - EnclosedLightRadius - p.y, fb.center.z - p.z);
+            // Centred under the housing's footprint, 3 cm below its bottom.
+            var off = new Vector3(fb.center.x - p.x, fb.min.y - 0.03f - p.y, fb.center.z - p.z);
             e.Offset = new[] { LightOverrides.Round(off.x), LightOverrides.Round(off.y), LightOverrides.Round(off.z) };
             info.Fix = string.Format("{0} {1:F2} m under its housing (moved {2:F2} m)", e.Shape, e.Size[0], off.magnitude);
             info.Confidence = 0.45f;

@@ -160,20 +160,20 @@ namespace UltraRT
 
         /// <summary>
         /// Slot map: 0 intensity, 1–3 red/green/blue, 4 range, 5 shadows, 6 disabled, 7 shape code,
-        /// 8 and 9 width and height, 13 reach, 14 surfaces, 15 medium. Any other slot is axis p -
-        /// SlotVolLate of the position (added light) or offset (game light).
+        /// 8 and 9 width and height, 13 reach, 14 surfaces, 15 medium. Any other slot is axis p - 10
+        /// of the position (added light) or offset (game light).
         /// </summary>
         private float ParamValue(int p)
         {
             if (this._editSel == null)
             {
-                // With nothing selected, slots 6, 7 and those from SlotVolLate on read 0, and the
+                // With nothing selected, slots 6, 7 and those from 10 on read 0, and the
                 // rest read 1.
                 if (p == 7)
                 {
                     return 0f;
                 }
-                return (p < SlotVolLate && p != 6) ? 1f : 0f;
+                return (p < 10 && p != 6) ? 1f : 0f;
             }
             if (this._editSel.IsAdded)
             {
@@ -226,7 +226,7 @@ namespace UltraRT
                     case 14:
                         return 0f;
                     default:
-                        return added.Position[p - SlotVolLate];
+                        return added.Position[p - 10];
                 }
             }
             // Light values come from the resolved result, while shape, size and offset are read
@@ -279,7 +279,7 @@ namespace UltraRT
                     {
                         return 0f;
                     }
-                    return LightOverrides.Vec(entry.Offset, Vector3.zero)[p - SlotVolLate];
+                    return LightOverrides.Vec(entry.Offset, Vector3.zero)[p - 10];
             }
         }
 
@@ -337,7 +337,7 @@ namespace UltraRT
                     default:
                         {
                             Vector3 position = added.Position;
-                            position[p - SlotVolLate] = v;
+                            position[p - 10] = v;
                             added.Pos = Arr(position);
                             break;
                         }
@@ -410,7 +410,7 @@ namespace UltraRT
                 default:
                     {
                         Vector3 offset = LightOverrides.Vec(entry.Offset, Vector3.zero);
-                        offset[p - SlotVolLate] = v;
+                        offset[p - 10] = v;
                         entry.Offset = Arr(offset);
                         break;
                     }
@@ -435,12 +435,12 @@ namespace UltraRT
                     ? new float[] { LightOverrides.Round(sizeX), LightOverrides.Round(sizeZ) }
                     : new float[] { LightOverrides.Round(side), LightOverrides.Round(side) };
                 // With no offset yet, the light moves to the bounds' centre in x and z and
-                // EnclosedLightRadius below its lowest point, relative to the light's own
+                // 3 cm below its lowest point, relative to the light's own
                 // position.
                 if (shape >= 2 && e.Offset == null)
                 {
                     Vector3 origin = l.transform.position;
-                    e.Offset = Arr(new Vector3(bounds.center.x - origin.x, bounds.min.y - EnclosedLightRadius - origin.y, bounds.center.z - origin.z));
+                    e.Offset = Arr(new Vector3(bounds.center.x - origin.x, bounds.min.y - 0.03f - origin.y, bounds.center.z - origin.z));
                 }
                 // Bounds are axis-aligned, so a world-x tangent lines the rect up with the extents
                 // it was sized from. Any earlier tangent is replaced.
@@ -544,7 +544,7 @@ namespace UltraRT
                     foreach (var candidate in EditCandidates())
                     {
                         Plugin.EditTarget key = candidate.Item1;
-                        if (candidate.Item2 > MotionClip || SameTarget(key, this._editSel))
+                        if (candidate.Item2 > 40f || SameTarget(key, this._editSel))
                         {
                             continue;
                         }
@@ -825,7 +825,7 @@ namespace UltraRT
             // bottom).
             float width = Mathf.Min(Mathf.Max(this._editStyle.CalcSize(new GUIContent(content)).x, 560f) + 24f, Screen.width * 0.6f);
             float height = this._editStyle.CalcHeight(new GUIContent(content), width - 20f) + 16f;
-            Rect panel = new Rect(20f, Screen.height - height - MotionClip, width, height);
+            Rect panel = new Rect(20f, Screen.height - height - 40f, width, height);
             // A white texture tinted by GUI.color gives a 60% black backdrop.
             GUI.color = new Color(0f, 0f, 0f, 0.6f);
             GUI.DrawTexture(panel, Texture2D.whiteTexture);

@@ -64,8 +64,8 @@ namespace UltraRT
             // Measure under whichever relight mode the scenario picked (normally "relight").
             string fitMode = sc.Modes.FirstOrDefault(m => m.Split('+', StringSplitOptions.None)[0] == "relight") ?? "relight";
             ApplyBenchMode(fitMode);
-            // Lets the new mode settle for SlotVolLate frames before the camera checks below.
-            for (int i = 0; i < SlotVolLate; i++) { Bench.GameControl.HideCheatPanels(); yield return null; }
+            // Lets the new mode settle for 10 frames before the camera checks below.
+            for (int i = 0; i < 10; i++) { Bench.GameControl.HideCheatPanels(); yield return null; }
             if (_camera == null || _autoExposure == null) { Logger.LogWarning("Light fit: no camera / auto exposure"); yield break; }
             string scene = SafeCurrentScene();
 

@@ -199,8 +199,8 @@ namespace UltraRT
             {
                 var rs = t.GetComponentsInChildren<Renderer>(true);
                 if (rs.Length == 0) continue;
-                // Fixtures with more renderers than SlotCount report nothing.
-                if (rs.Length > SlotCount) return null;
+                // Fixtures with more renderers than 24 report nothing.
+                if (rs.Length > 24) return null;
                 var names = new List<string>();
                 foreach (var r in rs)
                 {

@@ -90,7 +90,7 @@ namespace UltraRT
                     SceneHelper.LoadScene("Main Menu", false);
                 }
                 // Timeout measured from the start of AutoRun.
-                if (Time.realtimeSinceStartup - t0 > RescanInterval)
+                if (Time.realtimeSinceStartup - t0 > 120f)
                 {
                     Logger.LogError("Timed out waiting for main menu");
                     yield break;
@@ -251,7 +251,7 @@ namespace UltraRT
             _rr.CutoutFlip = _cutoutFlip;
             var state = cutout ? "on" : _cutoutPass ? "idle" : "off";
             // Logged only on a state change, and only a limited number of times.
-            if (state != _cutoutLogged && _cutoutLogs++ < SlotVfxLate)
+            if (state != _cutoutLogged && _cutoutLogs++ < 20)
             {
                 _cutoutLogged = state;
                 Logger.LogInfo(string.Format("Cutout pass: {0} ({1} cutout instances in its RTAS{2})",

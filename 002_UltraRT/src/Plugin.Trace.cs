@@ -104,7 +104,7 @@ public partial class Plugin
         {
             long tp = Perf.Now;
             // Catch up over a few frames, not all of it at once; a larger budget while the queue is long.
-            _proxies.ProcessDeferred(_proxies.DeferredCount > MaxLights ? 2.0 : 0.75);
+            _proxies.ProcessDeferred(_proxies.DeferredCount > 256 ? 2.0 : 0.75);
             Perf.Add(Perf.Sec.Hierarchies, tp);
         }
         // Spawns overflowed the queue: rescan now instead of waiting out RescanInterval.
@@ -153,9 +153,9 @@ public partial class Plugin
         PortalCrossingRemap();
         PortalViews();
         // This is 0 when the player model is not traced. Otherwise it is the player-ray bits
-        // within SlotVmComposite, with bit 16 set while the cinematic view shows the player.
+        // within 15, with bit 16 set while the cinematic view shows the player.
         Shader.SetGlobalInt(PlayerRaysId,
-            SceneProxies.TracePlayerModel ? (_playerRays & SlotVmComposite) | (_cineShowPlayer ? 16 : 0) : 0);
+            SceneProxies.TracePlayerModel ? (_playerRays & 15) | (_cineShowPlayer ? 16 : 0) : 0);
         SceneProxies.PlayerEmissionGain = _v1Glow;
 
         SceneProxies.PlayerWeaponGlow = _v1WeaponGlow;

@@ -17,8 +17,8 @@ namespace UltraRT
         private void BindTransparents(RayTracingShader shader, bool denoised, Matrix4x4 viewProj, int w, int h)
         {
             TransparentSettings settings = TransparentCfg;
-            // Logs only on a change in the count, capped by CacheDebugModeBase.
-            if (_proxies != null && _proxies.ActiveTransparent != _lastActiveTransparent && _transLogs < CacheDebugModeBase)
+            // Logs only on a change in the count, capped at 100.
+            if (_proxies != null && _proxies.ActiveTransparent != _lastActiveTransparent && _transLogs < 100)
             {
                 _transLogs++;
                 Logger.LogInfo($"Transparent instances active: {_proxies.ActiveTransparent}");
@@ -421,7 +421,7 @@ namespace UltraRT
                 if (!_vfxSettings.enabled || !_vfxSettings.debrisGlow) return;
                 MeshRenderer[] mrs = go.GetComponentsInChildren<MeshRenderer>(true);
                 for (int i = 0; i < mrs.Length; i++)
-                    if (mrs[i] != null && _debrisPending.Count < MaxLights) _debrisPending.Add((mrs[i], Time.frameCount));
+                    if (mrs[i] != null && _debrisPending.Count < 256) _debrisPending.Add((mrs[i], Time.frameCount));
                 _debrisTime = Time.time;
                 return;
             }

@@ -550,8 +550,8 @@ namespace UltraRT
                 // Power of two so a new material a frame rarely reallocates.
                 _vmMatBuffer?.Release();
                 // Stride 16 is one Vector4 per element. Five rows allocate 8, but never fewer than
-                // StainRecordBytes elements.
-                _vmMatBuffer = new ComputeBuffer(Mathf.Max(StainRecordBytes, Mathf.NextPowerOfTwo(_vmMatTable.Count)), 16) { name = "UltraRT Viewmodel materials" };
+                // 64 elements.
+                _vmMatBuffer = new ComputeBuffer(Mathf.Max(64, Mathf.NextPowerOfTwo(_vmMatTable.Count)), 16) { name = "UltraRT Viewmodel materials" };
                 // A new buffer holds no data, so the table is uploaded even if nothing changed.
                 _vmMatDirty = true;
             }

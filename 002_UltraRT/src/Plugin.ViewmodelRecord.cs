@@ -26,11 +26,11 @@ namespace UltraRT
             CollectViewmodelDraws();
 
             // Log the draw list once its materials change.
-            int key = SlotRR;
+            int key = 17;
             // The key folds every source material's instance id in draw order, so reordering,
             // adding or swapping a material all change it. A null source adds 0.
             foreach (var d in _vmDraws) key = key * 31 + (d.src != null ? d.src.GetInstanceID() : 0);
-            if (key != _vmDrawKey && _vmDrawLogs < PlayerModelLayer)
+            if (key != _vmDrawKey && _vmDrawLogs < 30)
             {
                 _vmDrawKey = key; _vmDrawLogs++;
                 Logger.LogInfo("Viewmodel draws: " + string.Join(", ", _vmDraws.Select(d => $"{d.r.name}[{d.sub}] '{d.src.name}'" + (d.custom ? " custom colours" : "") + $" {_proxies?.ClassifyMaterial(d.src)}")));
@@ -152,7 +152,7 @@ namespace UltraRT
             cmd.SetRayTracingFloatParam(vmRt, "_FixtureShadows", _fixtureShadows ? 1f : 0f);
             _lightSampling.BindTables(cmd, vmRt);
             // Optional override of the RIS candidate count for the viewmodel pass.
-            if (_vmCandidates > 0) cmd.SetRayTracingIntParam(vmRt, "_RisCandidates", Mathf.Clamp(_vmCandidates, 1, StainRecordBytes));
+            if (_vmCandidates > 0) cmd.SetRayTracingIntParam(vmRt, "_RisCandidates", Mathf.Clamp(_vmCandidates, 1, 64));
             _emissive.Bind(cmd, vmRt, _lightSamplingSettings.mode);
             _radianceCache.BindLookupOn(cmd, vmRt);
             var amb = RenderSettings.ambientLight;
@@ -320,7 +320,7 @@ namespace UltraRT
                 Logger.LogInfo($"Viewmodel RT: {_vmDraws.Count} draws ({_vmRenderers.Count} renderers, {_vmMaterials.Count} materials), rect {rect.x}x{rect.y} {rect.width}x{rect.height} of {w}x{h} " +
                                $"({100f * rect.width * rect.height / (w * h):F0}%), light mask 0x{ViewmodelLightMask(hud):X8} (ground layer {_vmGroundLayer}), mode {_vmTraceMode}");
             }
-            if (Time.realtimeSinceStartup >= _vmNextLightLog && _vmLightLogs < SlotVolLate)
+            if (Time.realtimeSinceStartup >= _vmNextLightLog && _vmLightLogs < 10)
             {
                 _vmNextLightLog = Time.realtimeSinceStartup + 2f;
                 LogViewmodelLights(hud);
@@ -403,7 +403,7 @@ namespace UltraRT
                     cmd.SetComputeBufferParam(_vmFilter, _vmKCopyVerts, "_CopySrc", v.cur);
                     cmd.SetComputeBufferParam(_vmFilter, _vmKCopyVerts, "_CopyDst", v.prev);
                     cmd.SetComputeIntParam(_vmFilter, "_CopyWords", words);
-                    cmd.DispatchCompute(_vmFilter, _vmKCopyVerts, (words + 255) / MaxLights, 1, 1);
+                    cmd.DispatchCompute(_vmFilter, _vmKCopyVerts, (words + 255) / 256, 1, 1);
                     // This is the pass number that the motion test compares against _vmFrame - 1.
                     v.copiedFrame = _vmFrame;
                 }

@@ -74,7 +74,7 @@ namespace UltraRT
                 // col.w carries flags and this takes it modulo 2, so an odd integer part marks a
                 // player light. Example: col.w = 3 gives 1 (player), col.w = 2 gives 0.
                 bool player = col.w - 2f * Mathf.Floor(col.w * 0.5f) > 0.75f;
-                if (player && (m & (1u << SlotVmRays)) == 0) continue;  // player light without the viewmodel-rays bit
+                if (player && (m & (1u << 13)) == 0) continue;  // player light without the layer-13 bit
                 // The game's own term, evaluated where the trace evaluates it.
                 float shape = 1f, falloff = 0f, cone_ = 1f;
                 if (pos.w != 0f)
@@ -85,7 +85,7 @@ namespace UltraRT
                     // The first factor falls off with distance, and the clamp holds full strength
                     // out to r, then fades linearly to zero at 2r. Example: r = 10 at 15 m gives a
                     // clamp of 0.5.
-                    shape = (1f / (1f + ValidateImagePct * falloff * falloff / (r * r))) * Mathf.Clamp01(2f - falloff / r);
+                    shape = (1f / (1f + 25f * falloff * falloff / (r * r))) * Mathf.Clamp01(2f - falloff / r);
                     // A spot has extra.x above -0.5; a point light keeps cone 1. The distance
                     // check prevents a division by zero in d / falloff.
                     if (extra.x > -0.5f && falloff > 1e-4f)
@@ -100,7 +100,7 @@ namespace UltraRT
                 string what = unityLight != null && unityLight ? GameControl.PathOf(unityLight.transform) + $" [{unityLight.type}, angle {(unityLight.type == LightType.Spot ? unityLight.spotAngle : 0f):F0}]" : "(virtual)";
                 seen.Add(new System.Collections.Generic.KeyValuePair<float, string>(contribution,
                     $"{what}: colour x intensity {col.x:F2},{col.y:F2},{col.z:F2} range {pos.w:F1} dist {falloff:F2} " +
-                    $"game falloff {shape:F2} cone {cone_:F2} mask 0x{m:X8}{(((m >> SlotVmRays) & 1u) != 0u ? " (lights layer 13)" : "")} player {(player ? 1 : 0)} fill {extra.z:F2}"));
+                    $"game falloff {shape:F2} cone {cone_:F2} mask 0x{m:X8}{(((m >> 13) & 1u) != 0u ? " (lights layer 13)" : "")} player {(player ? 1 : 0)} fill {extra.z:F2}"));
             }
             // Nothing is logged, and the counter is not bumped, when no light is visible.
             if (seen.Count == 0) return;
@@ -506,14 +506,14 @@ namespace UltraRT
             p = default;
             var t = _camera.transform;
             // Probe the view ray and rays tilted in 3 degree steps up to 21 degrees for water
-            // between 3 m and MotionClip; keep the hit nearest to 6 m from the camera.
+            // between 3 m and 40 m; keep the hit nearest to 6 m from the camera.
             float bestErr = float.MaxValue;
             int bestTilt = -1;
             // Eight rays, at 0, 3, ... 21 degrees.
             for (int tilt = 0; tilt <= 21; tilt += 3)
             {
                 var dir = Quaternion.AngleAxis(tilt, t.right) * t.forward;
-                if (!_proxies.WaterAlongRay(t.position, dir.normalized, 3f, MotionClip, out var spot)) continue;
+                if (!_proxies.WaterAlongRay(t.position, dir.normalized, 3f, 40f, out var spot)) continue;
                 // How far the hit lies from the preferred 6 m.
                 float err = Mathf.Abs(Vector3.Distance(spot, t.position) - 6f);
                 if (err < bestErr) { bestErr = err; p = spot; bestTilt = tilt; }

@@ -120,8 +120,8 @@ namespace UltraRT
             else _waterRingCount++;
 
             _waterRings[index] = new WaterRing { X = x, Z = z, Y = y, Born = born, Amp = amp, Speed = speed, Lambda = lambda, Decay = decay };
-            // The first SlotVfxLate rings log each time; after that at most one line every 2 s.
-            if (what != null && (_waterRingLogs < SlotVfxLate || Time.realtimeSinceStartup >= _waterRingNextLog))
+            // The first 20 rings log each time; after that at most one line every 2 s.
+            if (what != null && (_waterRingLogs < 20 || Time.realtimeSinceStartup >= _waterRingNextLog))
             {
                 _waterRingLogs++;
                 _waterRingNextLog = Time.realtimeSinceStartup + 2f;

@@ -34,9 +34,9 @@ internal sealed partial class SceneProxies : IDisposable
         }
         GeometryUtility.CalculateFrustumPlanes(camera, _cutPlanes);
         Vector3 cam = camera.transform.position;
-        // Only SyncEntriesPerFrame*2 dynamic cutouts get a turn per frame. For example, with 16
-        // the window is entries 0..31, then 32..63. n counts only entries that pass the filter.
-        int from = _cutBoundsCursor, until = _cutBoundsCursor + SyncEntriesPerFrame * 2, n = 0, inView = 0;
+        // Only 32 dynamic cutouts get a turn per frame: the window is
+        // entries 0..31, then 32..63. n counts only entries that pass the filter.
+        int from = _cutBoundsCursor, until = _cutBoundsCursor + 32, n = 0, inView = 0;
         foreach (DynamicProxy d in _active)
         {
             if (!d.Visible || !d.Cutout || d.Mask == TransparentMask || d.SkinnedProxy != null || d.Proxy == null)

@@ -207,7 +207,7 @@ internal sealed partial class SceneProxies : IDisposable
         // Hidden candidates get polled a few at a time for "appeared again".
         int pn = _dynamic.Count;
         if (pn > 0)
-            for (int j = 0; j < MaxCausticVolumes; j++)
+            for (int j = 0; j < 64; j++)
             {
                 // Advancing before reading keeps the round-robin going across passes. The modulo
                 // also brings the cursor back into range if _dynamic shrank.
@@ -451,7 +451,7 @@ internal sealed partial class SceneProxies : IDisposable
             return (++_probeFrames) % 97 == 0;
         }
         // Because of short-circuiting, the counter only advances while under the cap.
-        if (_probeCount >= SyncEntriesPerFrame || ++_probeFrames < 300 || _probed.Contains(d)) return false;
+        if (_probeCount >= 16 || ++_probeFrames < 300 || _probed.Contains(d)) return false;
         if (GameControlPath(d.SkinnedSource.transform).IndexOf(MotionProbeFilter, StringComparison.OrdinalIgnoreCase) < 0)
             return false;
         _probed.Add(d);

@@ -389,9 +389,9 @@ internal sealed partial class SceneProxies : IDisposable
     public bool MarkHotDebris(Renderer src)
     {
         DynamicProxy d = null;
-        // Only the newest MaxPortalSides dynamic entries are searched, newest first. A renderer
+        // Only the newest 1024 dynamic entries are searched, newest first. A renderer
         // found nowhere among them returns false.
-        for (int i2 = _dynamic.Count - 1, b = 0; i2 >= 0 && b < MaxPortalSides; i2--, b++)
+        for (int i2 = _dynamic.Count - 1, b = 0; i2 >= 0 && b < 1024; i2--, b++)
             if (ReferenceEquals(_dynamic[i2].Source, src)) { d = _dynamic[i2]; break; }
         if (d == null || d.Sync == null || d.Proxy == null || d.Sync.Shared == null) return false;
         var sync = d.Sync;

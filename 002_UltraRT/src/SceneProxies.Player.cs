@@ -252,8 +252,8 @@ namespace UltraRT
             var tex = Tex2D(src, "_MainTex");
             if (tex == null) return null;
             int w = tex.width, h = tex.height;
-            // Textures that are empty, or wider or taller than SdMaxMeshVerts, are not probed.
-            if (w <= 0 || h <= 0 || w > SdMaxMeshVerts || h > SdMaxMeshVerts) return null;
+            // Textures that are empty, or wider or taller than 4096, are not probed.
+            if (w <= 0 || h <= 0 || w > 4096 || h > 4096) return null;
             // The texture is blitted and read back on the GPU because GetPixels would need a
             // CPU-readable texture. The previous active target is put back in finally.
             var rt = RenderTexture.GetTemporary(w, h, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);

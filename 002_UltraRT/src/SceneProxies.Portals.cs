@@ -254,7 +254,7 @@ namespace UltraRT
                 s.Proxy = CreateMeshProxy(portal.name + " " + (exitSide ? "exit" : "enter") + " [UltraRT]", null, _portalQuad, new[] { s.Material });
                 _portalSides[key] = s;
                 _portalSideList.Add(s);
-                if (s.Index < MaxCausticVolumes)
+                if (s.Index < 64)
                     _log.LogInfo($"Portal side {s.Index}: '{GameControl.PathOf(portal.transform)}' {(portal.mirror ? "mirror" : exitSide ? "exit" : "enter")} " +
                         $"{shape.width:F2}x{shape.height:F2} at {side.GetColumn(3)} fwd {side.GetColumn(2)}, render {portal.renderSettings}, " +
                         $"recursions {OriginalMaxRecursions(portal)}, disableRange {portal.disableRange}, appearsInRecursions {OriginalAppearsInRecursions(portal)}, " +

@@ -311,9 +311,9 @@ namespace UltraRT
             // speed on top of it later.
             proxy.SetVector(IdScrollVelocity, speed);
             ScrollingMaterials++;
-            // Only the first SyncEntriesPerFrame materials are logged, but ScrollingMaterials
+            // Only the first 16 materials are logged, but ScrollingMaterials
             // counts all of them. LogScrolling clears the log and leaves the counter alone.
-            if (_scrollLog.Count < SyncEntriesPerFrame)
+            if (_scrollLog.Count < 16)
             {
                 _scrollLog.Add(string.Format(
                     "'{0}' speed ({1:G3}, {2:G3}) offset ({3:G3}, {4:G3}) tex {5} ST {6} kw [{7}]",

@@ -132,9 +132,9 @@ internal sealed partial class SceneProxies : IDisposable
                 }
             }
 
-            // Compaction waits until dead sources exceed MaxPortalSides and make up more than half
+            // Compaction waits until dead sources exceed 1024 and make up more than half
             // the list.
-            if (_deadSources > MaxPortalSides && _deadSources * 2 > _staticSources.Count)
+            if (_deadSources > 1024 && _deadSources * 2 > _staticSources.Count)
             {
                 CompactSources();
             }

@@ -120,9 +120,9 @@ namespace UltraRT
             float opacity = src.HasProperty("_Opacity") ? src.GetFloat("_Opacity")
                 : src.HasProperty("_OpacScale") ? src.GetFloat("_OpacScale") : 1f;
             m.SetFloat("_TransOpacity", opacity);
-            // Water details are logged only while the cache holds fewer than MaxCausticVolumes
+            // Water details are logged only while the cache holds fewer than 64
             // entries.
-            if (kind == TransparentKind.Water && _transparentCache.Count < MaxCausticVolumes)
+            if (kind == TransparentKind.Water && _transparentCache.Count < 64)
                 _log.LogInfo(FormattableString.Invariant($"Transparent proxy: water '{src.name}' colour {(src.HasProperty("_Color") ? src.GetColor("_Color") : Color.white)}, opacity {opacity:F2}, texture '{(m.mainTexture != null ? m.mainTexture.name : "-")}', {(src.IsKeywordEnabled("VERTEX_LIGHTING") ? "vertex lit" : "fullbright")}, keywords [{string.Join(" ", src.shaderKeywords)}]"));
             MaterialParams.Apply(m, TransparentClassifier.Params(kind, Transparents), null);
             m.SetFloat("_Transparent", (float)kind); // 1 glass, 2 water, 3 blood
@@ -473,7 +473,7 @@ namespace UltraRT
             // i.
             int count = mesh.subMeshCount;
             int start = r.subMeshStartIndex;
-            if (count == 0 || count > SdMaxMeshVerts) return false;
+            if (count == 0 || count > 4096) return false;
             var flags = new RayTracingSubMeshFlags[count];
             var proxyMats = new Material[count];
             var veilMats = new Material[count];
