@@ -276,9 +276,9 @@ public partial class Plugin : BaseUnityPlugin
                     break;
                 }
             }
-            // A log line is written only while the rebuild count is below SlotVfxLate. At most 12
+            // A log line is written only while the rebuild count is below 20. At most 12
             // names are listed.
-            if (_lavaLightLogs++ < SlotVfxLate)
+            if (_lavaLightLogs++ < 20)
                 Logger.LogInfo($"Lava lights: {_lavaLights.Count} point lights over {_lavaZones.Count} "
                     + $"active lava surfaces dimmed to x{f:F2}"
                     + (_lavaLights.Count > 0

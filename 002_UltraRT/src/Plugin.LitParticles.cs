@@ -23,17 +23,17 @@ public partial class Plugin
     /// </summary>
     private static int MotionClass(byte b, int x, int y, int w, int h)
     {
-        // A byte without any StainRecordBytes bit has no traced surface, so it goes to class 5
+        // A byte without bit 64 set has no traced surface, so it goes to class 5
         // before any other bit is looked at.
-        if ((b & StainRecordBytes) == 0) return 5;
+        if ((b & 64) == 0) return 5;
         // Bit 4 outranks bit 2, and bit 2 outranks bit 1, so a byte with several of these bits set
         // lands in the lowest class number.
         if ((b & 4) != 0) return 0;
         if ((b & 2) != 0) return 1;
         if ((b & 1) != 0) return 2;
-        // Pixels within w / SlotVolLate columns or h / SlotVolLate rows of any edge count as
+        // Pixels within w / 10 columns or h / 10 rows of any edge count as
         // border, class 3. This only applies once none of bits 4, 2 and 1 is set.
-        if (x < w / SlotVolLate || x >= w - w / SlotVolLate || y < h / SlotVolLate || y >= h - h / SlotVolLate) return 3;
+        if (x < w / 10 || x >= w - w / 10 || y < h / 10 || y >= h - h / 10) return 3;
         // The remaining pixels split on bit 8: clear gives class 4, set gives class 6.
         if ((b & 8) == 0) return 4;
         return 6;
@@ -48,11 +48,11 @@ public partial class Plugin
         {
             new Color32(255, 255, 0, 255),
             new Color32(255, 0, 255, 255),
-            new Color32(255, (byte)StainRecordBytes, 0, 255),
+            new Color32(255, 64, 0, 255),
             new Color32(0, 160, 255, 255),
             new Color32(0, 0, 0, 255),
             new Color32(0, 0, 0, 255),
-            new Color32(0, 255, (byte)StainRecordBytes, 255),
+            new Color32(0, 255, 64, 255),
         };
         var pixels = new Color32[w * h];
         for (var y = 0; y < h; y++)
@@ -236,7 +236,7 @@ public partial class Plugin
     }
 
     /// <summary>
-    /// Copies bit SlotCount of each mask into bit 6 and bit 8 into bit 7. It only ORs bits in, so
+    /// Copies bit 24 of each mask into bit 6 and bit 8 into bit 7. It only ORs bits in, so
     /// existing bits stay; a mask with bit 8 set gains 128.
     /// </summary>
     private void BakedLayerBits(int count)
@@ -244,7 +244,7 @@ public partial class Plugin
         for (var i = 0; i < count; i++)
         {
             var mask = _lightMasks[i];
-            _lightMasks[i] = mask | (mask >> SlotCount & 1u) << 6 | (mask >> 8 & 1u) << 7;
+            _lightMasks[i] = mask | (mask >> 24 & 1u) << 6 | (mask >> 8 & 1u) << 7;
         }
     }
 
@@ -392,8 +392,8 @@ public partial class Plugin
         }
         SceneProxies.OrbShellGain = _orbShellGain;
         // A denoised frame means the view is on, an acceleration structure exists, and the main
-        // trace ran fewer than PlayerModelLayer frames ago.
-        var denoisedFrame = _viewEnabled && _proxies?.Rtas != null && Time.frameCount - _rtTracedFrame < PlayerModelLayer;
+        // trace ran fewer than 30 frames ago.
+        var denoisedFrame = _viewEnabled && _proxies?.Rtas != null && Time.frameCount - _rtTracedFrame < 30;
         _proxies?.SetOrbShells(denoisedFrame);
         _proxies?.SetFlatWaterFade(denoisedFrame);
         UpdateGlowSprites(denoisedFrame);
@@ -403,7 +403,7 @@ public partial class Plugin
         var (modeName, kind, _) = Modes[_mode];
         // Uses the same freshness window as denoisedFrame, but counted from the particle trace.
         var want = ParticlesFor(modeName, kind) && _viewEnabled && _proxies?.Rtas != null &&
-                   Time.frameCount - _particleTracedFrame < PlayerModelLayer;
+                   Time.frameCount - _particleTracedFrame < 30;
         // Not active yet: keep the lit shader inert until the trace sets the camera.
         if (want && !_litParticles.Active)
             Shader.SetGlobalVector(PLCamId, Vector4.zero);

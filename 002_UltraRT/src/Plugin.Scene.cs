@@ -406,7 +406,7 @@ namespace UltraRT
             {
                 _nextLightDump = Time.realtimeSinceStartup + 3f;
                 Logger.LogInfo($"--- lights near camera {_camera.transform.position}");
-                LogLightsNear(_camera.transform.position, ValidateImagePct);
+                LogLightsNear(_camera.transform.position, 25f);
                 LogEnclosing(_camera.transform.position);
                 if (_proxies != null)
                     foreach (var c in _proxies.DescribeVisibleAround(_camera.transform.position))

@@ -549,9 +549,9 @@ namespace UltraRT {
         static bool SgBlocked(MeshRenderer r, Vector3 c, Vector3 dir, float dist) {
             // Probing both ways finds a surface whichever way it faces. A ray that starts inside a
             // collider, or meets a mesh face from behind, does not report it by default. The
-            // return probe stops EnclosedLightRadius short of the pane.
+            // return probe stops 3 cm short of the pane.
             return SgFirstHit(r, c + dir * 0.02f, dir, dist) < dist
-                || SgFirstHit(r, c + dir * dist, -dir, dist - EnclosedLightRadius) < dist;
+                || SgFirstHit(r, c + dir * dist, -dir, dist - 0.03f) < dist;
         }
 
         // How hemmed in the local space is: the fraction of sample directions around the beam and the inward

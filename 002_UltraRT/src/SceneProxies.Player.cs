@@ -161,8 +161,8 @@ namespace UltraRT
                           (m.name.IndexOf("Mirror", StringComparison.OrdinalIgnoreCase) >= 0 ||
                            m.name.IndexOf("Terminal", StringComparison.OrdinalIgnoreCase) >= 0));
                 if (tex == null) continue;
-                // At most SyncEntriesPerFrame surfaces are logged.
-                if (logged++ >= SyncEntriesPerFrame) break;
+                // At most 16 surfaces are logged.
+                if (logged++ >= 16) break;
                 var b = d.Source.bounds;
                 _log.LogInfo($"Mirror surface '{GameControlPath(d.Source.transform)}' material '{tex.name}' " +
                              $"layer {d.SourceObject.layer} active {d.SourceObject.activeInHierarchy} " +
@@ -403,7 +403,7 @@ namespace UltraRT
                 });
             }
             _log.LogInfo($"V1 weapon glow: '{weapon.name}' {_glowLinks.Count} linked renderer(s)" +
-                         (log.Count > 0 ? ": " + string.Join("; ", log.Take(SyncEntriesPerFrame)) : ""));
+                         (log.Count > 0 ? ": " + string.Join("; ", log.Take(16)) : ""));
         }
 
         private static bool GlowCompatible(Material tp, Material fp, out string why)

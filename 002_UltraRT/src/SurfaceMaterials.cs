@@ -212,8 +212,7 @@ namespace UltraRT
         public const string FileName = "ultrart-materials.json";
 
         /// <summary>
-        /// Spec weight for marble, glass and wet; also reused as MetalStumpy/MetalGrill metalness
-        /// and as Mirror strength.
+        /// Spec weight for marble, glass and wet.
         /// </summary>
         public const float DielectricWeight = 0.6f;
 
@@ -315,10 +314,10 @@ namespace UltraRT
                 case SurfaceClass.MetalThin:
                     return MaterialParams.Spec(c, 0.3f, 0.7f, 0.04f, 1f, source);
                 case SurfaceClass.MetalStumpy: case SurfaceClass.MetalGrill:
-                    return MaterialParams.Spec(c, 0.4f, DielectricWeight, 0.04f, 1f, source);
+                    return MaterialParams.Spec(c, 0.4f, 0.6f, 0.04f, 1f, source);
                 case SurfaceClass.Mirror:
                     return new MaterialParams { Class = c, Mode = ReflMode.Blend, Roughness = 0f, F0 = 0.04f,
-                        ReflStrength = DielectricWeight, Source = source };
+                        ReflStrength = 0.6f, Source = source };
                 default:
                     return MaterialParams.None(c, source);
             }

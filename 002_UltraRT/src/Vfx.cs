@@ -100,14 +100,12 @@ namespace UltraRT
             // two channels of smooth value noise on a 16x16 lattice (exactly
             // periodic so the texture tiles), generated CPU-side
             System.Random rng = new System.Random(12345);
-            // The lattice size reuses MaxPoints (16), so changing the heat-point cap also changes
-            // the noise frequency.
-            float[,,] grid = new float[2, Vfx.MaxPoints, Vfx.MaxPoints];
+            float[,,] grid = new float[2, 16, 16];
             for (int c = 0; c < 2; c++)
             {
-                for (int gy = 0; gy < Vfx.MaxPoints; gy++)
+                for (int gy = 0; gy < 16; gy++)
                 {
-                    for (int gx = 0; gx < Vfx.MaxPoints; gx++)
+                    for (int gx = 0; gx < 16; gx++)
                     {
                         grid[c, gx, gy] = (float)rng.NextDouble();
                     }
@@ -120,12 +118,12 @@ namespace UltraRT
                 for (int px = 0; px < n; px++)
                 {
                     // With n = 128, pixel 100 maps to 12.5 lattice units: cell 12, fraction 0.5.
-                    float fx = (float)px / n * Vfx.MaxPoints;
-                    float fy = (float)py / n * Vfx.MaxPoints;
+                    float fx = (float)px / n * 16;
+                    float fy = (float)py / n * 16;
                     int x0 = (int)fx, y0 = (int)fy;
                     // Wrapping the far corner back to lattice index 0 makes the last cell blend
                     // into the first, so the texture has no seam under Repeat wrap.
-                    int x1 = (x0 + 1) % Vfx.MaxPoints, y1 = (y0 + 1) % Vfx.MaxPoints;
+                    int x1 = (x0 + 1) % 16, y1 = (y0 + 1) % 16;
                     float tx = fx - x0, ty = fy - y0;
                     // Smoothstep (3t² − 2t³) has zero slope at lattice points, so cell edges show
                     // no creases.

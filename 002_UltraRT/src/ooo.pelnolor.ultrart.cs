@@ -81,10 +81,10 @@ namespace UltraRT
         // the view and log the per-pixel averages at most every two seconds.
         void RequestRayCounts(bool pt, int w, int h, string label)
         {
-            // Only on frames that are a multiple of SlotVolLate, and never with a readback pair
+            // Only on frames that are a multiple of 10, and never with a readback pair
             // still outstanding.
             if (!_rayCounts || !pt || _ptCountShader == null || _rayCountPending > 0
-                || Time.frameCount % SlotVolLate != 0)
+                || Time.frameCount % 10 != 0)
                 return;
             if (_output == null || _gRadiance == null || _output.width < w || _output.height < h
                 || _gRadiance.width < w || _gRadiance.height < h)
@@ -180,7 +180,7 @@ namespace UltraRT
             _remodUpX = new TemporalUpsampler(_rrUpsampleShader) { Unclamped = true,
                 Settings = new UpsamplerSettings() };
             _remodUpD = new TemporalUpsampler(_rrUpsampleShader) { Unclamped = true,
-                ExactReplace = FixtureRadiusMin, Settings = new UpsamplerSettings() };
+                ExactReplace = 0.08f, Settings = new UpsamplerSettings() };
             return true;
         }
 
@@ -437,7 +437,7 @@ namespace UltraRT
                         src = h.Light.transform.position;
                     }
                     // Each beam takes 21 float4s: five header records, eight clip planes from slot
-                    // 5, and eight face gradients from SlotVmRays.
+                    // 5, and eight face gradients from 13.
                     int o = count * 21;
                     float faces = _shaftSettings.beamFaces == 1 ? 1f
                         : _shaftSettings.beamFaces == 2 ? 2f
@@ -458,7 +458,7 @@ namespace UltraRT
                             // An unused plane slot gets a zero normal with offset -1, and its
                             // gradient is zeroed.
                             _volBeams[o + 5 + k] = new Vector4(0, 0, 0, -1f);
-                            _volBeams[o + SlotVmRays + k] = Vector4.zero;
+                            _volBeams[o + 13 + k] = Vector4.zero;
                             continue;
                         }
                         // The local-space plane becomes a world plane: normal transformed by the
@@ -478,7 +478,7 @@ namespace UltraRT
                         var dg = h.FaceGrad[k];
                         var g = new Vector3(dg.x, dg.y, dg.z);
                         var wg = w2l.transpose.MultiplyVector(g);
-                        _volBeams[o + SlotVmRays + k] = new Vector4(wg.x, wg.y, wg.z,
+                        _volBeams[o + 13 + k] = new Vector4(wg.x, wg.y, wg.z,
                             dg.w + Vector3.Dot(g, eye));
                     }
                     h.LastDrawn = Time.frameCount;
