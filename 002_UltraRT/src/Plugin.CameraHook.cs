@@ -64,12 +64,12 @@ public partial class Plugin : BaseUnityPlugin
         {
             if (l == null) continue;
             var p = l.transform.position;
-            // The radius is the smaller horizontal half-extent, clamped to FixtureRadiusMin..0.75.
+            // The radius is the smaller horizontal half-extent, clamped to FixtureRadiusMin..FixtureRadiusMax.
             // For example, extents (0.3, _, 0.2) give 0.2 when that is above the minimum.
-            float radius = Mathf.Clamp(Mathf.Min(fb.extents.x, fb.extents.z), FixtureRadiusMin, 0.75f);
+            float radius = Mathf.Clamp(Mathf.Min(fb.extents.x, fb.extents.z), FixtureRadiusMin, FixtureRadiusMax);
             // This raises the light to 0.15 m above the housing top, or 0 if it is already that
             // high. For example, a top at 3.0 with the light at 2.9 gives a lift of 0.25.
-            float lift = Mathf.Max(0, fb.max.y + 0.15f - p.y);
+            float lift = Mathf.Max(0, fb.max.y + FixtureLiftAbove - p.y);
             // The ray starts 0.02 m above the housing top and checks 1 m upward, ignoring
             // triggers.
             bool hit = Physics.Raycast(new Vector3(p.x, fb.max.y + 0.02f, p.z), Vector3.up, out var rayHit, 1, Physics.DefaultRaycastLayers,
@@ -78,7 +78,7 @@ public partial class Plugin : BaseUnityPlugin
                 (hit ? $" covered by {rayHit.collider.name} at {rayHit.distance:F2} m" : ""));
             // The light is skipped when the lift exceeds 1.5 m, or when it sits more than 40% of
             // the bounds height below the top.
-            if (lift > 1.5f || fb.max.y - p.y > 0.4f * fb.size.y)
+            if (lift > FixtureLiftMax || fb.max.y - p.y > 0.4f * fb.size.y)
             {
                 overLimit++; // too far below the light or too deep inside it
                 continue;

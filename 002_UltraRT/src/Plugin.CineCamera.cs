@@ -448,14 +448,14 @@ namespace UltraRT
             // The bit is added only when it is missing, and _cineShowPlayerMask records that this
             // code added it. Hiding removes layer 30 only in that case, so a mask that already had
             // it stays as it was.
-            if (show && (cam.cullingMask & (1 << 30)) == 0)
+            if (show && (cam.cullingMask & (1 << PlayerModelLayer)) == 0)
             {
-                cam.cullingMask |= 1 << 30;
+                cam.cullingMask |= 1 << PlayerModelLayer;
                 _cineShowPlayerMask = true;
             }
             else if (!show && _cineShowPlayerMask)
             {
-                cam.cullingMask &= ~(1 << 30);
+                cam.cullingMask &= ~(1 << PlayerModelLayer);
                 _cineShowPlayerMask = false;
             }
         }

@@ -213,7 +213,7 @@ public partial class Plugin : BaseUnityPlugin
                     // writer has 12 or more frames queued. The wait gives up after 5 s or on a
                     // writer error.
                     Stopwatch capWait = Stopwatch.StartNew();
-                    while ((sinkMain.Pending >= 12 || (sinkOff != null && sinkOff.Pending >= 12)) && sinkMain.LastError == null && capWait.ElapsedMilliseconds < 5000)
+                    while ((sinkMain.Pending >= LivePending || (sinkOff != null && sinkOff.Pending >= LivePending)) && sinkMain.LastError == null && capWait.ElapsedMilliseconds < 5000)
                     {
                         Thread.Sleep(1);
                     }

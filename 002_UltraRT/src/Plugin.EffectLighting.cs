@@ -184,7 +184,7 @@ namespace UltraRT
                 _lightCount = _effectLights.Append(_proxies, _activeLights, _activeLightsVersion, _lightData, _lightMasks, _packedLights, _lightIds, _lightCount, MaxLights, _camera.transform.position);
             GlMark(11, ref t);
             if (combat && _combatLights != null)
-                _lightCount = _combatLights.Append(_lightData, _lightMasks, _packedLights, _lightIds, _lightMedium, _lightCount, MaxLights, 8, _camera.transform.position);
+                _lightCount = _combatLights.Append(_lightData, _lightMasks, _packedLights, _lightIds, _lightMedium, _lightCount, MaxLights, CombatLightReserve, _camera.transform.position);
         }
 
         private bool CombatFlashHoldsExposure()

@@ -429,13 +429,13 @@ namespace UltraRT {
         Vector3 _volSurveyPos = new Vector3(1e9f, 0f, 0f);
         readonly HashSet<string> _volSkipLogged = new HashSet<string>();
         readonly WaterImpulseSettings _waterImpulseSettings = new WaterImpulseSettings();
-        readonly WaterRing[] _waterRings = new WaterRing[16];
+        readonly WaterRing[] _waterRings = new WaterRing[MaxWaterRings];
         int _waterRingsUploaded = -1;
         /// <summary>
         /// Both arrays are 16 long, matching _waterRings.
         /// </summary>
-        readonly Vector4[] _waterRingA = new Vector4[16];
-        readonly Vector4[] _waterRingB = new Vector4[16];
+        readonly Vector4[] _waterRingA = new Vector4[MaxWaterRings];
+        readonly Vector4[] _waterRingB = new Vector4[MaxWaterRings];
         readonly List<Explosion> _waterExplosions = new List<Explosion>(4);
         readonly WetSettings _wetSettings = new WetSettings();
     }

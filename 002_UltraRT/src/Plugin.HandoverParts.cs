@@ -86,7 +86,7 @@ namespace UltraRT
             // instead of resuming from a stale exposure.
             if (Time.frameCount - _aeLastFrame > 2) _autoExposure.Reset();
             _aeLastFrame = Time.frameCount;
-            _gpu?.Begin(_cmd, 6);
+            _gpu?.Begin(_cmd, SlotExposure);
             float dt = Denoiser.FrameTimeOverride > 0f ? Denoiser.FrameTimeOverride : Time.unscaledDeltaTime;
             // A zero time step holds the exposure where it is for this frame.
             if (CombatFlashHoldsExposure()) dt = 0f;
@@ -95,7 +95,7 @@ namespace UltraRT
                 // A gated frame still counts as seen, so the next frame does not reset. End pairs
                 // the Begin above.
                 _aeLastFrame = Time.frameCount;
-                _gpu?.End(_cmd, 6);
+                _gpu?.End(_cmd, SlotExposure);
                 return;
             }
             _aeSettings.hdrActive = HdrActive;
@@ -103,7 +103,7 @@ namespace UltraRT
             BindGameMatch();
             _autoExposure.Execute(_cmd, _aeSettings, _denoiser.FilteredLighting, _gAlbedo, _gSpecular,
                 _gNormalDepth, _gSurface, w, h, dt);
-            _gpu?.End(_cmd, 6);
+            _gpu?.End(_cmd, SlotExposure);
         }
 
         // Log the HDR display state: headroom and paper white.
@@ -372,7 +372,7 @@ namespace UltraRT
             float burst = Mathf.Max(budgetC.x, Mathf.Max(budgetC.y, budgetC.z));
             // Cap the brightest channel at 3 while keeping the ratios: (6, 3, 1.5) becomes (3,
             // 1.5, 0.75).
-            if (burst > 3f) budgetC *= 3f / burst;
+            if (burst > HandoverMaxGamma) budgetC *= HandoverMaxGamma / burst;
             // Gamma 2.2 linearisation.
             Vector3 radiance = new Vector3(
                 Mathf.Pow(Mathf.Max(budgetC.x, 0f), 2.2f),
@@ -385,7 +385,7 @@ namespace UltraRT
             float cone = l.type == LightType.Spot
                 ? 0.5f * (1f - Mathf.Cos(l.spotAngle * 0.5f * Mathf.Deg2Rad)) : 1f;
             // A gain of zero or below counts as 1.
-            float gain = 0.25f * (h.Gain > 0f ? h.Gain : 1f) * _handoverGain;
+            float gain = LightClasses.HandoverGain * (h.Gain > 0f ? h.Gain : 1f) * _handoverGain;
             return radiance * (gain * Mathf.PI * HandoverK * dist * dist * cone);
         }
 
@@ -459,9 +459,9 @@ namespace UltraRT
                 float minCh = Mathf.Min(avg.x, Mathf.Min(avg.y, avg.z));
                 string reason = null;
                 // Any channel spreading more than 0.15 means the lights disagree on colour.
-                if (Mathf.Max(span.x, Mathf.Max(span.y, span.z)) > 0.15f)
+                if (Mathf.Max(span.x, Mathf.Max(span.y, span.z)) > HandoverTintSpread)
                     reason = "lights of several colours";
-                else if (minCh > 0.5f)
+                else if (minCh > HandoverTintMinChroma)
                     reason = $"pale light (min channel {minCh:F2})";
                 else
                     foreach (var src in p.Sources)

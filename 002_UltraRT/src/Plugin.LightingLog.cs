@@ -170,7 +170,7 @@ namespace UltraRT
         private void RegisterSpawns()
         {
             long start = Perf.Now;
-            long budget = (long)(0.5 / Perf.TickMs);
+            long budget = (long)(SpawnBudgetMs / Perf.TickMs);
             var pending = Patches.PendingSpawns;
             // The cursor and the seen-set persist across calls, so a long spawn list is drained
             // over several frames. Each call stops once about 0.5 ms has passed; if Perf.TickMs

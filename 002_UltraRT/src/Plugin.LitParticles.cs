@@ -521,9 +521,9 @@ public partial class Plugin
             cacheViews = _portalViews,
         };
         // Profiler slot 16 brackets exactly the particle trace.
-        _gpu?.Begin(_cmd, 16);
+        _gpu?.Begin(_cmd, SlotParticles);
         _particleLight.Execute(_cmd, frame);
-        _gpu?.End(_cmd, 16);
+        _gpu?.End(_cmd, SlotParticles);
 
         var tr = _camera.transform;
         var strength = _particleSettings.strength;

@@ -89,7 +89,7 @@ namespace UltraRT
                 m.ImageDiffPct = 100f * over / img.Length;
                 // Extra near renderers and whole-level differences are reported but never affect
                 // Match.
-                m.Match = m.MissingNear <= 3 && m.ImageDiffPct < ValidateImagePct;
+                m.Match = m.MissingNear <= ValidateMissing && m.ImageDiffPct < ValidateImagePct;
             }
             Logger.LogInfo($"Benchmark: validate '{sc.Name}' {m.Load}: {m.LoadSeconds:F1}s, renderers {m.Renderers} (near {m.NearRenderers}), " +
                 $"missing near {m.MissingNear}, extra near {m.ExtraNear}, image diff {m.ImageDiff:F1} / {m.ImageDiffPct:F1}% -> {(m.Match ? "match" : "DIFFERENT")}");
@@ -132,7 +132,7 @@ namespace UltraRT
                           "Renderers = the level's mesh renderers that are on (enemies, gore, player excluded); near = within " +
                           "120 m of the camera. Missing/extra near = near renderers the reference has and this load lacks, " +
                           "and the reverse. Image = game-only screenshot at 160x90: mean difference (0-255) and share of pixels off by more than 32. " +
-                          $"Match = at most {3} missing near (lamps flicker, props break) and under {ValidateImagePct}% of pixels off (gore and moving geometry such as 8-3's shifting hallway change up to 10% between good loads).");
+                          $"Match = at most {ValidateMissing} missing near (lamps flicker, props break) and under {ValidateImagePct}% of pixels off (gore and moving geometry such as 8-3's shifting hallway change up to 10% between good loads).");
             sb.AppendLine();
             sb.AppendLine("| Pose | Load | Load s | Renderers (near) | RT instances | Lights | Missing near | Extra near | Image diff | Match | Detail |");
             sb.AppendLine("|---|---|---|---|---|---|---|---|---|---|---|");

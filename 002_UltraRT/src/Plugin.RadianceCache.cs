@@ -239,10 +239,10 @@ namespace UltraRT
         void ResolveRadianceCache()
         {
             if (!_cacheDue || _radianceCache == null) return;
-            _gpu?.Begin(_cmd, 5);
+            _gpu?.Begin(_cmd, SlotCache);
             _radianceCache.Resolve(_cmd);
             // Begin and End must use the same slot so only the resolve is timed.
-            _gpu?.End(_cmd, 5);
+            _gpu?.End(_cmd, SlotCache);
             _cacheDue = false;
         }
 

@@ -607,7 +607,7 @@ namespace UltraRT
                 // instead of continuing from stale state.
                 if (Time.frameCount - _aeLastFrame > 2) _autoExposure.Reset();
                 _aeLastFrame = Time.frameCount;
-                _gpu?.Begin(_cmd, 6);
+                _gpu?.Begin(_cmd, SlotExposure);
                 _rr.ExposureInput(_cmd, in inputs, out var exposureColor, out var exposureDepth);
                 float dt = Denoiser.FrameTimeOverride > 0f ? Denoiser.FrameTimeOverride : Time.unscaledDeltaTime;
                 // A zero time step freezes exposure adaptation while a combat flash holds it.
@@ -615,7 +615,7 @@ namespace UltraRT
                 BindGameMatch();
                 _autoExposure.Execute(_cmd, _aeSettings, exposureColor, exposureDepth, null,
                     _gNormalDepth, _gSurface, w, h, dt);
-                _gpu?.End(_cmd, 6);
+                _gpu?.End(_cmd, SlotExposure);
             }
             return true;
         }

@@ -580,7 +580,7 @@ namespace UltraRT
             _lightData[i + 3] = d1;
             // 0.25 is set only when no other d1.z flag was set above.
             if (d1.z == 0f && SceneProxies.OrbHolders && _proxies.OrbLights.Contains(l))
-                _lightData[i + 3].z = 0.25f;
+                _lightData[i + 3].z = OrbLightShadowFlag;
             // ApplyResolved runs after the base slot is written and before _lightCount is
             // incremented, so it edits this light's own slot.
             if (rl != null) { if (rl.Changes || rl.Toggle != 1f) ApplyResolved(rl, l, _lightCount); }

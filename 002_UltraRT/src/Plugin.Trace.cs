@@ -268,7 +268,7 @@ public partial class Plugin
 
         _cmd.Clear();
         // GPU timer slot 0 spans the whole frame and is closed only after the VFX pass.
-        _gpu?.Begin(_cmd, 0);
+        _gpu?.Begin(_cmd, SlotTotal);
         _cmd.BeginSample(SampleBuild);
         // Displacement is recorded before the acceleration structure build, so the build sees
         // displaced vertices.
@@ -276,15 +276,15 @@ public partial class Plugin
         {
             SceneProxies.DisplacementActive = _displace;
             SceneProxies.DisplacementRange = _displaceRange;
-            _gpu?.Begin(_cmd, 21);
+            _gpu?.Begin(_cmd, SlotDisplace);
             _proxies.RecordDisplacement(_cmd, _camera.transform.position);
-            _gpu?.End(_cmd, 21);
+            _gpu?.End(_cmd, SlotDisplace);
         }
-        _gpu?.Begin(_cmd, 1);
+        _gpu?.Begin(_cmd, SlotRtas);
         _rayQuery?.BeginRtasBuild(_cmd);
         _cmd.BuildRayTracingAccelerationStructure(_proxies.Rtas);
         _rayQuery?.EndRtasBuild(_cmd);
-        _gpu?.End(_cmd, 1);
+        _gpu?.End(_cmd, SlotRtas);
         _cmd.EndSample(SampleBuild);
 
         RayTracingShader shader = MainTraceShader(pathTrace);
@@ -413,7 +413,7 @@ public partial class Plugin
         }
 
         _cmd.BeginSample(SampleTrace);
-        _gpu?.Begin(_cmd, 2);
+        _gpu?.Begin(_cmd, SlotDispatch);
         // Reference light sampling overrides every other ray generation choice in path-traced
         // kinds.
         string gen = !pathTrace
@@ -426,7 +426,7 @@ public partial class Plugin
         RequestRayCounts(pathTrace, width, height,
             (pathNow ? PathTraceModeName : kind == Kind.Denoised ? "relight/pt-dn" : kind.ToString()) +
             (_transRect ? "" : ", transRect off"));
-        _gpu?.End(_cmd, 2);
+        _gpu?.End(_cmd, SlotDispatch);
         _cmd.EndSample(SampleTrace);
 
         if (pathTrace) ResolveRadianceCache();
@@ -502,7 +502,7 @@ public partial class Plugin
                 camPos = _camera.transform.position,
             };
             _cmd.BeginSample(SampleDenoise);
-            _gpu?.Begin(_cmd, 3);
+            _gpu?.Begin(_cmd, SlotDenoise);
             _denoiser.FrameTime = Time.unscaledDeltaTime;
             BindExposure();
             VfxBloomSource(kind, width, height, rrNow, depth);
@@ -515,7 +515,7 @@ public partial class Plugin
             if (!rrNow) _denoiser.Execute(_cmd, in inputs, _denoised);
             if (!rrNow) HdrSubmitDenoiser();
             if (!rrNow) RunExposure(width, height);
-            _gpu?.End(_cmd, 3);
+            _gpu?.End(_cmd, SlotDenoise);
             _cmd.EndSample(SampleDenoise);
             _displayed = _denoised;
             TraceTransparents(viewProj);
@@ -538,7 +538,7 @@ public partial class Plugin
         }
         else if (upsample && _displayed == _denoised && _depthCopy != null)
         {
-            _gpu?.Begin(_cmd, 8);
+            _gpu?.Begin(_cmd, SlotUpsample);
             // History restarts when the denoiser generation changed or the upsampler did not run
             // on the immediately preceding frame.
             bool fresh = _denoiser.Generation != _upsamplerGen || _upsampledFrame != _frameIndex - 1;
@@ -556,14 +556,14 @@ public partial class Plugin
                 _cmd.SetGlobalTexture(UltraRTUpsampledId, _upsampler.Output);
                 upsampledImage = _upsampler.Output;
             }
-            _gpu?.End(_cmd, 8);
+            _gpu?.End(_cmd, SlotUpsample);
             upsampled = true;
         }
 
         Perf.Add(Perf.Sec.Denoise, tv);
 
         // Composite: overwrite-draw the game's own frame with the traced frame.
-        _gpu?.Begin(_cmd, 4);
+        _gpu?.Begin(_cmd, SlotBlit);
         _cmd.SetGlobalTexture(UltraRTImageId, _displayed);
         _cmd.SetGlobalVector(UltraRTUVScaleId,
             new Vector4(1f / _guardScale.x, 1f / _guardScale.y, upsampled ? 1f : 0f, 0f));
@@ -577,7 +577,7 @@ public partial class Plugin
         _cmd.SetGlobalFloat(UltraRTSurfaceOnId, _gSurface != null ? 1f : 0f);
         // A single three-vertex triangle covers the screen, so no mesh is needed.
         _cmd.DrawProcedural(Matrix4x4.identity, _compositeMat, 0, MeshTopology.Triangles, 3);
-        _gpu?.End(_cmd, 4);
+        _gpu?.End(_cmd, SlotBlit);
 
         // One-frame reprojection buffer: the upsampled image when there is one, else the
         // finished trace when it differs from the raw output.
@@ -596,7 +596,7 @@ public partial class Plugin
         long td = Perf.Now;
         TraceVfx(kind);
         Perf.Add(Perf.Sec.Vfx, td);
-        _gpu?.End(_cmd, 0);
+        _gpu?.End(_cmd, SlotTotal);
         ViewmodelTraced(kind);
         // _frameIndex advances only after every use this frame, so the _frameIndex - 1 check for
         // the upsampler sees consecutive frames.

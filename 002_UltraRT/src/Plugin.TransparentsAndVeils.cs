@@ -131,9 +131,9 @@ namespace UltraRT
                 _preAlpha = new RenderTexture(desc) { name = "UltraRT PreAlpha", filterMode = FilterMode.Point };
                 _preAlpha.Create();
             }
-            _gpu?.Begin(_cmd, 7);
+            _gpu?.Begin(_cmd, SlotPreAlpha);
             _cmd.CopyTexture(src, _preAlpha);
-            _gpu?.End(_cmd, 7);
+            _gpu?.End(_cmd, SlotPreAlpha);
             _cmd.SetGlobalTexture(PreAlphaId, _preAlpha);
         }
 

@@ -60,7 +60,7 @@ namespace UltraRT
             _vmLastStamp = stamp; _vmLastStampFrame = Time.frameCount;
             var cmd = _vmCmd;
             _gpu?.Begin(cmd, SlotViewmodel);
-            _gpu?.Begin(cmd, 12);
+            _gpu?.Begin(cmd, SlotVmGBuffer);
             cmd.SetRenderTarget(_vmMrt, _vmDepth.depthBuffer);
             // Only depth is cleared. Colour is kept, and the stamp written this pass tells current
             // pixels from old ones.
@@ -119,7 +119,7 @@ namespace UltraRT
             }
 
             CopyViewmodelSkins(cmd);
-            _gpu?.End(cmd, 12);
+            _gpu?.End(cmd, SlotVmGBuffer);
 
             // Trace at half resolution over the padded rect.
             _gpu?.Begin(cmd, SlotVmRays);

@@ -286,7 +286,7 @@ namespace UltraRT
                 emissive = _emissive,
             };
             // The march's compute dispatches inside Gpu/9.
-            _gpu?.Begin(_cmd, 9);
+            _gpu?.Begin(_cmd, SlotVolumetrics);
             // Emissive bindings go on _cmd ahead of the march that reads them.
             _emissive.Bind(_cmd, _volumetrics.RtShader, _lightSamplingSettings.mode);
             // With the late buffer on this camera, the march hands part of its work to it, after
@@ -297,7 +297,7 @@ namespace UltraRT
             if (later) _gpu?.Begin(_volLateCmd, SlotVolLate);
             _volumetrics.Execute(_cmd, later ? _volLateCmd : null, in frame);
             if (later) _gpu?.End(_volLateCmd, SlotVolLate);
-            _gpu?.End(_cmd, 9);
+            _gpu?.End(_cmd, SlotVolumetrics);
             // Metering: auto exposure gets the marched haze too.
             if (_autoExposure != null && _volSettings.meterHaze > 0f)
             {
@@ -450,7 +450,7 @@ namespace UltraRT
                 if (o.testRipple && TestRingPosition(out var testAt))
                 {
                     // Test rings fill the first slots, ahead of real rings.
-                    int ringsCap = Mathf.Clamp(o.testRings, 1, 16);
+                    int ringsCap = Mathf.Clamp(o.testRings, 1, MaxWaterRings);
                     for (int i = 0; i < ringsCap; i++)
                     {
                         // A 2.4 rad step with radius growing as the square root spreads the rings
@@ -478,7 +478,7 @@ namespace UltraRT
                 }
                 // Test rings and real rings share 16 slots. Rings past that stay stored but are
                 // not drawn this frame.
-                for (int i = 0; i < _waterRingCount && shown < 16; i++, shown++)
+                for (int i = 0; i < _waterRingCount && shown < MaxWaterRings; i++, shown++)
                 {
                     var r = _waterRings[i];
                     _waterRingA[shown] = new Vector4(r.X, r.Z, now - r.Born, r.Amp * o.impulses);
@@ -494,7 +494,7 @@ namespace UltraRT
             // No ring and none left over from before: leave the globals alone.
             if (shown == 0 && _waterRingsUploaded == 0) return;
             // Unused slots are zeroed so earlier rings do not linger in them.
-            for (int i = shown; i < 16; i++) { _waterRingA[i] = Vector4.zero; _waterRingB[i] = Vector4.zero; }
+            for (int i = shown; i < MaxWaterRings; i++) { _waterRingA[i] = Vector4.zero; _waterRingB[i] = Vector4.zero; }
             Shader.SetGlobalVectorArray(WaterImpulsesId, _waterRingA);
             Shader.SetGlobalVectorArray(WaterImpulses2Id, _waterRingB);
             Shader.SetGlobalVector(WaterImpulseId, new Vector4(shown, 0f, 0f, 0f));

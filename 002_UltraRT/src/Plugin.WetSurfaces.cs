@@ -89,8 +89,8 @@ namespace UltraRT
         {
             // While the test ripple is on, its rings take slots off the end of the 16, e.g.
             // testRings 4 leaves 12 for real rings.
-            int ringMax = 16 - (_waterImpulseSettings.testRipple
-                ? Mathf.Clamp(_waterImpulseSettings.testRings, 1, 16) : 0);
+            int ringMax = MaxWaterRings - (_waterImpulseSettings.testRipple
+                ? Mathf.Clamp(_waterImpulseSettings.testRings, 1, MaxWaterRings) : 0);
             // Only reached when testRipple asks for all 16 rings; then real rings are dropped.
             if (ringMax <= 0) return;
 

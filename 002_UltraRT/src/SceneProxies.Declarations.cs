@@ -586,7 +586,7 @@ namespace UltraRT
             /// </summary>
             public readonly List<Slot>[] Slots = new List<Slot>[8];
             public bool Dirty;
-            public readonly GroupPart[] Parts = new GroupPart[8];
+            public readonly GroupPart[] Parts = new GroupPart[PartCount];
         }
         sealed class GroupPart
         {

@@ -59,7 +59,7 @@ internal sealed partial class SceneProxies : IDisposable
         _cutBoundsCursor = until >= n ? 0 : until;
         foreach (Group group in _groups)
         {
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < PartCount; i++)
             {
                 GroupPart? part = group.Parts[i];
                 if (part == null || !part.InRtas || part.Transparent || part.Proxy == null)
@@ -511,8 +511,8 @@ internal sealed partial class SceneProxies : IDisposable
             PosOffset = dst.GetVertexAttributeOffset(VertexAttribute.Position),
             NrmOffset = nrmOff,
             SlotSubmesh = slots.ToArray(),
-            ParamData = new Vector4[slots.Count * 5],
-            ParamUploaded = new Vector4[slots.Count * 5],
+            ParamData = new Vector4[slots.Count * ParamsPerSlot],
+            ParamUploaded = new Vector4[slots.Count * ParamsPerSlot],
         };
         if (!disp.DstVB.target.HasFlag(GraphicsBuffer.Target.Raw))
         {
@@ -573,10 +573,10 @@ internal sealed partial class SceneProxies : IDisposable
 
     private void FillParams(Displaced disp, int slot, Material m, MaterialPropertyBlock? block)
     {
-        int i = slot * 5;
+        int i = slot * ParamsPerSlot;
         if (!HasDisplacement(m))
         {
-            for (int k = 0; k < 5; k++)
+            for (int k = 0; k < ParamsPerSlot; k++)
             {
                 disp.ParamData[i + k] = Vector4.zero;
             }
@@ -625,7 +625,7 @@ internal sealed partial class SceneProxies : IDisposable
         // Four entries get their parameters refreshed per frame, starting at the cursor. For
         // example, with 10 entries the cursor runs 4, 8, 2, so every entry is refreshed within 3
         // frames.
-        _dispRefreshCursor = (_dispRefreshCursor + 4) % cycle;
+        _dispRefreshCursor = (_dispRefreshCursor + DisplaceRefreshPerFrame) % cycle;
         // Iteration runs backwards so RemoveAt does not shift entries not yet visited.
         for (int i = _displaced.Count - 1; i >= 0; i--)
         {
@@ -648,7 +648,7 @@ internal sealed partial class SceneProxies : IDisposable
             // bounds.
             DispState want = DisplacementRange < 0f
                 ? DispState.Original
-                : Mathf.Sqrt(e.Proxy.bounds.SqrDistance(cameraPos)) > DisplacementRange + (disp.State == DispState.Moving ? 5f : 0f) && disp.LastFrame >= 0
+                : Mathf.Sqrt(e.Proxy.bounds.SqrDistance(cameraPos)) > DisplacementRange + (disp.State == DispState.Moving ? DisplaceRangeHysteresis : 0f) && disp.LastFrame >= 0
                     ? DispState.Frozen
                     : DispState.Moving;
             if (want != disp.State)
@@ -662,7 +662,7 @@ internal sealed partial class SceneProxies : IDisposable
             }
             // The double modulo keeps the result non-negative when i is below the cursor, which
             // also covers wrap-around.
-            if (disp.Fresh || ((i - _dispRefreshCursor) % cycle + cycle) % cycle < 4)
+            if (disp.Fresh || ((i - _dispRefreshCursor) % cycle + cycle) % cycle < DisplaceRefreshPerFrame)
             {
                 RefreshDisplacedParams(disp, cmd);
             }

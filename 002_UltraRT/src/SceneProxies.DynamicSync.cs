@@ -267,7 +267,7 @@ internal sealed partial class SceneProxies : IDisposable
         if (ReAddNewMeshesOnly && mesh != null && !fresh
             && _meshFirstFrame.TryGetValue(mesh, out seenAt) && Time.frameCount - seenAt >= 2)
             return;
-        _reAddQueue.Enqueue((d, Time.frameCount + 2));
+        _reAddQueue.Enqueue((d, Time.frameCount + NewInstanceReAddDelay));
     }
 
     private void ProcessReAdds()

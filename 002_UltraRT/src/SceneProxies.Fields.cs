@@ -185,7 +185,7 @@ sealed partial class SceneProxies : IDisposable
         _proxyShader = proxyShader;
         // Layers 13 and 30 are always cleared from the mask, so LayerIncluded never accepts them,
         // whatever the camera renders.
-        _cameraMask = cameraCullingMask & ~((1 << 13) | (1 << 30));
+        _cameraMask = cameraCullingMask & ~ExcludedLayers;
         _disabledMaterial = new Material(proxyShader) { name = "UltraRT Disabled" };
         _classifier = new MaterialClassifier(log, MaterialOverrideFolders);
         MaterialClassifier.Current = _classifier;

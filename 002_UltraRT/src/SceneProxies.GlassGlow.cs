@@ -15,8 +15,8 @@ namespace UltraRT
             // Nothing was displaced, skipped or failed, so no summary line is written.
             if (_displaced.Count + DisplacedStaticSkipped + DisplacedSkinnedSkipped + DisplacedFailed == 0) return;
             _log.LogInfo($"Vertex displacement: {_displaced.Count} displaced proxies ({_displaced.Sum(x => x.Vertices)} vertices; " +
-                         $"{_displaced.Count(x => x.Entry.Mask == 1u)} geometry, {_displaced.Count(x => x.Entry.Mask == TransparentMask)} water/glass, " +
-                         $"{_displaced.Count(x => x.Entry.Mask == 8u)} lava, {_displaced.Count(x => x.Entry.Mask != 1u && x.Entry.Mask != TransparentMask && x.Entry.Mask != 8u)} other), " +
+                         $"{_displaced.Count(x => x.Entry.Mask == GeometryMask)} geometry, {_displaced.Count(x => x.Entry.Mask == TransparentMask)} water/glass, " +
+                         $"{_displaced.Count(x => x.Entry.Mask == LavaMask)} lava, {_displaced.Count(x => x.Entry.Mask != GeometryMask && x.Entry.Mask != TransparentMask && x.Entry.Mask != LavaMask)} other), " +
                          $"{DisplacedStaticSkipped} static-batched and {DisplacedSkinnedSkipped} skinned renderers keep the rest pose, {DisplacedFailed} failed" +
                          (DisplacementBuild ? "" : " (off: -ultrart-nodisplace)") + (_kDisplace < 0 ? " (Displace.compute missing)" : ""));
         }
@@ -166,7 +166,7 @@ namespace UltraRT
                     output.Add(new TracedSubmesh
                     {
                         Material = mats[slot], Mesh = mesh, SubMesh = slot, Space = mr.transform, Source = p.SourceTransform, Owner = p, Static = false, TwoSided = IsTwoSided(mats[slot]),
-                        SkyWall = IsSkyWall(mats[slot]) || p.Mask == 2u,
+                        SkyWall = IsSkyWall(mats[slot]) || p.Mask == SkyWallMask,
                         Visible = () => dp.Visible && dp.Proxy != null && dp.MatGen == gen
                     });
                 }

@@ -146,7 +146,7 @@ internal sealed partial class SceneProxies : IDisposable
 
         MeshRenderer copy = CreateMeshProxy(r.name + " (lava) [UltraRT]", r.transform, mesh, traced);
         // Mask 8 is the value the lava summary logs as 0x08.
-        AddDynamic(r, copy, flags, null, 8u, false);
+        AddDynamic(r, copy, flags, null, LavaMask, false);
         // AddDynamic just appended this source's proxy — pair it by index, not by renderer order.
         _lava.Add(new LavaEntry { Source = r, Proxy = _dynamic[^1], Materials = own });
         // LavaHidden uses this set to hide these proxies while lava is off.
@@ -267,7 +267,7 @@ internal sealed partial class SceneProxies : IDisposable
     {
         if (_lava.Count + _lavaStatic != 0)
         {
-            _log.LogInfo($"Lava surfaces: {_lava.Count} renderers traced as emitters (mask 0x{8u:X2}), " +
+            _log.LogInfo($"Lava surfaces: {_lava.Count} renderers traced as emitters (mask 0x{LavaMask:X2}), " +
                 $"skipped static-batched {_lavaStatic}{(LavaShader == null ? " (lava shader missing)" : "")}");
             foreach (string line in _lavaLog) _log.LogInfo(line);
             _lavaLog.Clear();
@@ -428,9 +428,9 @@ internal sealed partial class SceneProxies : IDisposable
     /// </summary>
     private uint OrbHolderMask(Renderer source, uint mask)
     {
-        if (!OrbHolders || mask != 1u || source == null)
+        if (!OrbHolders || mask != GeometryMask || source == null)
             return mask;
-        return _orbHolders.Contains(source) ? 4u : mask;
+        return _orbHolders.Contains(source) ? FixtureMask : mask;
     }
 
     public void UpdateOrbHolders()
@@ -541,9 +541,9 @@ internal sealed partial class SceneProxies : IDisposable
         foreach (DynamicProxy d in _dynamic)
         {
             // Proxies already at mask 4 are skipped, so repeat calls do not count them again.
-            if (d.Source != null && d.Mask == 1u && _orbHolders.Contains(d.Source))
+            if (d.Source != null && d.Mask == GeometryMask && _orbHolders.Contains(d.Source))
             {
-                d.Mask = 4u;
+                d.Mask = FixtureMask;
                 remasked++;
                 if (d.Visible && d.Proxy != null) // visible proxies are re-added with the new mask
                 {

@@ -28,7 +28,7 @@ namespace UltraRT
         }
         private static bool IsPortalLayer(int layer)
         {
-            return TracePortalLayer && layer == 30;
+            return TracePortalLayer && layer == PortalLayer;
         }
         public int PortalSidesInRtas => _portalSidesInRtas;
         internal ComputeBuffer PortalBuffer => _portalBuffer;
@@ -59,7 +59,7 @@ namespace UltraRT
             {
                 // Only the first override sky gets a slot. Any other sky returns slot 0, which
                 // means no override.
-                if (PortalSkyMaterials.Count >= 1)
+                if (PortalSkyMaterials.Count >= MaxPortalSkies)
                 { _log.LogWarning($"Portal sky: {SkyName(m)} not traced (only 1 override sky per level)"); return 0; }
                 PortalSkyMaterials.Add(m);
                 i = PortalSkyMaterials.Count - 1;
@@ -141,7 +141,7 @@ namespace UltraRT
                         int n = 0, nOn = 0, shown = 0;
                         var sb = new StringBuilder();
                         foreach (var r in UnityEngine.Object.FindObjectsByType<Renderer>(FindObjectsInactive.Include, FindObjectsSortMode.None))
-                            if (r.gameObject.layer == 30)
+                            if (r.gameObject.layer == PortalLayer)
                             {
                                 n++;
                                 bool on = r.enabled && r.gameObject.activeInHierarchy;

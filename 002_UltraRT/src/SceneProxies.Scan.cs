@@ -500,8 +500,8 @@ sealed partial class SceneProxies : IDisposable
             Root = skinned != null ? (skinned.rootBone != null ? skinned.rootBone : skinned.transform) : null,
             SkinVerts = skinned != null && skinned.sharedMesh != null ? skinned.sharedMesh.vertexCount : 0,
             TwoSided = twoSided ?? mats.Any(m => Traceable(m) && SourceTwoSided(m)),
-            Mask = mask ?? OrbHolderMask(source, (uint)(mats.Where(Traceable).All(SourceSkyWall) ? 2
-                    : IsLightFixture(source) ? (IsGlowing(source) ? 8 : 4) : 1))
+            Mask = mask ?? OrbHolderMask(source, mats.Where(Traceable).All(SourceSkyWall) ? SkyWallMask
+                    : IsLightFixture(source) ? (IsGlowing(source) ? EmitterMask : FixtureMask) : GeometryMask)
         };
         dyn.CreatedFrame = Time.frameCount;
         dyn.Cutout = HasCutoutSubmesh(flags, mats);

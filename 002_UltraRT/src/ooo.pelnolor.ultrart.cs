@@ -368,7 +368,7 @@ namespace UltraRT
         ComputeBuffer VolumetricsBeamBuffer(out int count)
         {
             if (_volBeamBuffer == null)
-                _volBeamBuffer = new ComputeBuffer(672, 16)
+                _volBeamBuffer = new ComputeBuffer(MaxBeamHulls * BeamFloat4, 16)
                     { name = "UltraRT Volumetrics Beams" };
             count = 0;
             _beamPick.Clear();
@@ -407,7 +407,7 @@ namespace UltraRT
                 }
                 // Nearest first, so the cap keeps the closest hulls.
                 _beamPick.Sort((a, b) => a.d.CompareTo(b.d));
-                int cap = Mathf.Clamp(_shaftSettings.maxBeamHulls, 0, 32);
+                int cap = Mathf.Clamp(_shaftSettings.maxBeamHulls, 0, MaxBeamHulls);
                 float beamStrength = Mathf.Max(0f, _shaftSettings.beamStrength);
                 foreach (var pick in _beamPick)
                 {
@@ -438,7 +438,7 @@ namespace UltraRT
                     }
                     // Each beam takes 21 float4s: five header records, eight clip planes from slot
                     // 5, and eight face gradients from 13.
-                    int o = count * 21;
+                    int o = count * BeamFloat4;
                     float faces = _shaftSettings.beamFaces == 1 ? 1f
                         : _shaftSettings.beamFaces == 2 ? 2f
                         : (h.Entry ? 1f : 0f) + (h.Exit ? 2f : 0f);
@@ -489,7 +489,7 @@ namespace UltraRT
             VolBeamCount = count;
             // At least one record is uploaded even when no beam is picked; slots past count keep
             // earlier contents, so count is the only valid length.
-            _cmd.SetBufferData(_volBeamBuffer, _volBeams, 0, 0, Math.Max(1, count) * 21);
+            _cmd.SetBufferData(_volBeamBuffer, _volBeams, 0, 0, Math.Max(1, count) * BeamFloat4);
             return _volBeamBuffer;
         }
 
