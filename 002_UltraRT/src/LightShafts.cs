@@ -817,7 +817,7 @@ namespace UltraRT
             }
             List<int> tris = Triangles(r, local2.Count);
             hull.FaceGrad = new Vector4[planes.Count];
-            var feet = new System.Text.StringBuilder();
+            var faceLog = new System.Text.StringBuilder();
             for (int f = 0; f < planes.Count; f++)
             {
                 Vector4 pl = planes[f];
@@ -844,8 +844,8 @@ namespace UltraRT
                 }
                 // A plane with no triangles on it is a hull side the mesh never draws, so a zero
                 // gradient makes it add nothing.
-                if (faceTris == 0) { hull.FaceGrad[f] = Vector4.zero; feet.Append(" -"); continue; }
-                if (vbright == null) { hull.FaceGrad[f] = new Vector4(0f, 0f, 0f, 1f); feet.Append($" {faceTris}t"); continue; }
+                if (faceTris == 0) { hull.FaceGrad[f] = Vector4.zero; faceLog.Append(" -"); continue; }
+                if (vbright == null) { hull.FaceGrad[f] = new Vector4(0f, 0f, 0f, 1f); faceLog.Append($" {faceTris}t"); continue; }
                 var pts = new List<Vector3>(verts.Count);
                 var vals = new float[verts.Count];
                 float blo = float.MaxValue, bhi = float.MinValue;
@@ -857,7 +857,7 @@ namespace UltraRT
                     bhi = Mathf.Max(bhi, vals[k]);
                 }
                 hull.FaceGrad[f] = FitLinear(pts, vals);
-                feet.Append($" {faceTris}t {blo:F2}-{bhi:F2}");
+                faceLog.Append($" {faceTris}t {blo:F2}-{bhi:F2}");
             }
             hull.Add = new Color(ic.r * tint.r * ia, ic.g * tint.g * ia, ic.b * tint.b * ia, 1f);
             // Cull values follow Unity's CullMode: 1 is Front and 2 is Back. Front culling drops
@@ -873,7 +873,7 @@ namespace UltraRT
                 hull.FadeFar = bm.HasProperty("_CameraFarFadeDistance") ? bm.GetFloat("_CameraFarFadeDistance") : 0;
             }
             _log.LogInfo($"Light shafts: beam hull '{GameControl.PathOf(r.transform)}' material '{bm?.name}': {planes.Count} planes, {distinct.Count} vertices, " +
-                $"radius {rad:F1}, from {hull.Start:F1} m, adds ({hull.Add.r:F3}, {hull.Add.g:F3}, {hull.Add.b:F3}) per face x vertex brightness (faces:{feet}) (colour {ic}, vertex hue {tint}), " +
+                $"radius {rad:F1}, from {hull.Start:F1} m, adds ({hull.Add.r:F3}, {hull.Add.g:F3}, {hull.Add.b:F3}) per face x vertex brightness (faces:{faceLog}) (colour {ic}, vertex hue {tint}), " +
                 $"cull {cull}, fog {hull.Fog}, fade {hull.FadeNear:F1}-{hull.FadeFar:F1} m, " +
                 $"{(!local ? "static" : l != null ? "follows its light" : "follows its object")}");
             return hull;

@@ -70,10 +70,10 @@ public partial class Plugin
         {
             // Warm-up runs on the first non-"off" mode. It needs scene proxies; when there are
             // none, measurement starts with no warm-up at all.
-            string rr = sc.Modes.FirstOrDefault(m => m != "off");
-            if (rr != null && _proxies != null)
+            string warmMode = sc.Modes.FirstOrDefault(m => m != "off");
+            if (warmMode != null && _proxies != null)
             {
-                ApplyBenchMode(rr);
+                ApplyBenchMode(warmMode);
                 float until = Time.realtimeSinceStartup + 5f;   // hard ceiling only
                 var warmFrames = 0;
                 // Holds the start pose for at least 30 frames, then until deferred proxies and

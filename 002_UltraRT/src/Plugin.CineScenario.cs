@@ -206,7 +206,7 @@ namespace UltraRT
                         Logger.LogInfo($"Benchmark: lamp hold '{hold.Light}' {(hold.On ? "on" : "off")} {hold.From:F2}..{hold.To:F2}s: {held.Count} flickering lamp(s), {steadyCount} steady light(s)");
                     }
                     Action<float> before = _cineOnTime;
-                    var held2 = new HashSet<Flicker>();
+                    var heldLamps = new HashSet<Flicker>();
                     _cineOnTime = t =>
                     {
                         before?.Invoke(t);
@@ -224,7 +224,7 @@ namespace UltraRT
                             // A lamp counts as lit when its Light has non-zero intensity. No Light
                             // counts as off.
                             bool isOn = l2 != null && l2.intensity != 0f;
-                            if (held2.Add(kv.Key) || isOn != kv.Value)
+                            if (heldLamps.Add(kv.Key) || isOn != kv.Value)
                             {
                                 // Stops the lamp's pending Flickering invoke so it cannot undo the
                                 // held state.
@@ -232,11 +232,11 @@ namespace UltraRT
                                 if (kv.Value) kv.Key.On(); else kv.Key.Off();
                             }
                         }
-                        // The list is copied because held2 changes inside the loop. Lamps that
+                        // The list is copied because heldLamps changes inside the loop. Lamps that
                         // left their window resume flickering after 0.05 s.
-                        foreach (var lamp in held2.Where(l => !now.ContainsKey(l)).ToList())
+                        foreach (var lamp in heldLamps.Where(l => !now.ContainsKey(l)).ToList())
                         {
-                            held2.Remove(lamp);
+                            heldLamps.Remove(lamp);
                             if (lamp != null && lamp.isActiveAndEnabled) lamp.Invoke("Flickering", 0.05f);
                         }
                     };

@@ -316,7 +316,7 @@ namespace UltraRT
                         // contains "SpawnEffect" does not mark the part lit. activeSelf ignores
                         // inactive parents.
                         if (light != null && light.enabled && light.gameObject.activeSelf
-                            && GameControlPathBelow(light.transform, enemy.transform).IndexOf("SpawnEffect", StringComparison.OrdinalIgnoreCase) < 0)
+                            && PathBelow(light.transform, enemy.transform).IndexOf("SpawnEffect", StringComparison.OrdinalIgnoreCase) < 0)
                         {
                             part.Lit = true;
                             break;
@@ -507,7 +507,7 @@ namespace UltraRT
                     foreach (Light light in first.GetComponentsInChildren<Light>(true))
                     {
                         Color lc = light.color;
-                        sb.Append(string.Format("  light '{0}' {1} ({2},{3},{4}) x{5} range {6}", GameControlPathBelow(light.transform, first.transform), light.type,
+                        sb.Append(string.Format("  light '{0}' {1} ({2},{3},{4}) x{5} range {6}", PathBelow(light.transform, first.transform), light.type,
                                 lc.r.ToString("F2", ci), lc.g.ToString("F2", ci), lc.b.ToString("F2", ci), light.intensity.ToString("F2", ci), light.range.ToString("F1", ci))
                             + string.Format(" enabled={0} active={1}\n", light.enabled, light.gameObject.activeSelf));
                     }
@@ -524,7 +524,7 @@ namespace UltraRT
             }
         }
 
-        private static string GameControlPathBelow(Transform t, Transform root)
+        private static string PathBelow(Transform t, Transform root)
         {
             var names = new List<string>();
             // The walk stops below root. If root is not an ancestor, it runs up to the scene root,

@@ -276,7 +276,7 @@ namespace UltraRT
                 found.TryGetValue(tex, out var e);
                 // A missing entry reads as (0, false, null). The count rises and the first
                 // renderer's path is kept.
-                found[tex] = (e.count + 1, glow, e.path ?? GameControlPathOf(sr.transform));
+                found[tex] = (e.count + 1, glow, e.path ?? ShortPathOf(sr.transform));
             }
             _glowTextures.RemoveWhere(t => t == null);
             // Takes the 24 most used textures and shows each one's original filter where it
@@ -302,7 +302,7 @@ namespace UltraRT
 
         // A short hierarchy path identifies a glow sprite's holder.
 
-        static string GameControlPathOf(Transform t)
+        static string ShortPathOf(Transform t)
         {
             var parts = new List<string>();
             // Up to four names, leaf first. After the reverse the result reads root to leaf, as in

@@ -543,33 +543,33 @@ namespace UltraRT
                 {
                     foreach (var candidate in EditCandidates())
                     {
-                        Plugin.EditTarget key = candidate.Item1;
-                        if (candidate.Item2 > 40f || SameTarget(key, this._editSel))
+                        Plugin.EditTarget target = candidate.Item1;
+                        if (candidate.Item2 > 40f || SameTarget(target, this._editSel))
                         {
                             continue;
                         }
-                        bool directional = key.IsAdded ? string.Equals(key.Added.Kind, "directional", StringComparison.OrdinalIgnoreCase) : key.Light.type == LightType.Directional;
+                        bool directional = target.IsAdded ? string.Equals(target.Added.Kind, "directional", StringComparison.OrdinalIgnoreCase) : target.Light.type == LightType.Directional;
                         // Directional lights have no position to mark.
                         if (directional)
                         {
                             continue;
                         }
-                        Vector3 v = TargetPosition(key);
+                        Vector3 v = TargetPosition(target);
                         Vector2 vector;
                         if (Project(v, out vector))
                         {
                             // Null for added lights. Every later use is behind an IsAdded or null
                             // check.
-                            Plugin.LightResolved lightResolved = key.IsAdded ? null : ResolvedFor(key.Light);
-                            bool changed = key.IsAdded || lightResolved.Changes;
+                            Plugin.LightResolved lightResolved = target.IsAdded ? null : ResolvedFor(target.Light);
+                            bool changed = target.IsAdded || lightResolved.Changes;
                             bool off = lightResolved != null && (lightResolved.Disabled || lightResolved.Intensity * lightResolved.Toggle <= 0f);
                             // Cyan means added, red means off (disabled, or intensity times class
                             // switch at or below zero), amber means changed, and dim white means
                             // untouched.
-                            Color color2 = key.IsAdded ? new Color(0.4f, 1f, 1f, 0.8f) : (off ? new Color(1f, 0.35f, 0.35f, 0.8f) : (changed ? new Color(1f, 0.8f, 0.2f, 0.8f) : new Color(1f, 1f, 1f, 0.55f)));
+                            Color color2 = target.IsAdded ? new Color(0.4f, 1f, 1f, 0.8f) : (off ? new Color(1f, 0.35f, 0.35f, 0.8f) : (changed ? new Color(1f, 0.8f, 0.2f, 0.8f) : new Color(1f, 1f, 1f, 0.55f)));
                             Cross(vector, 6f, color2);
                             GUI.color = color2;
-                            GUI.Label(new Rect(vector.x + 6f, vector.y - 8f, 420f, 20f), key.IsAdded ? key.Added.Id : key.Light.name + "  [" + lightResolved.Class + (changed ? ": " + lightResolved.PolicyText() : "") + "]", this._editSmall);
+                            GUI.Label(new Rect(vector.x + 6f, vector.y - 8f, 420f, 20f), target.IsAdded ? target.Added.Id : target.Light.name + "  [" + lightResolved.Class + (changed ? ": " + lightResolved.PolicyText() : "") + "]", this._editSmall);
                         }
                     }
                 }
@@ -727,21 +727,21 @@ namespace UltraRT
 
         private void DrawEditorPanel()
         {
-            StringBuilder capacity = new StringBuilder();
-            capacity.Append("<b>UltraRT light editor</b>  ");
-            capacity.Append(this._lightOverrides ? (this._relightActive ? "<color=#8f8>overrides on</color>" : "<color=#fa4>overrides on (relight / pathtrace only)</color>") : "<color=#f66>overrides OFF (Keypad *)</color>");
+            StringBuilder sb = new StringBuilder();
+            sb.Append("<b>UltraRT light editor</b>  ");
+            sb.Append(this._lightOverrides ? (this._relightActive ? "<color=#8f8>overrides on</color>" : "<color=#fa4>overrides on (relight / pathtrace only)</color>") : "<color=#f66>overrides OFF (Keypad *)</color>");
             if (this._editSolo)
             {
-                capacity.Append("  <color=#ff8>SOLO</color>");
+                sb.Append("  <color=#ff8>SOLO</color>");
             }
             if (this.LightTogglesActive)
             {
-                capacity.Append("  <color=#ff8>classes: " + ((this._classSolo != null) ? ("only " + this._classSolo + " ") : "")
+                sb.Append("  <color=#ff8>classes: " + ((this._classSolo != null) ? ("only " + this._classSolo + " ") : "")
                 + string.Join(" ", from kv in this._classToggles
                                    select kv.Key + ((kv.Value <= 0f) ? " off" : (" x" + kv.Value.ToString("0.##", CultureInfo.InvariantCulture)))) + "</color>");
             }
             // The ?. reads let the summary print before _lightOv exists.
-            capacity.Append(string.Format("\n{0}: {1} overrides ({2} shipped, {3} yours), {4} added; this frame {5} changed, {6} added on, {7} packed", new object[]
+            sb.Append(string.Format("\n{0}: {1} overrides ({2} shipped, {3} yours), {4} added; this frame {5} changed, {6} added on, {7} packed", new object[]
             {
             this._lightOv?.Scene,
             this._lightOv?.EffectiveCount ?? 0,
@@ -755,18 +755,18 @@ namespace UltraRT
             Plugin.EditTarget editTarget = this._editSel;
             if (editTarget == null)
             {
-                capacity.Append("\n\nNo light selected: Keypad 5 selects the light at the crosshair, 4/6 cycle nearby lights.");
+                sb.Append("\n\nNo light selected: Keypad 5 selects the light at the crosshair, 4/6 cycle nearby lights.");
             }
             else
             {
                 if (editTarget.IsAdded)
                 {
                     LightAddEntry lightAddEntry = editTarget.Added;
-                    capacity.Append("\n\n<b>" + lightAddEntry.Id + "</b>  (added " + (lightAddEntry.Kind ?? "area") + " light, " + lightAddEntry.Origin
+                    sb.Append("\n\n<b>" + lightAddEntry.Id + "</b>  (added " + (lightAddEntry.Kind ?? "area") + " light, " + lightAddEntry.Origin
                         + (lightAddEntry.Bind != null ? ", bound to " + lightAddEntry.Bind : "") + ")");
                     if (lightAddEntry.Note != null)
                     {
-                        capacity.Append("\n<i>" + lightAddEntry.Note + "</i>");
+                        sb.Append("\n<i>" + lightAddEntry.Note + "</i>");
                     }
                 }
                 else
@@ -774,14 +774,14 @@ namespace UltraRT
                     Light light = editTarget.Light;
                     var identity = LightIdentity(light);
                     LightOverrideEntry lightOverrideEntry = EffectiveEntry(light);
-                    capacity.Append(string.Format("\n\n<b>{0}</b>  {1}, {2:F1} m away\n<size=12>{3}</size>", new object[]
+                    sb.Append(string.Format("\n\n<b>{0}</b>  {1}, {2:F1} m away\n<size=12>{3}</size>", new object[]
                     {
                     light.name,
                     light.type,
                     Vector3.Distance(light.transform.position, this._camera.transform.position),
                     identity.Item1
                     }));
-                    capacity.Append(string.Format("\ngame: colour ({0:F2}, {1:F2}, {2:F2}) x {3:F2}, range {4:F1} m{5}", new object[]
+                    sb.Append(string.Format("\ngame: colour ({0:F2}, {1:F2}, {2:F2}) x {3:F2}, range {4:F1} m{5}", new object[]
                     {
                     light.color.r,
                     light.color.g,
@@ -791,35 +791,35 @@ namespace UltraRT
                     (light.type == LightType.Spot) ? string.Format(", spot {0:F0} deg", light.spotAngle) : ""
                     }));
                     Plugin.LightResolved lightResolved = ResolvedFor(light);
-                    capacity.Append("\nclass <b>" + lightResolved.Class + "</b>"
+                    sb.Append("\nclass <b>" + lightResolved.Class + "</b>"
                         + ((lightResolved.Rule != "") ? (" (rule: " + lightResolved.Rule + ")") : " (no rule)")
                         + "; RT: " + lightResolved.PolicyText()
                         + ((lightResolved.Toggle != 1f) ? string.Format("; switch x{0:0.##}", lightResolved.Toggle) : ""));
                     if (lightOverrideEntry != null)
                     {
-                        capacity.Append("\nentry: " + lightOverrideEntry.Origin
+                        sb.Append("\nentry: " + lightOverrideEntry.Origin
                             + ((lightOverrideEntry.Source != null) ? (", " + lightOverrideEntry.Source) : "")
                             + ((lightOverrideEntry.Class != null) ? (", class " + lightOverrideEntry.Class) : "")
                             + (lightOverrideEntry.Confidence.HasValue ? string.Format(", confidence {0:F2}", lightOverrideEntry.Confidence) : ""));
                         if (lightOverrideEntry.Note != null)
                         {
-                            capacity.Append("\n<i>" + lightOverrideEntry.Note + "</i>");
+                            sb.Append("\n<i>" + lightOverrideEntry.Note + "</i>");
                         }
                     }
                     else
                     {
-                        capacity.Append("\nno override (the game's values)");
+                        sb.Append("\nno override (the game's values)");
                     }
                 }
-                capacity.Append('\n');
+                sb.Append('\n');
                 for (int i = 0; i < EditParams.Length; i++)
                 {
                     string str = ParamText(i);
-                    capacity.Append((i == this._editParam) ? ("\n<color=#8f8><b>> " + EditParams[i] + ": " + str + "</b></color>") : ("\n   " + EditParams[i] + ": " + str));
+                    sb.Append((i == this._editParam) ? ("\n<color=#8f8><b>> " + EditParams[i] + ": " + str + "</b></color>") : ("\n   " + EditParams[i] + ": " + str));
                 }
             }
-            capacity.Append("\n\n<size=12>Numpad: 5 aim-select  4/6 prev/next  8/2 parameter  +/- change (Shift fine)  7 rotate rect  9 face view direction\n0 drop your edit (Shift: game values)  1 add rect light at crosshair  3 delete added  / solo  * overrides on/off  . labels  Enter save\nCtrl + /  only this light's class   Ctrl + 0  this class off / on   Ctrl + .  clear class switches</size>");
-            string content = capacity.ToString();
+            sb.Append("\n\n<size=12>Numpad: 5 aim-select  4/6 prev/next  8/2 parameter  +/- change (Shift fine)  7 rotate rect  9 face view direction\n0 drop your edit (Shift: game values)  1 add rect light at crosshair  3 delete added  / solo  * overrides on/off  . labels  Enter save\nCtrl + /  only this light's class   Ctrl + 0  this class off / on   Ctrl + .  clear class switches</size>");
+            string content = sb.ToString();
             // Width is the unwrapped text width, at least 560, plus 24, capped at 60% of the
             // screen. Height is the text wrapped to width − 20 (10 each side) plus 16 (8 top and
             // bottom).

@@ -124,7 +124,7 @@ namespace UltraRT
 
             for (int i = 0; i < without.Count; i++)
             {
-                var (l, nowt) = without[i];
+                var (l, skippedReading) = without[i];
                 if (l == (Light)null) continue;
                 // The base drifts while the lights are measured one by one: interpolate it to each
                 // measurement's own time.
@@ -132,7 +132,7 @@ namespace UltraRT
                 var (path, pos) = LightIdentity(l);
                 // The light's own contribution: the interpolated base minus the reading taken with
                 // only this light skipped.
-                var deficit = at - nowt;
+                var deficit = at - skippedReading;
                 pose.Lights.Add(new FitLight { Key = LightOverrides.KeyOf(path, pos), Path = path,
                     Name = LightOverrides.NormalizedName(l.name), Type = l.type.ToString().ToLowerInvariant(), Pos = pos, A = deficit });
                 Logger.LogInfo(FormattableString.Invariant($"Light fit '{sc.Name}': {path} share ({deficit.x:F4}, {deficit.y:F4}, {deficit.z:F4}) of ({at.x:F4}, {at.y:F4}, {at.z:F4})"));

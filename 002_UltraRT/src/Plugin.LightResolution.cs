@@ -297,16 +297,16 @@ namespace UltraRT
                     };
                     // Invalid filename characters become "_", so scene "a:b" with layer "x" gives
                     // "lights_a_b.x.json".
-                    string path2 = Path.Combine(outDir, "lights_" +
+                    string outPath = Path.Combine(outDir, "lights_" +
                         string.Join("_", scene.Split(Path.GetInvalidFileNameChars())) +
                         (layer != null ? "." + layer : "") + ".json");
                     // Invariant culture keeps the decimal point as "." in every locale.
-                    File.WriteAllText(path2, JsonConvert.SerializeObject(doc, Formatting.Indented, new JsonSerializerSettings
+                    File.WriteAllText(outPath, JsonConvert.SerializeObject(doc, Formatting.Indented, new JsonSerializerSettings
                     {
                         Culture = System.Globalization.CultureInfo.InvariantCulture,
                     }));
                     Logger.LogInfo($"Light census: {rows.Count} lights of '{scene}'" +
-                        (layer != null ? " (layer " + layer + ")" : "") + " -> " + path2);
+                        (layer != null ? " (layer " + layer + ")" : "") + " -> " + outPath);
                 }
                 // The layer is restored and the cache cleared so lights resolve again under the
                 // active layer.
@@ -326,9 +326,9 @@ namespace UltraRT
             string scene = SafeCurrentScene();
             // Auto-classification runs once per scene, only after deferred proxies are done and 4
             // s after load.
-            bool autoR = _classifyLights && _classifiedScene != scene &&
+            bool autoRun = _classifyLights && _classifiedScene != scene &&
                 _proxies.DeferredCount == 0 && Time.timeSinceLevelLoad > 4f;
-            if (f9 || autoR)
+            if (f9 || autoRun)
             {
                 // Set before running, so a failing classification is not retried every frame.
                 _classifiedScene = scene;

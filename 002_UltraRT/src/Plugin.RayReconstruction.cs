@@ -351,10 +351,10 @@ namespace UltraRT
             // The frame after the prewarm frame records its time, and the next one logs both
             // times.
             if (Time.frameCount == _ptPrewarmFrame + 1)
-                _switchLogText2 = string.Format("Path tracing: RayGenPT pipeline compiled at frame {0} (Warm-up); frame ms {1:F1}",
+                _prewarmLogText = string.Format("Path tracing: RayGenPT pipeline compiled at frame {0} (Warm-up); frame ms {1:F1}",
                     _ptPrewarmFrame, Time.unscaledDeltaTime * 1000f);
             else if (Time.frameCount == _ptPrewarmFrame + 2)
-                Logger.LogInfo(string.Format("{0} {1:F1}", _switchLogText2, Time.unscaledDeltaTime * 1000f));
+                Logger.LogInfo(string.Format("{0} {1:F1}", _prewarmLogText, Time.unscaledDeltaTime * 1000f));
 
             // Runs at most once, since EnsureRR sets _rrInitTried, only after frame 2 and only on
             // Direct3D 12.

@@ -190,7 +190,7 @@ namespace UltraRT
         // or 'off'), '-ultrart-stained-glass-tilt' the tilt, '-ultrart-stained-glass-dump' the dump flag.
         private void ParseStainedGlassArgs()
         {
-            var raw = _sgSettings;
+            var settings = _sgSettings;
             var args = Environment.GetCommandLineArgs();
             // The loop stops one short of the end, so a switch given last has no value and is
             // ignored. Values are also examined as switch names.
@@ -203,13 +203,13 @@ namespace UltraRT
                 {
                     // The "off" match is case-sensitive. A non-number keeps the previous strength,
                     // and a negative number gives 0.
-                    case "-ultrart-stained-glass": raw.strength = v == "off" ? 0f : (num ? Mathf.Max(0f, f) : raw.strength); break;
-                    case "-ultrart-stained-glass-tilt": if (num) raw.tilt = f; break;
+                    case "-ultrart-stained-glass": settings.strength = v == "off" ? 0f : (num ? Mathf.Max(0f, f) : settings.strength); break;
+                    case "-ultrart-stained-glass-tilt": if (num) settings.tilt = f; break;
                     // Anything but "off" or "0" turns dumping on.
-                    case "-ultrart-stained-glass-dump": raw.dump = v != "off" && v != "0"; break;
+                    case "-ultrart-stained-glass-dump": settings.dump = v != "off" && v != "0"; break;
                 }
             }
-            Logger.LogInfo($"Stained-glass projection: {raw}");
+            Logger.LogInfo($"Stained-glass projection: {settings}");
         }
 
         // Binds the stained-glass windows (light through coloured windows) to the ray tracing shader;
@@ -462,13 +462,13 @@ namespace UltraRT
                 // The sort key is the nearest distance from the camera or any portal view to the
                 // window's projection segment, less the larger half extent. Large windows
                 // therefore rank nearer, and the key can go negative.
-                float gov = SgSegmentDistance(cameraPosition, w.Centre, w.Centre + w.Dir * reach);
+                float key = SgSegmentDistance(cameraPosition, w.Centre, w.Centre + w.Dir * reach);
                 foreach (Vector3 view in _portalViews)
                 {
-                    gov = Mathf.Min(gov, SgSegmentDistance(view, w.Centre, w.Centre + w.Dir * reach));
+                    key = Mathf.Min(key, SgSegmentDistance(view, w.Centre, w.Centre + w.Dir * reach));
                 }
-                gov -= Mathf.Max(w.HalfW, w.HalfH);
-                _sgOrder.Add((gov, w));
+                key -= Mathf.Max(w.HalfW, w.HalfH);
+                _sgOrder.Add((key, w));
             }
             if (listing.Length > 0 && settings.log) Logger.LogInfo("Stained-glass windows live:\n" + listing);
             if (_sgOrder.Count == 0) return 0;

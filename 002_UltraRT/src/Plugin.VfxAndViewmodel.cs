@@ -34,7 +34,7 @@ namespace UltraRT
                 return;
             }
 
-            const float tile = 30f;
+            const float flameRange = 30f;
             // Squared range, so it can be compared with SqrDistance without a square root:
             // heatRange 40 gives 1600.
             float r = _vfxSettings.heatRange * _vfxSettings.heatRange;
@@ -55,7 +55,7 @@ namespace UltraRT
             if (_effectLights != null)
             {
                 _vfxFlames.Clear();
-                _effectLights.CollectFlames(_vfxFlames, cam, tile);
+                _effectLights.CollectFlames(_vfxFlames, cam, flameRange);
                 foreach (Vector4 f in _vfxFlames)
                 {
                     _vfx.AddHeatPoint(new Vector3(f.x, f.y, f.z), f.w);

@@ -75,7 +75,7 @@ namespace UltraRT
             cmd.SetGlobalFloat(VmStampId, stamp);
 
             // Rasterize the viewmodel's draws into its own G-buffer.
-            var viewToWorld = hud.worldToCameraMatrix;
+            var worldToView = hud.worldToCameraMatrix;
             Renderer lastR = null;
             Matrix4x4 prevDelta = Matrix4x4.identity;
             VmSkin lastSkin = null; bool lastMotion = false;
@@ -86,7 +86,7 @@ namespace UltraRT
                 {
                     lastR = d.r;
                     // Delta from last frame's model-view to this one's; identity without history.
-                    var mv = viewToWorld * d.t.localToWorldMatrix;
+                    var mv = worldToView * d.t.localToWorldMatrix;
                     bool had = _vmPrevMV.TryGetValue(d.r, out var prev);
                     // prev * mv⁻¹ maps this frame's view-space position to last frame's, because
                     // prev·mv⁻¹·(mv·p) = prev·p.

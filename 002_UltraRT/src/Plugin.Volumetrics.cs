@@ -76,31 +76,31 @@ namespace UltraRT
                 bool player = col.w - 2f * Mathf.Floor(col.w * 0.5f) > 0.75f;
                 if (player && (m & (1u << 13)) == 0) continue;  // player light without the layer-13 bit
                 // The game's own term, evaluated where the trace evaluates it.
-                float shape = 1f, falloff = 0f, cone_ = 1f;
+                float shape = 1f, lightDist = 0f, coneFactor = 1f;
                 if (pos.w != 0f)
                 {
                     var d = camPos - new Vector3(pos.x, pos.y, pos.z);
-                    falloff = d.magnitude;
+                    lightDist = d.magnitude;
                     float r = pos.w;
                     // The first factor falls off with distance, and the clamp holds full strength
                     // out to r, then fades linearly to zero at 2r. Example: r = 10 at 15 m gives a
                     // clamp of 0.5.
-                    shape = (1f / (1f + 25f * falloff * falloff / (r * r))) * Mathf.Clamp01(2f - falloff / r);
+                    shape = (1f / (1f + 25f * lightDist * lightDist / (r * r))) * Mathf.Clamp01(2f - lightDist / r);
                     // A spot has extra.x above -0.5; a point light keeps cone 1. The distance
-                    // check prevents a division by zero in d / falloff.
-                    if (extra.x > -0.5f && falloff > 1e-4f)
-                        cone_ = Mathf.Clamp01((Vector3.Dot(d / falloff, new Vector3(cone.x, cone.y, cone.z)) - extra.x) * extra.y);
+                    // check prevents a division by zero in d / lightDist.
+                    if (extra.x > -0.5f && lightDist > 1e-4f)
+                        coneFactor = Mathf.Clamp01((Vector3.Dot(d / lightDist, new Vector3(cone.x, cone.y, cone.z)) - extra.x) * extra.y);
                 }
                 // Rec. 709 luminance weights.
-                float contribution = (0.2126f * col.x + 0.7152f * col.y + 0.0722f * col.z) * shape * cone_;
+                float contribution = (0.2126f * col.x + 0.7152f * col.y + 0.0722f * col.z) * shape * coneFactor;
                 if (contribution < 0.02f) continue;  // invisible at this range either way
                 var unityLight = _packedLights[i];
                 // The second test catches a Unity light that has been destroyed but whose
                 // reference is not null.
                 string what = unityLight != null && unityLight ? GameControl.PathOf(unityLight.transform) + $" [{unityLight.type}, angle {(unityLight.type == LightType.Spot ? unityLight.spotAngle : 0f):F0}]" : "(virtual)";
                 seen.Add(new System.Collections.Generic.KeyValuePair<float, string>(contribution,
-                    $"{what}: colour x intensity {col.x:F2},{col.y:F2},{col.z:F2} range {pos.w:F1} dist {falloff:F2} " +
-                    $"game falloff {shape:F2} cone {cone_:F2} mask 0x{m:X8}{(((m >> 13) & 1u) != 0u ? " (lights layer 13)" : "")} player {(player ? 1 : 0)} fill {extra.z:F2}"));
+                    $"{what}: colour x intensity {col.x:F2},{col.y:F2},{col.z:F2} range {pos.w:F1} dist {lightDist:F2} " +
+                    $"game falloff {shape:F2} cone {coneFactor:F2} mask 0x{m:X8}{(((m >> 13) & 1u) != 0u ? " (lights layer 13)" : "")} player {(player ? 1 : 0)} fill {extra.z:F2}"));
             }
             // Nothing is logged, and the counter is not bumped, when no light is visible.
             if (seen.Count == 0) return;
@@ -356,7 +356,7 @@ namespace UltraRT
                 float half2 = range * range - perp;
                 if (half2 <= 0f || lum <= 0f) continue;
                 // The stretch behind the camera is dropped, and the far end stops at 100 m.
-                float half_ = Mathf.Sqrt(half2), t0 = Mathf.Max(along - half_, 0f), t1 = Mathf.Min(along + half_, 100f);
+                float halfChord = Mathf.Sqrt(half2), t0 = Mathf.Max(along - halfChord, 0f), t1 = Mathf.Min(along + halfChord, 100f);
                 if (t1 <= t0) continue;
                 // Integrated glow: atan antiderivative over the clamped ray, with a 5 cm floor on
                 // the offset.

@@ -776,7 +776,7 @@ namespace UltraRT
         private string _toast;
         private float _toastUntil;
         private GUIStyle _hudStyle;
-        private string _switchLogMode, _switchLogText, _switchLogText2;
+        private string _switchLogMode, _switchLogText, _prewarmLogText;
         private int _switchLogLeft;
 
         private void UpdateRecorder()

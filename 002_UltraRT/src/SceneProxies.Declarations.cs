@@ -520,7 +520,7 @@ namespace UltraRT
         /// Passes only materials that Traceable accepts and whose shader name lacks "Stationary".
         /// Contains is ordinal and case-sensitive. A null shader passes the name test.
         /// </summary>
-        internal static bool rq(Material m) => Traceable(m) && (m.shader == null || !m.shader.name.Contains("Stationary"));
+        internal static bool TracedNonAtlas(Material m) => Traceable(m) && (m.shader == null || !m.shader.name.Contains("Stationary"));
         sealed class Combined
         {
             public Mesh Mesh;

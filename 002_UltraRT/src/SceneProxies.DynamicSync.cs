@@ -336,9 +336,9 @@ internal sealed partial class SceneProxies : IDisposable
         int layer = d.SourceObject.layer;
         bool wrongLayer = !LayerIncluded(layer) && !IsPortalLayer(layer);
         // Logging is capped at 12 lines over the lifetime of this object.
-        if (wrongLayer && d.Visible && _heldLogs < 12)
+        if (wrongLayer && d.Visible && _layerHiddenLogs < 12)
         {
-            _heldLogs++;
+            _layerHiddenLogs++;
             _log.LogInfo($"Hidden by layer: '{GameControlPath(d.SourceObject.transform)}' is on layer {layer} now, which the camera does not draw: out of the RTAS");
         }
         return wrongLayer;

@@ -73,9 +73,9 @@ internal sealed partial class SceneProxies : IDisposable
         }
 
         // Logs at most three times, once every 120 frames.
-        if (_heldLogs2 < 3 && Time.frameCount % 120 == 0)
+        if (_heldItemLogs < 3 && Time.frameCount % 120 == 0)
         {
-          _heldLogs2++;
+          _heldItemLogs++;
           Camera mainCam = Camera.main;
           _log.LogInfo($"V1 held item: '{m.Item.name}' copy at {root.position:F2} (hand {_playerLeftHand.position:F2}{(mainCam != null ? $", camera {mainCam.transform.position:F2}" : "")}), " +
             $"scale {root.lossyScale:F3}, viewmodel item at {item.position:F2} scale {item.lossyScale:F3}");

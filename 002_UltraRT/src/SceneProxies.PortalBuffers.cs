@@ -275,10 +275,10 @@ namespace UltraRT
                 // up to 4 * maxDist. With the default 40, a hit at 100 m is kept, but one at 170 m
                 // is dropped.
                 if (dist > maxDist && (dist > 4 * maxDist || !b.IntersectRay(new Ray(pos, fwd)))) continue;
-                Vector3 toMin = b.center - pos;
+                Vector3 toCentre = b.center - pos;
                 // A renderer is kept if the camera is inside its bounds, if the centre or closest
                 // point lies within the cone, or if the forward ray hits it.
-                if (dist < 0.01f || Vector3.Dot(toMin.normalized, fwd) > cosHalf
+                if (dist < 0.01f || Vector3.Dot(toCentre.normalized, fwd) > cosHalf
                     || (dist > 0.01f && Vector3.Dot((closest - pos) / dist, fwd) > cosHalf)
                     || b.IntersectRay(new Ray(pos, fwd)))
                     hits.Add((dist, r));

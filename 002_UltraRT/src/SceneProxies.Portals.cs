@@ -330,10 +330,10 @@ namespace UltraRT
                         var t = s.Travel.MultiplyPoint3x4(p);
                         // A travel that moves the point by a metre or less adds no viewpoint.
                         if ((t - p).sqrMagnitude <= 1f) continue;
-                        bool seen2 = false;
+                        bool duplicate = false;
                         foreach (var w in _viewWork)   // viewpoints within a metre of one already listed collapse
-                            if ((w.Item1 - t).sqrMagnitude <= 1f) { seen2 = true; break; }
-                        if (seen2) continue;
+                            if ((w.Item1 - t).sqrMagnitude <= 1f) { duplicate = true; break; }
+                        if (duplicate) continue;
                         // The work list is capped at 256 entries; later finds are dropped.
                         if (_viewWork.Count >= 256) continue;
                         // The sort key sums the distances from each viewpoint to the portal it

@@ -482,12 +482,12 @@ namespace UltraRT
                 {
                     continue;
                 }
-                var smr = dp.Source as MeshRenderer;
-                if (smr == null)
+                var mr = dp.Source as MeshRenderer;
+                if (mr == null)
                 {
                     continue;
                 }
-                var st = smr.GetComponent<ScrollingTexture>();
+                var st = mr.GetComponent<ScrollingTexture>();
                 if (st == null)
                 {
                     continue;
@@ -499,7 +499,7 @@ namespace UltraRT
                 {
                     continue;
                 }
-                smr.GetPropertyBlock(block);
+                mr.GetPropertyBlock(block);
                 // An empty block means the game has not set an instance offset, so zero is shown.
                 var inst = block.isEmpty
                     ? Vector4.zero
@@ -511,7 +511,7 @@ namespace UltraRT
                     ? pm.GetVector(IdScrollVelocity) : Vector4.zero;
                 found.Add(string.Format(
                     "'{0}' speed ({1:G3}, {2:G3}) offset game ({3:F3}, {4:F3}) rt ({5:F3}, {6:F3}) velocity rt ({7:G3}, {8:G3}) proxy scrolls {9} hot {10}",
-                    smr.name, st.scrollSpeedX, st.scrollSpeedY,
+                    mr.name, st.scrollSpeedX, st.scrollSpeedY,
                     inst.x, inst.y, gpu.x, gpu.y, vel.x, vel.y,
                     ProxyScrolls(pm), dp.Sync?.Hot));
             }

@@ -48,7 +48,7 @@ namespace UltraRT
                     {
                         // Only whole triangles are kept from each submesh count.
                         int cnt = subs[i] - subs[i] % 3;
-                        if (cnt > 0 && rq(mats[i]))
+                        if (cnt > 0 && TracedNonAtlas(mats[i]))
                         {
                             // each submesh must be single-region or its
                             // triangle cells would mix regions
@@ -67,11 +67,11 @@ namespace UltraRT
                     if (havePartition) { _atlasSpansRanged++; Maps.AddAtlasSlot(atlas, cell, c.Indices, spans); continue; }
                     spans.Clear();
                 }
-                Material orig = OriginalMaterials.Dominant(mats, subs, rq);
+                Material orig = OriginalMaterials.Dominant(mats, subs, TracedNonAtlas);
                 if (orig == null) continue;
                 // A single matching material takes the whole slot regardless of how many rects it
                 // covers.
-                if (mats.Count(rq) > 1 && DistinctRects(c, cell, slot.IndexStart, slot.IndexCount, slot.BaseVertex) != 1)
+                if (mats.Count(TracedNonAtlas) > 1 && DistinctRects(c, cell, slot.IndexStart, slot.IndexCount, slot.BaseVertex) != 1)
                 {
                     // Two regions in one merged submesh whose slot range did
                     // not line up with any mapped renderer: skipped.

@@ -84,24 +84,24 @@ internal sealed partial class SceneProxies : IDisposable
             for (var i = _watchers.Count - 1; i >= 0; i--)
             {
                 var observed = _watchers[i];
-                var active = observed.Object;
+                var go = observed.Object;
                 // A destroyed watcher's sources are re-read, which marks dead ones. Swap-removal
                 // is safe because the backwards loop has already visited the last element.
-                if (active == null)
+                if (go == null)
                 {
                     foreach (var source in observed.Sources)
                     {
                         EvaluateStatic(source);
                     }
 
-                    _watcherByObject.Remove(active);
+                    _watcherByObject.Remove(go);
                     _watchers[i] = _watchers[^1];
                     _watchers.RemoveAt(_watchers.Count - 1);
                     _sumWatcherFlips++;
                     continue;
                 }
 
-                var now = active.activeInHierarchy;
+                var now = go.activeInHierarchy;
                 if (now != observed.Active)
                 {
                     observed.Active = now;
@@ -792,13 +792,13 @@ internal sealed partial class SceneProxies : IDisposable
                 }
 
                 var flags = new[] { RayTracingSubMeshFlags.Enabled | RayTracingSubMeshFlags.ClosestHitOnly };
-                var lifts = new[] { TransparentProxy(mats[k], kind) };
+                var liftMats = new[] { TransparentProxy(mats[k], kind) };
                 var proxy = CreateMeshProxy($"{r.name} (static, displaced {kind}) [UltraRT]", c.Root,
-                    lifted.Mesh, lifts);
+                    lifted.Mesh, liftMats);
                 AddDynamic(r, proxy, flags, new[] { mats[k] }, TransparentMask, SourceTwoSided(mats[k]));
                 // This relies on AddDynamic appending the new proxy to _dynamic.
                 var dp = _dynamic[^1];
-                dp.ShadowMask = GlassShadowBit(flags, lifts);
+                dp.ShadowMask = GlassShadowBit(flags, liftMats);
                 _liftedProxies++;
                 if (_liftedProxies <= 12)
                 {

@@ -58,15 +58,15 @@ namespace UltraRT
             // Keeps at least one slot when the mesh reports no submeshes. Slots with no source
             // material stay disabled.
             var flags = new RayTracingSubMeshFlags[Math.Max(1, mesh.subMeshCount)];
-            var mats2 = new Material[flags.Length];
+            var proxyMats = new Material[flags.Length];
             for (int i = 0; i < flags.Length; i++)
             {
                 var m = i < mats.Length ? mats[i] : null;
                 bool frost = m != null && TransparentClassifier.Frosted(m);
                 flags[i] = frost ? RayTracingSubMeshFlags.Enabled : 0;
-                mats2[i] = frost ? FrostedProxy(m) : _disabledMaterial;
+                proxyMats[i] = frost ? FrostedProxy(m) : _disabledMaterial;
             }
-            var go = CreateMeshProxy(r.name + " (frosted) [UltraRT]", r.transform, mesh, mats2);
+            var go = CreateMeshProxy(r.name + " (frosted) [UltraRT]", r.transform, mesh, proxyMats);
             // The proxy is two-sided if any frosted material on the source is two-sided.
             AddDynamic(r, go, flags, null, 8u, mats.Any(m => TransparentClassifier.Frosted(m) && SourceTwoSided(m)));
             // Relies on AddDynamic having appended the new proxy at the end of _dynamic.

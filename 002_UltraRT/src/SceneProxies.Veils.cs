@@ -27,7 +27,7 @@ namespace UltraRT
             if (r.isPartOfStaticBatch) return TryAddStaticVeil(r, mesh, mats);
             // At least one flag, even for a mesh reporting zero submeshes.
             var flags = new RayTracingSubMeshFlags[Math.Max(1, mesh.subMeshCount)];
-            var disabled = new Material[flags.Length];
+            var slotMats = new Material[flags.Length];
             var proxyMats = new Material[flags.Length];
             bool any = false;
             for (int i = 0; i < flags.Length; i++)
@@ -36,14 +36,14 @@ namespace UltraRT
                 bool visible = PortalVeil(m) && !VeilSkipped(m);
                 // Visible veil submeshes ask for unique any-hit calls, so a veil triangle is
                 // blended once per ray rather than possibly twice. Every other submesh is
-                // disabled.
+                // slotMats.
                 flags[i] = visible ? RayTracingSubMeshFlags.Enabled | RayTracingSubMeshFlags.UniqueAnyHitCalls : RayTracingSubMeshFlags.Disabled;
                 if (visible) { proxyMats[i] = VeilProxyMaterial(m); any = true; }
-                disabled[i] = visible ? proxyMats[i] : _disabledMaterial;
+                slotMats[i] = visible ? proxyMats[i] : _disabledMaterial;
             }
             // No proxy when every submesh was skipped.
             if (!any) return false;
-            var proxy = CreateMeshProxy($"{r.name} (veil) [UltraRT]", r.transform, mesh, disabled);
+            var proxy = CreateMeshProxy($"{r.name} (veil) [UltraRT]", r.transform, mesh, slotMats);
             AddDynamic(r, proxy, flags, null, TransparentMask, true);
             // This reads the entry AddDynamic just appended, so nothing may add to _dynamic
             // between these lines.

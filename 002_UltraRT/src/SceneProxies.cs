@@ -56,7 +56,7 @@ namespace UltraRT
         public int NewInstancesReAdded, NewMeshInstancesReAdded;
         public const int SettleFrames = 3;       // skinned parts stay parentless this long, so a render blackout ends before they appear
         public int SkinnedSettleReAdds;
-        int _heldLogs, _scaleLogs;
+        int _layerHiddenLogs, _scaleLogs;
         public static bool MotionProbe;   // bench: per-move logging of which skinned bone moved
         public static string MotionProbeFilter;
         int _probeFrames, _probeCount;
@@ -91,7 +91,7 @@ namespace UltraRT
         Transform _playerLeftHand;
         ItemIdentifier _heldItem;
         HeldMirror _heldShown;
-        int _heldLogs2;
+        int _heldItemLogs;
         public const uint LavaMask = 8u;
         public static Shader LavaShader;
         int _lavaStatic;
@@ -364,8 +364,8 @@ namespace UltraRT
             // Repeated calls for one renderer are ignored, so the set holds each renderer once.
             if (r == null || _rippleWater.Contains(r)) return;
             // When several materials classify as water, the last one decides the tint.
-            Material lush = System.Linq.Enumerable.LastOrDefault(r.sharedMaterials, x => TransparentClassifier.Of(x) == TransparentKind.Water);
-            var tint = lush != null && lush.HasProperty("_Color") ? lush.GetColor("_Color") : Color.white;
+            Material waterMat = System.Linq.Enumerable.LastOrDefault(r.sharedMaterials, x => TransparentClassifier.Of(x) == TransparentKind.Water);
+            var tint = waterMat != null && waterMat.HasProperty("_Color") ? waterMat.GetColor("_Color") : Color.white;
             // Rejects a tint whose red exceeds twice its stronger other channel. For example,
             // (0.9, 0.3, 0.2) is rejected because 0.9 > 0.6, and white passes. A renderer with no
             // water material counts as white and is kept.

@@ -142,15 +142,15 @@ internal sealed class TemporalUpsampler : IDisposable
         var zParams = SystemInfo.usesReversedZBuffer
             ? new Vector4(-1f + f / n, 1f, (-1f + f / n) / f, 1f / f)
             : new Vector4(1f - f / n, f / n, (1f - f / n) / f, f / n / f);
-        int traceV_W = color.width, traceV_H = color.height;
+        int traceW = color.width, traceH = color.height;
         // The guard sits on both sides. A 1000-texel trace with a 20-texel guard leaves 960
         // visible.
-        int traceVisW = traceV_W - 2 * guardPx.x, traceVisH = traceV_H - 2 * guardPx.y;
+        int traceVisW = traceW - 2 * guardPx.x, traceVisH = traceH - 2 * guardPx.y;
         float sharp = Mathf.Max(0f, s.sharpness);
         // The spatial sigma is given in trace texels and scaled to display pixels.
         float sigma = Mathf.Max(0.05f, s.spatialSigma) * W / Mathf.Max(1, traceVisW);
         cmd.SetComputeVectorParam(shader, IdOutDim, new Vector4(W, H, 1f / W, 1f / H));
-        cmd.SetComputeVectorParam(shader, IdTraceDim, new Vector4(traceV_W, traceV_H, 1f / traceV_W, 1f / traceV_H));
+        cmd.SetComputeVectorParam(shader, IdTraceDim, new Vector4(traceW, traceH, 1f / traceW, 1f / traceH));
         cmd.SetComputeVectorParam(shader, IdTraceMap, traceMap ??
             new Vector4(traceVisW / (float)W, traceVisH / (float)H, guardPx.x, guardPx.y));
         cmd.SetComputeVectorParam(shader, IdJitter, jitter);

@@ -285,12 +285,12 @@ namespace UltraRT
             // Outside the exact grid the guarded trace area is stretched over the output. Example:
             // tw = 700, guard 10, outW = 1920 gives a scale of 680/1920 ≈ 0.354 and an offset of
             // 10.
-            Vector4 follows = traceMap ?? new Vector4((float)(tw - 2 * guardPx.x) / outW,
+            Vector4 map = traceMap ?? new Vector4((float)(tw - 2 * guardPx.x) / outW,
                                                       (float)(th - 2 * guardPx.y) / outH,
                                                       guardPx.x, guardPx.y);
             _cmd.SetComputeVectorParam(cs, "_Dim", new Vector4(tw, th, 1f / tw, 1f / th));
             _cmd.SetComputeVectorParam(cs, "_OutDim", new Vector4(outW, outH, 1f / outW, 1f / outH));
-            _cmd.SetComputeVectorParam(cs, "_TraceMap", follows);
+            _cmd.SetComputeVectorParam(cs, "_TraceMap", map);
             _cmd.SetComputeVectorParam(cs, "_Jitter", new Vector4(_jitter.x, _jitter.y, 0, 0));
             _cmd.SetComputeTextureParam(cs, k, "_RemodX", _remodUpX.Output);
             _cmd.SetComputeTextureParam(cs, k, "_DemodHi", _remodUpD.Output);

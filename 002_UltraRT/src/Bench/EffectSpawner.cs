@@ -184,9 +184,9 @@ namespace UltraRT.Bench
         {
             // LastIndexOf lets the path itself contain ':'. A missing colon or an empty path is
             // rejected here, and an empty method name finds nothing and throws below.
-            int slash = spec.LastIndexOf(':');
-            if (slash <= 0) throw new ArgumentException("call: needs <path>:<Method>, got '" + spec + "'");
-            string path = spec.Substring(0, slash), method = spec.Substring(slash + 1);
+            int colon = spec.LastIndexOf(':');
+            if (colon <= 0) throw new ArgumentException("call: needs <path>:<Method>, got '" + spec + "'");
+            string path = spec.Substring(0, colon), method = spec.Substring(colon + 1);
             GameObject go = null;
             // FindObjectsOfType returns only active objects. The path match ignores case, and the
             // first match wins.
