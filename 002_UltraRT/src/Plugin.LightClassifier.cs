@@ -103,7 +103,7 @@ namespace UltraRT
             foreach (var l in _proxies.Lights.ToList())
             {
                 if (l == null) continue;
-                var info = new LightInfo { L = l, Path = LightOverrides.NormalizedPath(l.transform) };
+                var info = new LightInfo { Light = l, Path = LightOverrides.NormalizedPath(l.transform) };
                 infos.Add(info);
                 var t = l.transform;
                 var p = t.position;

@@ -134,7 +134,7 @@ namespace UltraRT
                 // only this light skipped.
                 var deficit = at - skippedReading;
                 pose.Lights.Add(new FitLight { Key = LightOverrides.KeyOf(path, pos), Path = path,
-                    Name = LightOverrides.NormalizedName(l.name), Type = l.type.ToString().ToLowerInvariant(), Pos = pos, A = deficit });
+                    Name = LightOverrides.NormalizedName(l.name), Type = l.type.ToString().ToLowerInvariant(), Pos = pos, Contribution = deficit });
                 Logger.LogInfo(FormattableString.Invariant($"Light fit '{sc.Name}': {path} share ({deficit.x:F4}, {deficit.y:F4}, {deficit.z:F4}) of ({at.x:F4}, {at.y:F4}, {at.z:F4})"));
             }
             // Base must still hold the first reading while the loop above interpolates; only then
@@ -192,7 +192,7 @@ namespace UltraRT
             var keys = new List<string>();
             var byKey = new Dictionary<string, FitLight>();
             foreach (var p in poses) foreach (var l in p.Lights)
-                if (!(Lum(l.A) / Mathf.Max(Lum(p.Base), 1e-5f) < 0.02f) && !byKey.ContainsKey(l.Key))   // a starved light has no solve to offer
+                if (!(Lum(l.Contribution) / Mathf.Max(Lum(p.Base), 1e-5f) < 0.02f) && !byKey.ContainsKey(l.Key))   // a starved light has no solve to offer
                 {
                     byKey[l.Key] = l;
                     keys.Add(l.Key);
@@ -213,7 +213,7 @@ namespace UltraRT
             {
                 var pred = pose.Base;
                 foreach (var fl in pose.Lights) if (idx.TryGetValue(fl.Key, out int k))
-                        for (int c = 0; c < 3; c++) pred[c] += (m[k, c] - 1f) * fl.A[c];
+                        for (int c = 0; c < 3; c++) pred[c] += (m[k, c] - 1f) * fl.Contribution[c];
                 return pred - pose.Target;
             }
 
@@ -236,7 +236,7 @@ namespace UltraRT
                         var light = p.Lights.FirstOrDefault(x => idx.TryGetValue(x.Key, out int j) && j == i);
                         if (light == null) continue;
                         float wp = w(p);
-                        float a = light.A[ch] * wp;
+                        float a = light.Contribution[ch] * wp;
                         float r = Residual(p)[ch] * wp;
                         denom += a * a;
                         // Subtracting cur*a removes this scale's current share from the residual,
@@ -270,7 +270,7 @@ namespace UltraRT
             {
                 var pred = p.Base;
                 foreach (var l in p.Lights) if (idx.TryGetValue(l.Key, out int j))
-                        for (int ch = 0; ch < 3; ch++) pred[ch] += ((m[j, ch] - 1f) * l.A[ch]);
+                        for (int ch = 0; ch < 3; ch++) pred[ch] += ((m[j, ch] - 1f) * l.Contribution[ch]);
                 float gray = Lum(p.DispRt) / Mathf.Max(Lum(p.DispGame), 1e-5f);
                 // Here gray is RT over game, the inverse of the fit's ratio; e.g. predicted
                 // luminance 1.5 times the base gives 1.5^(1/2.2) = 1.20, so a gray of 0.83
@@ -320,7 +320,7 @@ namespace UltraRT
                 file.Lights.Add(e);
                 freshKeys.Add(e.Key);
                 string hits = string.Join(", ", poses.Select(p => (p, p.Lights.FirstOrDefault(x => x.Key == entry.Key))).Where(x => x.Item2 != null)
-                    .Select(x => FormattableString.Invariant($"{x.Item1.Name} {Lum(x.Item2.A) / Mathf.Max(Lum(x.Item1.Base), 1e-5f) * 100f:F0} %")));
+                    .Select(x => FormattableString.Invariant($"{x.Item1.Name} {Lum(x.Item2.Contribution) / Mathf.Max(Lum(x.Item1.Base), 1e-5f) * 100f:F0} %")));
                 sb.AppendLine(FormattableString.Invariant($"| `{entry.Path}` | x{gAvg:F2} | ({col.x:F2}, {col.y:F2}, {col.z:F2}) | {hits} |"));
             }
             // Lights matched by key; a fitted light replaces its earlier entry instead of

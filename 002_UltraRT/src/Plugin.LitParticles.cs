@@ -141,7 +141,7 @@ public partial class Plugin
         foreach (var anim in _camera.GetComponentsInChildren<Animator>())
         {
             if (anim == null || !anim.isActiveAndEnabled || anim.runtimeAnimatorController == null) continue;
-            var snap = new AnimSnap { a = anim, hash = new int[anim.layerCount], time = new float[anim.layerCount], pars = anim.parameters };
+            var snap = new AnimSnap { animator = anim, hash = new int[anim.layerCount], time = new float[anim.layerCount], pars = anim.parameters };
             for (var layer = 0; layer < anim.layerCount; layer++)
             {
                 var state = anim.GetCurrentAnimatorStateInfo(layer);
@@ -161,7 +161,7 @@ public partial class Plugin
             }
             list.Add(snap);
         }
-        Logger.LogInfo($"Motion noise: {list.Count} viewmodel animators reset at every pass ({string.Join(", ", list.Select(x => x.a.name))})");
+        Logger.LogInfo($"Motion noise: {list.Count} viewmodel animators reset at every pass ({string.Join(", ", list.Select(x => x.animator.name))})");
         return list;
     }
 
@@ -174,7 +174,7 @@ public partial class Plugin
         if (list == null) return;
         foreach (var snap in list)
         {
-            var anim = snap.a;
+            var anim = snap.animator;
             if (anim == null || !anim.isActiveAndEnabled) continue;
             for (var p = 0; p < snap.pars.Length; p++)
             {

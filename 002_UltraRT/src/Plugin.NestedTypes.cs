@@ -109,7 +109,7 @@ namespace UltraRT
 
         private sealed class LightInfo
         {
-            public Light L;
+            public Light Light;
             public string Path, Class, Fix, Note;
             public float Confidence;
             public LightOverrideEntry Entry;
@@ -119,7 +119,7 @@ namespace UltraRT
         private sealed class FitLight
         {
             public string Key, Path, Name, Type;
-            public Vector3 Pos, A;
+            public Vector3 Pos, Contribution;
         }
 
         private sealed class FitPose
@@ -172,7 +172,7 @@ namespace UltraRT
 
         private sealed class AnimSnap
         {
-            public Animator a;
+            public Animator animator;
             public int[] hash;
             public float[] time;
             public AnimatorControllerParameter[] pars;
