@@ -43,13 +43,13 @@ namespace UltraRT
         {
             try
             {
-                var create = (MethodInfo)AccessTools.Method(typeof(BloodsplatterManager), "CreateBloodstain", new Type[]
+                var create = AccessTools.Method(typeof(BloodsplatterManager), "CreateBloodstain", new Type[]
                     { typeof(Vector3), typeof(Vector3), typeof(bool), typeof(BloodstainParent) });
                 if (create == null) { HookError = "BloodsplatterManager.CreateBloodstain not found"; return; }
                 harmony.Patch(create, postfix: new HarmonyMethod(typeof(BloodWet).GetMethod(nameof(CreatePostfix), BindingFlags.NonPublic | BindingFlags.Static)));
                 Hooked = true;
 
-                var load = (MethodInfo)AccessTools.Method(typeof(BloodsplatterManager), "LoadBloodstains");
+                var load = AccessTools.Method(typeof(BloodsplatterManager), "LoadBloodstains");
                 // LoadBloodstains is optional, and Hooked already holds once the create hook is in
                 // place.
                 if (load != null)

@@ -287,7 +287,7 @@ namespace UltraRT
                     // With 3 iterations the chain is _t0 -> _hist -> _t0 -> _t1, and the result
                     // ends in _t1. _t0 can be overwritten at iteration 1 because the integrated
                     // signal is only read at iteration 0.
-                    RenderTexture dst = i == 0 ? (RenderTexture)_hist : (src == _t0 ? _t1 : _t0);
+                    RenderTexture dst = i == 0 ? _hist : (src == _t0 ? _t1 : _t0);
                     cmd.SetComputeIntParam(s, IdStep, 1 << i);
                     // Variance is prefiltered on the first iteration only.
                     cmd.SetComputeIntParam(s, IdPrefilterVariance, i == 0 ? 1 : 0);

@@ -11,7 +11,7 @@ namespace UltraRT
         /// Values count as the same within half a unit of the last decimal: with Decimals 2, a
         /// difference under 0.005 is no change.
         /// </summary>
-        protected override bool Same(float a, float b) => Mathf.Abs(a - b) < Mathf.Pow(10f, (float)-Decimals) * 0.5f;
+        protected override bool Same(float a, float b) => Mathf.Abs(a - b) < Mathf.Pow(10f, -Decimals) * 0.5f;
         /// <summary>
         /// BepInEx's AcceptableValueRange limits the file entry to Min..Max.
         /// </summary>

@@ -163,7 +163,7 @@ internal sealed class ParticleLighting : IDisposable
 				skyParams = f.skyParams, emissiveParams = em != null ? em.BoundParams : Vector4.zero,
 				cacheGrid = cache != null ? cache.GridParams : Vector4.zero,
 				cacheQuery = cache != null ? cache.QueryParams : Vector4.zero,
-				int0 = new RayQueryBridge.UInt4((uint)f.frameIndex, (uint)Mathf.Max(0, f.lightCount),
+				int0 = new RayQueryBridge.UInt4(f.frameIndex, (uint)Mathf.Max(0, f.lightCount),
 					(uint)(ls != null ? ls.RisLightCount : 0), (uint)(ls != null ? ls.FillLightCount : 0)),
 				int1 = new RayQueryBridge.UInt4(IsoLayerMask, (uint)(em != null ? em.BoundCount : 0),
 					(uint)(em != null ? em.BoundTriCount : 0), (uint)(cache != null ? cache.ActiveModeValue : 0)),

@@ -44,7 +44,7 @@ namespace UltraRT
 
         void BindExposure()
         {
-            string mode = Modes[_mode].Item1;
+            string mode = Modes[_mode].name;
             bool aeLive = AutoExposureFor(mode);
             if (_denoiseShader != null && _denoiseCompositeKernel >= 0)
             {
@@ -81,7 +81,7 @@ namespace UltraRT
 
         void RunExposure(int w, int h)
         {
-            if (!AutoExposureFor(Modes[_mode].Item1) || _denoiser.FilteredLighting == null) return;
+            if (!AutoExposureFor(Modes[_mode].name) || _denoiser.FilteredLighting == null) return;
             // A gap of more than two frames (for example frame 100, then 104) restarts adaptation
             // instead of resuming from a stale exposure.
             if (Time.frameCount - _aeLastFrame > 2) _autoExposure.Reset();

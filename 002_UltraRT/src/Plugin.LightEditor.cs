@@ -466,7 +466,7 @@ namespace UltraRT
                     // Intensity and range step by a factor of 1.1 with fine = 1: 2.0 goes up to
                     // 2.2 and down to 1.82. The 0.01 floor lets a zero value grow, since zero
                     // times any factor stays zero.
-                    num = Mathf.Max(num, 0.01f) * Mathf.Pow(1f + 0.1f * fine, (float)dir);
+                    num = Mathf.Max(num, 0.01f) * Mathf.Pow(1f + 0.1f * fine, dir);
                     break;
                 case 1:
                 case 2:

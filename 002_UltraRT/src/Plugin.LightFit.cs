@@ -76,7 +76,7 @@ namespace UltraRT
             for (int j = 0; j < _lightCount; j++)
             {
                 var l = _packedLights[j];
-                if (l == null || l == (Light)null || l.type == LightType.Directional) continue;
+                if (l == null || l.type == LightType.Directional) continue;
                 if (_proxies != null && !_proxies.IsBuildLight(l)) continue;
                 if (_lightData[j * 4 + 1].w > 0.5f) continue;
                 var d0 = _lightData[j * 4];
@@ -109,7 +109,7 @@ namespace UltraRT
             var without = new List<(Light, Vector3)>();
             foreach (var l in chosen)                      // one extra render each, not N+2
             {
-                if (l == (Light)null) continue;
+                if (l == null) continue;
                 // Must be cleared before the next measurement, or this light stays off for the
                 // rest of the fit, including the closing base.
                 _fitSkip = l;
@@ -125,7 +125,7 @@ namespace UltraRT
             for (int i = 0; i < without.Count; i++)
             {
                 var (l, skippedReading) = without[i];
-                if (l == (Light)null) continue;
+                if (l == null) continue;
                 // The base drifts while the lights are measured one by one: interpolate it to each
                 // measurement's own time.
                 Vector3 at = Vector3.Lerp(pose.Base, pose.BaseEnd, (i + 1f) / (without.Count + 1f));

@@ -225,8 +225,7 @@ public partial class Plugin : BaseUnityPlugin
     // angleDeg is the full cone angle.
     static void SpotCone(float angleDeg, ref Vector4 l3)
     {
-        const float DegToRad = Mathf.PI / 180f;
-        float outer = Mathf.Clamp(angleDeg, 1f, 179f) * DegToRad;
+        float outer = Mathf.Clamp(angleDeg, 1f, 179f) * Mathf.Deg2Rad;
         float co = Mathf.Cos(outer * 0.5f), ci = Mathf.Cos(outer * 0.25f);
         l3.x = co;
         // Example: a 60 degree cone gives co = cos 30 = 0.866 and ci = cos 15 = 0.966, so l3.y is

@@ -177,7 +177,7 @@ namespace UltraRT
             }
             // Any change to overrides, scene proxies, fixtures or toggles clears the whole cache.
             // The scene is compared by reference.
-            if (_ovCacheVersion == _lightOv.Version && (object)_resolvedScene == (object)_proxies &&
+            if (_ovCacheVersion == _lightOv.Version && _resolvedScene == _proxies &&
                 _resolvedFixtureVersion == v && _resolvedToggleVersion == _toggleVersion) return;
             bool togChanged = _resolvedToggleVersion != _toggleVersion;
             _ovCacheVersion = _lightOv.Version;

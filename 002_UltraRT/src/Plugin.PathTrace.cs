@@ -51,7 +51,7 @@ public partial class Plugin
     /// <summary>
     /// Compares the current mode's name with the path-trace mode name.
     /// </summary>
-    private bool PathTraceActive => Modes[_mode].Item1 == PathTraceModeName;
+    private bool PathTraceActive => Modes[_mode].name == PathTraceModeName;
 
     /// <summary>
     /// Applies -ultrart-pt-* command-line flags over the current settings. Unknown arguments are

@@ -326,7 +326,7 @@ namespace UltraRT
             }
 
             // Frame times of the first frames after a view-mode switch.
-            var mode = _viewEnabled ? Modes[_mode].Item1 : "off";
+            var mode = _viewEnabled ? Modes[_mode].name : "off";
             // The first mode seen just records it. Later switches collect six following frame
             // times, and a switch during collection logs the partial list.
             if (mode != _switchLogMode)
@@ -443,7 +443,7 @@ namespace UltraRT
         // in the background, UltraRT's own denoiser stands in.
         bool RayReconstructionFor(Kind kind, RenderTexture depthBuf)
         {
-            var mode = Modes[_mode].Item1;
+            var mode = Modes[_mode].name;
             bool pathTrace = mode == PathTraceModeName;
             bool use = (pathTrace ? PathTraceWantsRR : _rrEnabled && (mode == "relight" || mode == "pt-dn"))
                 && kind == Kind.Denoised && depthBuf != null && _rrShader != null;
@@ -601,7 +601,7 @@ namespace UltraRT
             HdrSubmitRR();
             _cmd.SetGlobalTexture(UltraRTUpsampledId, _rr.Final);
             _displayed = _rr.Final;
-            if (AutoExposureFor(Modes[_mode].Item1))
+            if (AutoExposureFor(Modes[_mode].name))
             {
                 // A gap of more than two frames since the last exposure run restarts adaptation
                 // instead of continuing from stale state.

@@ -54,16 +54,16 @@ namespace UltraRT
             return v == CineExposure.Auto ? "Auto (adapts once per frame)" : "Locked (as when Render starts)";
         }
 
-        private static bool IsPathTraceMode(ValueTuple<string, Kind, int> m)
+        private static bool IsPathTraceMode((string name, Kind kind, int sub) m)
         {
             // Matches by name, so the mode table entry must equal PathTraceModeName exactly.
-            return m.Item1 == PathTraceModeName;
+            return m.name == PathTraceModeName;
         }
 
-        private static bool IsRelightMode(ValueTuple<string, Kind, int> m)
+        private static bool IsRelightMode((string name, Kind kind, int sub) m)
         {
             // Relies on the mode table naming this entry exactly "relight".
-            return m.Item1 == "relight";
+            return m.name == "relight";
         }
 
         private static int BoundsListCount(List<KeyValuePair<Bounds, Vector4>> x)
@@ -333,7 +333,7 @@ namespace UltraRT
             {
                 int index;
                 // Falls back to the enum member name when the choice has no mode index.
-                return modeOf.TryGetValue(v, out index) ? Modes[index].Item1 : v.ToString();
+                return modeOf.TryGetValue(v, out index) ? Modes[index].name : v.ToString();
             }
 
             internal string ViewModeLabel(ViewModeChoice v)
@@ -350,7 +350,7 @@ namespace UltraRT
                     default:
                         // Choices without a fixed label show the mode's own name, or the enum name
                         // if unmapped.
-                        return modeOf.TryGetValue(v, out index) ? Modes[index].Item1 : v.ToString();
+                        return modeOf.TryGetValue(v, out index) ? Modes[index].name : v.ToString();
                 }
             }
 

@@ -536,7 +536,7 @@ namespace UltraRT
                 // direction parallel to the plane gives denom 0, and the logged t and uv become
                 // infinite or NaN.
                 float t = Vector3.Dot((Vector3)b0 - hit.point, winNormal) / denom;
-                Vector3 d = hit.point + pixToWin * (float)t - (Vector3)b0;
+                Vector3 d = hit.point + pixToWin * t - (Vector3)b0;
                 sb.Append($"\n  [{i}] slice {b0.w} centre {(Vector3)b0:F1} dir {(Vector3)b3:F2} in {winNormal:F2}: ndl {ndl:F2} denom {denom:F2} t {t:F1} uv ({Vector3.Dot(d, (Vector3)b1) * b1.w + 0.5f:F2}, {Vector3.Dot(d, (Vector3)b2) * b2.w + 0.5f:F2})");
             }
             Logger.LogInfo(sb.ToString());

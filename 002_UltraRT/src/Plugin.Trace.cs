@@ -295,7 +295,7 @@ public partial class Plugin
         _cmd.SetRayTracingVectorParam(shader, "_CamPos", _camera.transform.position);
         // Previous frame's finished image, offered only when it was finished last frame in the same mode.
         bool prevReady = _fbTex != null && _fbTex != _output && _fbMode == _mode && _fbFrame == Time.frameCount - 1;
-        _cmd.SetRayTracingTextureParam(shader, "_UltraRTPrevImage", prevReady ? _fbTex : (Texture)Texture2D.blackTexture);
+        _cmd.SetRayTracingTextureParam(shader, "_UltraRTPrevImage", prevReady ? _fbTex : Texture2D.blackTexture);
         // This is bound even when no previous image is offered; the feedback weight of 0 then
         // disables it.
         _cmd.SetRayTracingMatrixParam(shader, "_UltraRTPrevViewProj", _fbViewProj);

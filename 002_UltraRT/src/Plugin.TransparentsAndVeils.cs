@@ -217,7 +217,7 @@ namespace UltraRT
             _cmd.SetRayTracingVectorParam(_veilShader, "_VeilCamPos", _camera.transform.position);
             // gain, cover, everywhere, cone cover
             _cmd.SetRayTracingVectorParam(_veilShader, "_VeilParams", new Vector4(
-                Mathf.Max(0f, settings.gain), Mathf.Max(0f, settings.cover), (float)settings.everywhere,
+                Mathf.Max(0f, settings.gain), Mathf.Max(0f, settings.cover), settings.everywhere,
                 coneCoverFrame));
             float vNear = _camera.nearClipPlane, vFar = _camera.farClipPlane;
             // Same layout as Unity's _ZBufferParams, used to linearise the copied game depth. With
@@ -333,7 +333,7 @@ namespace UltraRT
 
         // screen effects run on the denoised game path only
         private bool VfxFor(Kind kind) => _vfx != null && _vfxSettings.enabled
-            && kind == Kind.Denoised && Modes[_mode].Item3 == 0;
+            && kind == Kind.Denoised && Modes[_mode].sub == 0;
 
         // Points the denoiser's (or the RR path's) bloom source at the HDR target when bloom is
         // wanted this frame, or clears it otherwise.

@@ -288,7 +288,7 @@ namespace UltraRT
             // frames where the main trace ran.
             _vmTraceFrame = Time.frameCount;
             _vmTraceKind = kind;
-            _vmTraceMode = Modes[_mode].Item1;
+            _vmTraceMode = Modes[_mode].name;
         }
 
         void ViewmodelReset()
@@ -407,7 +407,7 @@ namespace UltraRT
                 _vmRenderers.Add(r);
                 // The Raw flag lets the skinned vertex buffer be bound as a raw buffer; it is only
                 // added when skinned motion is on.
-                if (_vmSkinnedMotion && r is SkinnedMeshRenderer sk && !((sk.vertexBufferTarget & GraphicsBuffer.Target.Raw) != 0))
+                if (_vmSkinnedMotion && r is SkinnedMeshRenderer sk && (sk.vertexBufferTarget & GraphicsBuffer.Target.Raw) == 0)
                 {
                     sk.vertexBufferTarget |= GraphicsBuffer.Target.Raw;
                 }

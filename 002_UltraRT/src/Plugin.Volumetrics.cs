@@ -68,7 +68,7 @@ namespace UltraRT
             for (int i = 0; i < _lightCount; i++)
             {
                 uint m = _lightMasks[i];
-                if ((int)m == 0 || (m & (uint)vmMask) == 0) continue;  // the game's per-source layers
+                if (m == 0 || (m & (uint)vmMask) == 0) continue;  // the game's per-source layers
                 var pos = _lightData[i * 4]; var col = _lightData[i * 4 + 1];
                 var cone = _lightData[i * 4 + 2]; var extra = _lightData[i * 4 + 3];
                 // col.w carries flags and this takes it modulo 2, so an odd integer part marks a
@@ -208,7 +208,7 @@ namespace UltraRT
 
         private void TraceVolumetrics(Kind kind, bool upsampled)
         {
-            string name = Modes[_mode].Item1;
+            string name = Modes[_mode].name;
             // Cleared before any early return, so a skipped frame leaves no stale haze in
             // metering.
             if (_autoExposure != null) _autoExposure.HazeParams = Vector4.zero;

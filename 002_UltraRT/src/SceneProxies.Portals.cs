@@ -87,7 +87,7 @@ namespace UltraRT
         {
             if (!(rtActive && PortalRasterTrim))
             { if (_portalRasterTrimmed) RestorePortalRasterTrim(); return; }
-            var mgr = MonoSingleton<PortalManagerV2>.Instance as PortalManagerV2;
+            var mgr = MonoSingleton<PortalManagerV2>.Instance;
             if (mgr == null || !(GetPortalList(mgr) is List<Portal> ports) || ports.Count == 0)
                 return;
             for (int i = 0; i < ports.Count; i++)
@@ -127,11 +127,11 @@ namespace UltraRT
             { if (_portalRowsPrev.Length != _portalRows.Length) _portalRowsPrev = new Vector4[_portalRows.Length]; Array.Copy(_portalRows, _portalRowsPrev, _portalRows.Length); _portalPrevStale = false; _portalPrevDirty = true; }
             if (enabled && PortalShader != null && Rtas != null)
             {
-                var mgr = MonoSingleton<PortalManagerV2>.Instance as PortalManagerV2;
+                var mgr = MonoSingleton<PortalManagerV2>.Instance;
                 var portals = mgr != null ? GetPortalList(mgr) as List<Portal> : null;
                 if (portals != null && portals.Count > 0)
                 {
-                    var player = MonoSingleton<NewMovement>.Instance as NewMovement;
+                    var player = MonoSingleton<NewMovement>.Instance;
                     Vector3? playerPos = player != null ? player.transform.position : (Vector3?)null;
                     foreach (var p in portals)
                         SyncPortal(p, playerPos);

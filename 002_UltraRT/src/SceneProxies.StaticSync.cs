@@ -507,7 +507,7 @@ internal sealed partial class SceneProxies : IDisposable
         gp.Shown = shown;
         // Records counts submeshes with nonzero flags. RemovePart subtracts the same number from
         // StaticRecordsActive.
-        gp.Records = masks.Count(static f => (uint)f != 0);
+        gp.Records = masks.Count(static f => f != 0);
         StaticRecordsActive += gp.Records;
         StaticInstancesActive++;
         return true;

@@ -393,7 +393,7 @@ namespace UltraRT
             // 1080 give about 0.00185. The floor of 1 avoids dividing by zero.
             _mat.SetVector(IdProj, new Vector4(cam.projectionMatrix.m00, cam.projectionMatrix.m11, 2f / (cam.projectionMatrix.m11 * Mathf.Max(1, target.height)), 0f));
             _mat.SetTexture(IdNoise, _noise);
-            _mat.SetFloat(IdDebug, (int)s.debugView);
+            _mat.SetFloat(IdDebug, s.debugView);
 
             // heat volumes
             int boxCount = s.heatHaze ? _boxCount : 0, pt = s.heatHaze ? _pointCount : 0;
