@@ -7,7 +7,7 @@ using Object = UnityEngine.Object;
 
 namespace UltraRT;
 
-/// <summary>Direct-light candidate selection for the ray-traced lighting (DESIGN.md 4.7).
+/// <summary>Direct-light candidate selection for the ray-traced lighting.
 ///
 /// Every frame the CPU splits the light list into fill lights (listed separately, never sampled
 /// by RIS) and RIS lights. It weights the RIS lights by an importance estimate (luminance over
@@ -15,7 +15,7 @@ namespace UltraRT;
 /// builds a Vose alias table over the resulting pdf. Each alias entry packs the threshold, its own
 /// and its partner's light index, and both pdfs.
 ///
-/// Grid (RIS only, DESIGN.md 4.8): with more than 12 RIS lights and a build shader set, a compute
+/// Grid (RIS only): with more than 12 RIS lights and a build shader set, a compute
 /// pass fills a 32x16x32 grid of 4m cells centred (snapped) on the camera. The shaders then use
 /// its per-cell lists, and the primary candidate count is limited by the grid setting. Cells with
 /// no lights hold uint.MaxValue.
@@ -140,7 +140,7 @@ internal sealed class LightSampling : IDisposable
         // filled here.
         BuildTables(lights, lightData, lightCount, camPos);
         ActiveMode = s.mode;
-        // ---- light grid (DESIGN.md 4.8): built only when there are more RIS lights than the
+        // ---- light grid: built only when there are more RIS lights than the
         // 12 screen candidates ---------------------------------------------------------------
         _gridBuiltThisFrame = s.grid && s.mode == LightSamplingMode.Ris && _gridCs != null && _kBuildGrid >= 0 &&
                               lightsBuffer != null && RisLightCount > 12;
@@ -231,7 +231,7 @@ internal sealed class LightSampling : IDisposable
             // marks a fill light.
             if (lightData[i * 4 + 3].z > 0.5f) { _fillData[fi++] = (uint)i; continue; } // fill light — excluded from RIS
             _risLights[ri] = i;
-            float w = Settings.importance ? ImportanceWeight(lightData, i, camPos) : 1f; // far/range-limited lights sample less (DESIGN.md 4.7)
+            float w = Settings.importance ? ImportanceWeight(lightData, i, camPos) : 1f; // far/range-limited lights sample less
             // Taking the maximum keeps a light's weight high if it is near any view point, not
             // just the camera.
             if (Settings.importance && Settings.portalImportance) foreach (var v in ViewPoints) w = Mathf.Max(w, ImportanceWeight(lightData, i, v));

@@ -138,18 +138,18 @@ public partial class Plugin
         int nextArena = 0;
         string current = null;
         int sinceSwitch = 0;
-        float until = 0f;
+        float routeTime = 0f;
         float nextEffect = sc.Effects != null && sc.Effects.Every > 0 ? 0.5f : float.MaxValue;
         // GPU samples are taken only when the resolved-frame counter moves, so one readback is
         // never summed twice.
         long lastResolved = _gpu?.ResolvedFrames ?? 0;
-        // until is route time, advanced only by real frame time. Time spent on screenshots,
+        // routeTime is route time, advanced only by real frame time. Time spent on screenshots,
         // settles and bursts does not advance it.
-        while (until <= path.Duration)
+        while (routeTime <= path.Duration)
         {
             // A shot fires on the first frame whose route time reaches it. One late frame can pass
             // several shot times; they are then taken one per frame.
-            if (warmFrames == 0 && shots.Count > 0 && until >= shots.Peek())
+            if (warmFrames == 0 && shots.Count > 0 && routeTime >= shots.Peek())
             {
                 var at = shots.Dequeue();
                 // With shots disabled, the captures are skipped but the burst and motion-noise
@@ -249,7 +249,7 @@ public partial class Plugin
                 }
                 // A burst runs at most once per scenario, at the first shot time reached.
                 if (wantBurst && sr.Bursts.Count == 0)
-                    yield return RunBurst(sc, sr, outDir, path, until);
+                    yield return RunBurst(sc, sr, outDir, path, routeTime);
                 if (sc.LightFit && !_benchNoShots)
                     yield return RunLightFit(sc);
                 if (sc.Motion > 0)
@@ -259,8 +259,8 @@ public partial class Plugin
                 current = null;
             }
             // Modes cycle in fixed segments of route time, with at least 0.05 s per segment.
-            // Example: Segment 2, modes [off, rt], until 5.1 → 5.1/2 = 2 → 2 % 2 = 0 → "off".
-            var mode = sc.Modes[(int)(until / Mathf.Max(sc.Segment, 0.05f)) % sc.Modes.Count];
+            // Example: Segment 2, modes [off, rt], routeTime 5.1 → 5.1/2 = 2 → 2 % 2 = 0 → "off".
+            var mode = sc.Modes[(int)(routeTime / Mathf.Max(sc.Segment, 0.05f)) % sc.Modes.Count];
             if (mode != current)
             {
                 ApplyBenchMode(mode);
@@ -270,22 +270,22 @@ public partial class Plugin
             }
             // Every scripted trigger due at this instant, in recorded order.
             if (sc.ReplayArenas && warmFrames == 0)
-                while (nextArena < arenas.Count && arenas[nextArena].Time <= until)
+                while (nextArena < arenas.Count && arenas[nextArena].Time <= routeTime)
                     TriggerArena(arenas[nextArena++]);
             // Uncapped every frame so dt reflects render cost, not vsync or a frame-rate target.
             QualitySettings.vSyncCount = 0;
             Application.targetFrameRate = -1;
-            Bench.GameControl.SetPose(path.Sample(until));
-            Bench.GameControl.BobTime = until;
+            Bench.GameControl.SetPose(path.Sample(routeTime));
+            Bench.GameControl.BobTime = routeTime;
             Bench.GameControl.HideCheatPanels();
             // Throttled on scaled game time to one kill sweep per 0.25 s.
             if (sc.KillEnemies && Time.time >= nextKill) { nextKill = Time.time + 0.25f; KillEnemies(null); }
             // With no effects configured, nextEffect stays at float.MaxValue and this never fires.
-            if (until >= nextEffect) { Bench.EffectSpawner.Spawn(sc.Effects, true); nextEffect = until + sc.Effects.Every; }
+            if (routeTime >= nextEffect) { Bench.EffectSpawner.Spawn(sc.Effects, true); nextEffect = routeTime + sc.Effects.Every; }
             yield return null;
             // Unscaled so a frozen game speed (FreezeAtPose) still moves the route.
             var dt = Time.unscaledDeltaTime;
-            until += dt;
+            routeTime += dt;
             Perf.Take(secMs); Perf.LastFrame(out var scr, out var bridge);
             var gcc = GC.CollectionCount(0);
             var heapNow = GC.GetTotalMemory(false);
@@ -298,7 +298,7 @@ public partial class Plugin
             // Frames right after a mode switch, and while RR is warming, are logged with a "*"
             // after the mode but kept out of the statistics.
             bool record = ++sinceSwitch > sc.SwitchSkipFrames && !RRWarmingNow;
-            csv.Append(until.ToString("F3", CultureInfo.InvariantCulture)).Append(',').Append(current).Append(record ? "" : "*")
+            csv.Append(routeTime.ToString("F3", CultureInfo.InvariantCulture)).Append(',').Append(current).Append(record ? "" : "*")
                 .Append(',').Append(F(dt * 1000)).Append(',').Append(F(scr)).Append(',').Append(F(bridge))
                 .Append(',').Append(gcDelta).Append(',').Append(F(allocKb));
             for (int s = 0; s < nSec; s++) csv.Append(',').Append(F(secMs[s]));

@@ -11,7 +11,7 @@ namespace UltraRT
 {
     internal sealed partial class SceneProxies : IDisposable
     {
-        /// Bakes the stage-1 candidates into combined proxy meshes, one per bucket of
+        /// Bakes the queued candidates into combined proxy meshes, one per bucket of
         /// (watch object, layer, two-sided, sky wall). Buckets with fewer than two
         /// bakeable members, and members whose mesh cannot be read or baked, fall back
         /// to plain dynamic proxies.
