@@ -458,7 +458,7 @@ namespace UltraRT
                 Toast("No light selected (Keypad 5 aims, 4/6 cycle)");
                 return;
             }
-            float num = ParamValue(p);
+            float current = ParamValue(p);
             switch (p)
             {
                 case 0:
@@ -466,47 +466,47 @@ namespace UltraRT
                     // Intensity and range step by a factor of 1.1 with fine = 1: 2.0 goes up to
                     // 2.2 and down to 1.82. The 0.01 floor lets a zero value grow, since zero
                     // times any factor stays zero.
-                    num = Mathf.Max(num, 0.01f) * Mathf.Pow(1f + 0.1f * fine, dir);
+                    current = Mathf.Max(current, 0.01f) * Mathf.Pow(1f + 0.1f * fine, dir);
                     break;
                 case 1:
                 case 2:
                 case 3:
-                    num = Mathf.Max(0f, num + 0.05f * fine * dir);
+                    current = Mathf.Max(0f, current + 0.05f * fine * dir);
                     break;
                 case 5:
                 case 6:
                 case 14:
                     // Toggles flip whatever the direction.
-                    num = (num > 0.5f) ? 0f : 1f;
+                    current = (current > 0.5f) ? 0f : 1f;
                     break;
                 case 13:
                     // Reach moves in fixed quarters and ignores fine. SetParam snaps it to
                     // quarters as well.
-                    num = Mathf.Clamp01(num + 0.25f * dir);
+                    current = Mathf.Clamp01(current + 0.25f * dir);
                     break;
                 case 15:
-                    num = Mathf.Max(0f, num + 0.1f * fine * dir);
+                    current = Mathf.Max(0f, current + 0.1f * fine * dir);
                     break;
                 case 7:
                     // Wraps the shape code over 0..3. Adding 4 keeps the remainder non-negative
                     // when stepping down from 0, because C# % keeps the sign of the dividend.
-                    num = ((int)num + dir + 4) % 4;
+                    current = ((int)current + dir + 4) % 4;
                     // Added lights always have a shape, so code 0 is skipped: stepping up from 3
                     // gives 1, and stepping down from 1 gives 3.
-                    if (this._editSel.IsAdded && num == 0f)
+                    if (this._editSel.IsAdded && current == 0f)
                     {
-                        num = (dir > 0) ? 1 : 3;
+                        current = (dir > 0) ? 1 : 3;
                     }
                     break;
                 case 8:
                 case 9:
-                    num = Mathf.Max(0.01f, num + 0.05f * fine * dir);
+                    current = Mathf.Max(0.01f, current + 0.05f * fine * dir);
                     break;
                 default:
-                    num += 0.05f * fine * dir;
+                    current += 0.05f * fine * dir;
                     break;
             }
-            SetParam(p, num);
+            SetParam(p, current);
         }
 
         private void DrawLightEditor()
@@ -555,8 +555,8 @@ namespace UltraRT
                             continue;
                         }
                         Vector3 v = TargetPosition(target);
-                        Vector2 vector;
-                        if (Project(v, out vector))
+                        Vector2 screenPos;
+                        if (Project(v, out screenPos))
                         {
                             // Null for added lights. Every later use is behind an IsAdded or null
                             // check.
@@ -566,10 +566,10 @@ namespace UltraRT
                             // Cyan means added, red means off (disabled, or intensity times class
                             // switch at or below zero), amber means changed, and dim white means
                             // untouched.
-                            Color color2 = target.IsAdded ? new Color(0.4f, 1f, 1f, 0.8f) : (off ? new Color(1f, 0.35f, 0.35f, 0.8f) : (changed ? new Color(1f, 0.8f, 0.2f, 0.8f) : new Color(1f, 1f, 1f, 0.55f)));
-                            Cross(vector, 6f, color2);
-                            GUI.color = color2;
-                            GUI.Label(new Rect(vector.x + 6f, vector.y - 8f, 420f, 20f), target.IsAdded ? target.Added.Id : target.Light.name + "  [" + lightResolved.Class + (changed ? ": " + lightResolved.PolicyText() : "") + "]", this._editSmall);
+                            Color markColor = target.IsAdded ? new Color(0.4f, 1f, 1f, 0.8f) : (off ? new Color(1f, 0.35f, 0.35f, 0.8f) : (changed ? new Color(1f, 0.8f, 0.2f, 0.8f) : new Color(1f, 1f, 1f, 0.55f)));
+                            Cross(screenPos, 6f, markColor);
+                            GUI.color = markColor;
+                            GUI.Label(new Rect(screenPos.x + 6f, screenPos.y - 8f, 420f, 20f), target.IsAdded ? target.Added.Id : target.Light.name + "  [" + lightResolved.Class + (changed ? ": " + lightResolved.PolicyText() : "") + "]", this._editSmall);
                         }
                     }
                 }
@@ -814,8 +814,8 @@ namespace UltraRT
                 sb.Append('\n');
                 for (int i = 0; i < EditParams.Length; i++)
                 {
-                    string str = ParamText(i);
-                    sb.Append((i == this._editParam) ? ("\n<color=#8f8><b>> " + EditParams[i] + ": " + str + "</b></color>") : ("\n   " + EditParams[i] + ": " + str));
+                    string paramText = ParamText(i);
+                    sb.Append((i == this._editParam) ? ("\n<color=#8f8><b>> " + EditParams[i] + ": " + paramText + "</b></color>") : ("\n   " + EditParams[i] + ": " + paramText));
                 }
             }
             sb.Append("\n\n<size=12>Numpad: 5 aim-select  4/6 prev/next  8/2 parameter  +/- change (Shift fine)  7 rotate rect  9 face view direction\n0 drop your edit (Shift: game values)  1 add rect light at crosshair  3 delete added  / solo  * overrides on/off  . labels  Enter save\nCtrl + /  only this light's class   Ctrl + 0  this class off / on   Ctrl + .  clear class switches</size>");
