@@ -112,6 +112,22 @@ namespace UltraRT.Tests
         }
 
         [Fact]
+        public void HotkeysStayHeldWhileTypingAndOnTheFrameTypingEnds()
+        {
+            var plugin = (Plugin)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(Plugin));
+            var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            bool Frame(int focus)
+            {
+                UnityEngine.GUIUtility.keyboardControl = focus;
+                typeof(Plugin).GetMethod("UpdateHotkeyGuard", flags).Invoke(plugin, null);
+                return (bool)typeof(Plugin).GetField("_keysLive", flags).GetValue(plugin);
+            }
+            // A text field takes focus on the second frame and lets it go on the fourth.
+            try { Assert.Equal(new[] { true, false, false, false, true }, new[] { Frame(0), Frame(7), Frame(7), Frame(0), Frame(0) }); }
+            finally { UnityEngine.GUIUtility.keyboardControl = 0; }
+        }
+
+        [Fact]
         public void ShaderReloadRebuildsTheScene()
         {
             var output = HostRun.Run(HostRun.NewGame(), "-ultrart-dev-hotkeys", "--press", "70:F9", "--frames", "150");
