@@ -34,7 +34,6 @@ public sealed class LightEmitterRule
     private void Compile()
     {
         if (_compiled) return;
-        _compiled = true;
         // Same rule as LightRule: an empty pattern means the condition is skipped, not that it
         // must match "".
         Regex Rx(string s) => string.IsNullOrEmpty(s)
@@ -44,6 +43,7 @@ public sealed class LightEmitterRule
         _material = Rx(Material);
         _texture = Rx(Texture);
         _path = Rx(Path);
+        _compiled = true;
     }
 
     /// <summary>

@@ -102,16 +102,16 @@ public sealed class LightRule
     }
 
     /// <summary>
-    /// Patterns are compiled once on first use; changes to Scene, Path or NotPath after that are
-    /// not seen.
+    /// Patterns are compiled once, on the first use that succeeds; changes to Scene, Path or
+    /// NotPath after that are not seen.
     /// </summary>
     private void Compile()
     {
         if (_compiled) return;
-        _compiled = true;
         _scene = Rx(Scene);
         _path = Rx(Path);
         _notPath = Rx(NotPath);
+        _compiled = true;
     }
 
     public bool Matches(in LightFacts f)

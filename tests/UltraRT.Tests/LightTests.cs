@@ -140,6 +140,14 @@ namespace UltraRT.Tests
         }
 
         [Fact]
+        public void AHandoverPartThatIsNotAPatternGivesNoMaterialAGlowOnTheSecondLookEither()
+        {
+            var store = Store(rules: """{"rules": [{"name": "lamp", "class": "c", "handover": {"part": "bulb(", "glow": 2}}]}""");
+            store.Classes.EmitterGlow("Wall", null);
+            Assert.Equal(Vector2.zero, store.Classes.EmitterGlow("Wall", null));
+        }
+
+        [Fact]
         public void HandoverPartsAreTheMatchingMaterialsOfTheNearestAncestorThatHasAny()
         {
             GameObject Node(string name, Transform parent, params string[] materials)
